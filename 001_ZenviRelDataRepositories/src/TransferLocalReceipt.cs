@@ -1,5 +1,5 @@
 using Dapper;
-using Kodomo.Access.Transfers;
+using Dalrarel.Access.Transfers;
 using ZenviRel.Core.Models;
 using System.Runtime.Serialization.Json;
 

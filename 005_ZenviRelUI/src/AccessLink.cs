@@ -3,7 +3,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Text;
 using System.Threading;
-using Kodomo.Access;
+using Dalrarel.Access;
 
 namespace ZenviRel.UI;
 

@@ -82,8 +82,8 @@ namespace ZenviRel.UI
         /// the search runs, the reply is thrown away instead of being shown to someone else.
         /// Permission is checked again after the search because it may have been revoked meanwhile.
         /// </summary>
-        internal async Task<Kodomo.Access.BranchStock.StockSearchReply> BuscarStockSucursales(
-            Kodomo.Access.BranchStock.StockQuery query,
+        internal async Task<Dalrarel.Access.BranchStock.StockSearchReply> BuscarStockSucursales(
+            Dalrarel.Access.BranchStock.StockQuery query,
             CancellationToken cancellation)
         {
             // With no logged-in user the id is 0, and it still goes through the same permission
@@ -98,12 +98,12 @@ namespace ZenviRel.UI
             if (string.IsNullOrEmpty(text) || text.Length > 100)
                 throw new ArgumentException("Escribe el nombre, el código de barras o el SKU.");
 
-            query = new Kodomo.Access.BranchStock.StockQuery
+            query = new Dalrarel.Access.BranchStock.StockQuery
             {
                 Text = text,
                 ExactCode = query.ExactCode
             };
-            Kodomo.Access.BranchStock.StockSearchReply reply;
+            Dalrarel.Access.BranchStock.StockSearchReply reply;
             // The direct path needs both a started service and a current branch link. Otherwise a
             // multi-register install relays the search through the main register.
             if (stock != null && ConexionStock() != null)
@@ -141,9 +141,9 @@ namespace ZenviRel.UI
         /// row. The main register claims it in TomarConsulta and writes back estado 'respuesta' or
         /// 'error'. This side polls every 400 ms until the deadline passes.
         /// </summary>
-        async Task<Kodomo.Access.BranchStock.StockSearchReply> ConsultarDesdeCaja(
+        async Task<Dalrarel.Access.BranchStock.StockSearchReply> ConsultarDesdeCaja(
             int usuario,
-            Kodomo.Access.BranchStock.StockQuery query,
+            Dalrarel.Access.BranchStock.StockQuery query,
             CancellationToken cancel)
         {
             var id = Guid.NewGuid().ToString("N");
@@ -187,7 +187,7 @@ namespace ZenviRel.UI
                     // The reply is stored as JSON text. It is turned back into UTF-8 bytes because
                     // WireJson.Decode takes bytes.
                     if (resultado?.Estado == "respuesta")
-                        return Kodomo.Access.WireJson.Decode<Kodomo.Access.BranchStock.StockSearchReply>(
+                        return Dalrarel.Access.WireJson.Decode<Dalrarel.Access.BranchStock.StockSearchReply>(
                             System.Text.Encoding.UTF8.GetBytes(resultado.Respuesta));
                     // The message written by Responder is shown to the user as is.
                     if (resultado?.Estado == "error")
@@ -294,14 +294,14 @@ namespace ZenviRel.UI
             try
             {
                 ExigirPermisoStock(consulta.UsuarioId);
-                var busqueda = await stock.Search(new Kodomo.Access.BranchStock.StockQuery
+                var busqueda = await stock.Search(new Dalrarel.Access.BranchStock.StockQuery
                 {
                     Text = consulta.Termino,
                     ExactCode = consulta.Exacto
                 }, cancel).ConfigureAwait(false);
                 ExigirPermisoStock(consulta.UsuarioId);
                 respuesta = System.Text.Encoding.UTF8.GetString(
-                    Kodomo.Access.WireJson.Encode(busqueda));
+                    Dalrarel.Access.WireJson.Encode(busqueda));
                 estado = "respuesta";
             }
             catch (OperationCanceledException) when (cancel.IsCancellationRequested)
@@ -625,7 +625,7 @@ namespace ZenviRel.UI
                     return new TransferConnection
                     {
                         DeviceToken = estado.DeviceToken,
-                        Context = new Kodomo.Access.Transfers.TransferContext
+                        Context = new Dalrarel.Access.Transfers.TransferContext
                         {
                             AccountId = estado.AccountId,
                             BusinessId = estado.Branch.BusinessId,

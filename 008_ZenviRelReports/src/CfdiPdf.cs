@@ -24,11 +24,11 @@ namespace ZenviRel.Reports
             var doc = new PdfDocument();
             doc.Info.Title = "CFDI " + d.Serie + d.Folio;
             doc.Info.Author = negocioNombre ?? "ZenviRel";
-            var fTitulo = new XFont("Arial", 15, XFontStyle.Bold);
-            var fSub = new XFont("Arial", 10, XFontStyle.Bold);
-            var fTexto = new XFont("Arial", 8, XFontStyle.Regular);
-            var fTextoB = new XFont("Arial", 8, XFontStyle.Bold);
-            var fMiniB = new XFont("Arial", 6.5, XFontStyle.Regular);
+            var fTitulo = new XFont("Arial", 15, XFontStyleEx.Bold);
+            var fSub = new XFont("Arial", 10, XFontStyleEx.Bold);
+            var fTexto = new XFont("Arial", 8, XFontStyleEx.Regular);
+            var fTextoB = new XFont("Arial", 8, XFontStyleEx.Bold);
+            var fMiniB = new XFont("Arial", 6.5, XFontStyleEx.Regular);
 
             var page = doc.AddPage();
             var gfx = XGraphics.FromPdfPage(page);

@@ -76,10 +76,10 @@ namespace ZenviRel.Reports
             {
                 doc.Info.Title = "Inventario";
                 doc.Info.Author = negocio ?? "ZenviRel";
-                XFont titulo = new XFont("Arial", 17, XFontStyle.Bold);
-                XFont subtitulo = new XFont("Arial", 11, XFontStyle.Bold);
-                XFont normal = new XFont("Arial", 8, XFontStyle.Regular);
-                XFont negrita = new XFont("Arial", 8, XFontStyle.Bold);
+                XFont titulo = new XFont("Arial", 17, XFontStyleEx.Bold);
+                XFont subtitulo = new XFont("Arial", 11, XFontStyleEx.Bold);
+                XFont normal = new XFont("Arial", 8, XFontStyleEx.Regular);
+                XFont negrita = new XFont("Arial", 8, XFontStyleEx.Bold);
                 XSolidBrush azul = new XSolidBrush(XColor.FromArgb(24, 65, 96));
                 XSolidBrush cebra = new XSolidBrush(XColor.FromArgb(240, 246, 250));
                 string simbolo = string.IsNullOrEmpty(moneda) ? "$" : moneda;

@@ -159,7 +159,7 @@ namespace ZenviRel.Reports
                         // a 140 × 50 image becomes 70 × 25.
                         if (logo != null) using (MemoryStream m = new MemoryStream(logo))
                             using (XImage img = XImage.FromStream(m)) { double ratio = Math.Min(70 / img.PointWidth, 50 / img.PointHeight); gfx.DrawImage(img, 36, 30, img.PointWidth * ratio, img.PointHeight * ratio); }
-                        foreach (TextItem t in pages[i]) gfx.DrawString(t.Text, new XFont("Arial", t.Size, t.Bold ? XFontStyle.Bold : XFontStyle.Regular), XBrushes.Black, new XRect(t.X, t.Y, t.W, t.Size + 5), t.Right ? XStringFormats.TopRight : XStringFormats.TopLeft);
+                        foreach (TextItem t in pages[i]) gfx.DrawString(t.Text, new XFont("Arial", t.Size, t.Bold ? XFontStyleEx.Bold : XFontStyleEx.Regular), XBrushes.Black, new XRect(t.X, t.Y, t.W, t.Size + 5), t.Right ? XStringFormats.TopRight : XStringFormats.TopLeft);
                         gfx.DrawLine(XPens.LightGray, 36, headerLines[i], 576, headerLines[i]);
                         gfx.DrawString("Nota comercial · No es un CFDI", new XFont("Arial", 8), XBrushes.Gray, new XRect(36, Height - 37, 400, 15), XStringFormats.TopLeft);
                         gfx.DrawString("Página " + (i + 1) + " de " + pages.Count, new XFont("Arial", 8), XBrushes.Gray, new XRect(430, Height - 37, 146, 15), XStringFormats.TopRight);

@@ -65,7 +65,7 @@ namespace ZenviRel.Services
         internal string RecoveryBinding;
         internal string OperationId;
         internal string AccountMode;
-        internal Kodomo.Access.Backups.CloudReply Owner;
+        internal Dalrarel.Access.Backups.CloudReply Owner;
         internal long ActivationExpires;
         internal bool RecoveryDone;
         internal bool ReportsDone;
@@ -74,9 +74,9 @@ namespace ZenviRel.Services
         internal bool BranchSelectionConfirmed;
         internal string SelectedBusinessId;
         internal string SelectedBusinessName;
-        internal List<Kodomo.Access.Backups.CloudBranch> VerifiedBranches;
+        internal List<Dalrarel.Access.Backups.CloudBranch> VerifiedBranches;
         internal string[] EmergencyCodes;
-        public Kodomo.Access.SharedServices.ServicesPlan Plan { get; set; }
+        public Dalrarel.Access.SharedServices.ServicesPlan Plan { get; set; }
         public string PlanHash { get; set; }
         /// <summary>
         /// Without a plan, these read null, null and 0 instead of throwing.
@@ -126,7 +126,7 @@ namespace ZenviRel.Services
         /// <summary>
         /// Branches and EmergencyCodes start empty rather than null.
         /// </summary>
-        public List<Kodomo.Access.Backups.CloudBranch> Branches { get; set; } = new List<Kodomo.Access.Backups.CloudBranch>();
+        public List<Dalrarel.Access.Backups.CloudBranch> Branches { get; set; } = new List<Dalrarel.Access.Backups.CloudBranch>();
         public bool CanRetry { get; set; }
         public string[] EmergencyCodes { get; set; } = new string[0];
     }

@@ -1,5 +1,5 @@
 using System.Text;
-using Kodomo.Access;
+using Dalrarel.Access;
 
 namespace ZenviRel.Services
 {

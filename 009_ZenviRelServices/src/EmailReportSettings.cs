@@ -1,5 +1,5 @@
 using System.Globalization;
-using Kodomo.Access;
+using Dalrarel.Access;
 using ZenviRel.Core.Interfaces;
 using ZenviRel.Reports;
 

@@ -1,5 +1,5 @@
 using System;
-using Kodomo.Access.Backups;
+using Dalrarel.Access.Backups;
 
 namespace ZenviRel.Services
 {

@@ -134,7 +134,7 @@ namespace ZenviRel.Services
             return new OperacionRed
             {
                 Id = Guid.NewGuid().ToString("N"), Accion = accion, UsuarioId = Exigir("compras.administrar", "Tu usuario no tiene permiso para recibir mercancía."),
-                Equipo = Environment.MachineName, Contenido = Kodomo.Access.AccessTokens.Hash(datos.ToString())
+                Equipo = Environment.MachineName, Contenido = Dalrarel.Access.AccessTokens.Hash(datos.ToString())
             };
         }
     }

@@ -1,4 +1,4 @@
-using Kodomo.Access;using ZenviRel.Core;using Kodomo.Access.Reports;using System;using System.IO;using System.Security.Cryptography;using System.Text;
+using Dalrarel.Access;using ZenviRel.Core;using Dalrarel.Access.Reports;using System;using System.IO;using System.Security.Cryptography;using System.Text;
 namespace ZenviRel.Services{public sealed class ReportIdentity:IReportIdentity{private readonly string path;private RSACryptoServiceProvider key;
 /// <summary>
 /// One key file per database. Hashing the upper-cased full path maps relative or differently cased

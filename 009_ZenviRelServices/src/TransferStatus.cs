@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Kodomo.Access.Transfers;
+using Dalrarel.Access.Transfers;
 
 namespace ZenviRel.Services
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using Kodomo.Access;
+using Dalrarel.Access;
 using ZenviRel.Services;
 using System.Windows.Forms;
 

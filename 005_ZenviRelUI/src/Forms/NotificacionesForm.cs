@@ -59,10 +59,10 @@ namespace ZenviRel.UI.Forms
 
         private Panel Tarjeta(Notificacion n)
         {
-            // Critico maps to Peligro and Advertencia to Advertencia. Any other severity falls
+            // Danger maps to Peligro and Warning to Advertencia. Any other severity falls
             // back to Primario. The same color is used for the side bar, the title and the button.
-            Color color = n.Severidad == SeveridadNotif.Critico ? UiTheme.Peligro
-                        : n.Severidad == SeveridadNotif.Advertencia ? UiTheme.Advertencia : UiTheme.Primario;
+            Color color = n.Severidad == SeveridadNotif.Danger ? UiTheme.Peligro
+                        : n.Severidad == SeveridadNotif.Warning ? UiTheme.Advertencia : UiTheme.Primario;
             var card = new Panel { Width = 488, Height = 86, Margin = new Padding(4), BackColor = Color.FromArgb(248, 250, 252) };
             card.Paint += (s, e) =>
             {

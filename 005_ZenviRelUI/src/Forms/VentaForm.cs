@@ -768,8 +768,8 @@ namespace ZenviRel.UI.Forms
                 if (n == 0) { _lblNotif.ForeColor = UiTheme.TextoSuave; return; }
                 // The label colour comes only from the first item's severity.
                 var sev = lista[0].Severidad;
-                _lblNotif.ForeColor = sev == SeveridadNotif.Peligro ? UiTheme.Peligro
-                    : sev == SeveridadNotif.Aviso ? UiTheme.Advertencia : UiTheme.Primario;
+                _lblNotif.ForeColor = sev == SeveridadNotif.Danger ? UiTheme.Peligro
+                    : sev == SeveridadNotif.Warning ? UiTheme.Advertencia : UiTheme.Primario;
                 }
             catch { /* el aviso no debe tumbar la venta; se reintenta en el siguiente refresco */ }
             }
