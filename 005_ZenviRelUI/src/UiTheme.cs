@@ -58,7 +58,7 @@ namespace ZenviRel.UI
         /// Keys must match the case labels in Aplicar, because any other key gets the blue colours.
         /// The second value is only the display name.
         /// </summary>
-        public static readonly (string clave, string nombre)[] Temas = new[]
+        public static readonly (string Clave, string Nombre)[] Temas = new[]
         {
             ("azul", "Azul (claro)"),
             ("oscuro", "Azul noche (oscuro)"),

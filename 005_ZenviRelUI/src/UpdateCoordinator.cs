@@ -26,7 +26,7 @@ namespace ZenviRel.UI
             if (AppPaths.EsPortable || DateTime.UtcNow - _lastCheck < TimeSpan.FromHours(6)) return;
             _lastCheck = DateTime.UtcNow;
             Client.LoadCached(Current);
-            await Client.CheckAsync(Current);
+            await Client.CheckAsync(Current, System.Threading.CancellationToken.None);
         }
 
         internal static void Show(Form owner, AppServices services)

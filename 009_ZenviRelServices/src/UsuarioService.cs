@@ -39,7 +39,7 @@ namespace ZenviRel.Services
             usuario.Nombre = usuario.Nombre.Trim();
             usuario.PasswordHash = hash;
             usuario.Salt = salt;
-            AuthService.ValidarPinNuevo(pin, esSupervisor: false);
+            AuthService.ValidarPinNuevo(pin, obligatorio: false);
             // A null or empty PIN stores a null hash, so the user is created without a PIN.
             usuario.PinHash = string.IsNullOrEmpty(pin) ? null : PasswordHasher.CrearHashAutocontenido(pin);
             usuario.Activo = true;
@@ -66,7 +66,7 @@ namespace ZenviRel.Services
 
         public void EstablecerPin(int usuarioId, string pin)
         {
-            AuthService.ValidarPinNuevo(pin, esSupervisor: false);
+            AuthService.ValidarPinNuevo(pin, obligatorio: false);
             // Passing null or empty stores a null hash, which clears the PIN, provided
             // ValidarPinNuevo accepts it.
             string hash = string.IsNullOrEmpty(pin) ? null : PasswordHasher.CrearHashAutocontenido(pin);

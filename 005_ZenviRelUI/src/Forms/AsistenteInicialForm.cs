@@ -173,7 +173,7 @@ public sealed class AsistenteInicialForm : Form
         // Administrator fields are checked again because this also runs just before creation from
         // EnsureLocal.
         ValidateAdministrator();
-        AuthService.ValidarPinNuevo(pin.Text, exigir: true);
+        AuthService.ValidarPinNuevo(pin.Text, obligatorio: true);
         if (pin.Text != confirmPin.Text) throw new ArgumentException("Los PIN no coinciden.");
         if (string.IsNullOrWhiteSpace(negocio.Text)) throw new ArgumentException("Escribe el nombre del negocio.");
     }

@@ -12,7 +12,6 @@ using System.Linq;
 using System.Text;
 using System.Diagnostics;
 using System.Windows.Forms;
-using ZenviRel.UI.Services;
 
 namespace ZenviRel.UI.Forms
 {

@@ -82,7 +82,7 @@ namespace ZenviRel.UI.Forms
             {
                 // Format is validated before the two fields are compared, so a malformed PIN
                 // reports that error even if both fields match.
-                AuthService.ValidarPinNuevo(_pin.Text, requerido: true);
+                AuthService.ValidarPinNuevo(_pin.Text, obligatorio: true);
                 if (_pin.Text != _confirmar.Text)
                     throw new ArgumentException("Los PIN no coinciden.");
 

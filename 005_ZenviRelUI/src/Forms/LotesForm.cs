@@ -71,7 +71,7 @@ namespace ZenviRel.UI.Forms
         {
             // Inactive lots are listed too, so the grid matches whatever ListarPorProducto returns
             // for this product.
-            _datos = _s.Lotes.ListarPorProducto(_producto.Id, incluirInactivos: true);
+            _datos = _s.Lotes.ListarPorProducto(_producto.Id, soloActivos: false);
             int alerta = _s.Lotes.DiasAlerta;
             _grid.Rows.Clear();
             foreach (var l in _datos)

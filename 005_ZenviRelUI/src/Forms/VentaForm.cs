@@ -1326,17 +1326,17 @@ namespace ZenviRel.UI.Forms
             bool programaPuntos = _s.Puntos != null && _s.Puntos.Activo;
             List<PagoInput> pagos;
             decimal efectivoRecibidoFinal;
-            // The points callbacks are passed only when the program is active. totalConPuntos
-            // treats the points' value as an extra general discount. importeBase is the subtotal
+            // The points callbacks are passed only when the program is active. calcularTotalConPuntos
+            // treats the points' value as an extra general discount. maxValorPuntos is the subtotal
             // minus the discount, floored at zero.
             using (var dlg = new CobroForm(totales.Total, _s.Clientes.Listar(true),
-                planPuntos: programaPuntos,
-                puntosDisponibles: programaPuntos ? new Func<int, decimal>(_s.Puntos!.Saldo) : null,
-                valorEnPesos: programaPuntos ? new Func<decimal, decimal>(_s.Puntos!.ValorEnPesos) : null,
-                totalConPuntos: programaPuntos
+                puntosActivos: programaPuntos,
+                consultarSaldoPuntos: programaPuntos ? new Func<int, decimal>(_s.Puntos!.Saldo) : null,
+                calcularValorPuntos: programaPuntos ? new Func<decimal, decimal>(_s.Puntos!.ValorEnPesos) : null,
+                calcularTotalConPuntos: programaPuntos
                     ? new Func<decimal, decimal>(p => _s.Ventas.CalcularTotales(Carrito, TicketActivo.DescuentoGeneral + p).Total)
                     : null,
-                importeBase: Math.Max(0m, totales.Subtotal - totales.Descuento)))
+                maxValorPuntos: Math.Max(0m, totales.Subtotal - totales.Descuento)))
                 {
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
                 pagos = dlg.Pagos;
@@ -1354,7 +1354,7 @@ namespace ZenviRel.UI.Forms
                 var venta = _s.Ventas.RegistrarVenta(Carrito, pagos, TicketActivo.DescuentoGeneral,
                     _s.Session.UsuarioActual.Id, _s.Session.CajaActual.Id, out cambio,
                     clienteId: clienteDefecto > 0 ? clienteDefecto : (int?)null,
-                    puntosCanjeados: puntosAplicados,
+                    puntosACanjear: puntosAplicados,
                     receta: receta);
 
                 _s.Auditoria.Registrar(_s.Session.UsuarioActual.Id, "venta", "ventas", venta.Id.ToString(),

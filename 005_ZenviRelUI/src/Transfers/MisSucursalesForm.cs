@@ -13,7 +13,7 @@ namespace ZenviRel.UI.Transfers
     public sealed class MisSucursalesForm:Form
     {
         readonly ITransferBranchWorkspace workspace; readonly Action<IWin32Window>? configure; readonly DataGridView grid=TransferUi.Grid("ListaMisSucursales");
-        readonly Label status=TransferUi.Copy("",10,false),summary=TransferUi.Copy("",11.0F,true),metrics=TransferUi.Copy("",12.0F,true),guide;
+        readonly Label status=TransferUi.Copy("",10,false),summary=TransferUi.Copy("",11,true),metrics=TransferUi.Copy("",12,true),guide;
         readonly Button refresh;
         /// <summary>
         /// Alert hours stay between 1 and 168. The busy flag blocks a second refresh and, through

@@ -22,7 +22,10 @@ namespace Dalrarel.Access.Backups
     {
         public string Id { get; set; }
         public string BusinessId { get; set; }
+        public string Business { get; set; }
+        public string Name { get; set; }
         public string DatabaseId { get; set; }
+        public int Generation { get; set; }
     }
 
     /// <summary>The manifest.json of a backup package: owner ids and every file with its size and hash.</summary>
