@@ -58,7 +58,7 @@ namespace ZenviRel.UI
             if (!Nube.IsPrimary || stockAgent != null)
                 return;
 
-            const string stockBaseUrl = "https://farmacia-nube.example/farmacia-local-respaldos/api/v1/inventario-sucursales/";
+            string stockBaseUrl = NubeUrl("farmacia-local-respaldos/api/v1/inventario-sucursales/");
             stockClient = new ZenviRel.Services.BranchStockClient(stockBaseUrl);
             stock = new ZenviRel.Services.BranchStockService(
                 Factory,
@@ -446,7 +446,7 @@ namespace ZenviRel.UI
                 s.Auth,
                 s.Session,
                 s.Config,
-                accessClient ?? new EmailAccessClient("https://farmacia-nube.example/acceso-pos/api/v1/"),
+                accessClient ?? new EmailAccessClient(NubeUrl("acceso-pos/api/v1/")),
                 accessMachine ?? Licensing.MachineFingerprint.ObtenerCodigo(),
                 accessModulus ?? "z0Urdwz+U21Aq5d/kJeKrOJMcr8Idf+23vGQoMoAZ5MMNZAtrN+M7FautZwzwr6hjPGwQMWfCYk33O1Ser+HIMcKd4YGbb9DJbm0N1EWac9LrgLEitVNPhuCLFQ/RZhNItHIqBEh7y5eUSl2RvBEGrxzXasLSINHmx1MOikAVIoLrlXg5LOs0IcCrIb19zejTgxS37JfaAE+Ud6K5lE3tHl7yg5lZKrkjmLz61kg9ChxJsbUGxF5EyKwyEUOt40FsYTk7aIBMDBsc4TG9QyTYpVHR6Y6Iaz2rKUcxhI2cTyZcW4PUEZAAeGrfxFXpc9PQ7NgUl1ti9Bnj+Lg1LwRcsj8iFASkrEPHdIbNddatLsQryOhlP0eEHpItYMZRDlwHeAaZKZuBjjScIknNzRNwHkWlk64V/ALiVApJqyxus7guV2qSPwqoZR+SqW7CENuOONCsD9IwX6w3oIzlXk2rwH6EBfjRFVUpSj4u6ZxsLMb26jKl3vr5fHQysRKSBy9",
                 accessExponent ?? "AQAB",
@@ -458,7 +458,7 @@ namespace ZenviRel.UI
             s.Informes = new EmailReportService(
                 s.Factory,
                 reportIdentity,
-                new EmailReportClient("https://farmacia-nube.example/informes-pos/api/v1/"),
+                new EmailReportClient(NubeUrl("informes-pos/api/v1/")),
                 s.Session,
                 accessMachine ?? Licensing.MachineFingerprint.ObtenerCodigo(),
                 !EmailReportLocation.IsLocalData(AppPaths.DataDirectory));
@@ -511,6 +511,16 @@ namespace ZenviRel.UI
             // Synchronous backup at startup. It shares the running flag with the async version.
             s.EjecutarRespaldoAutomatico();
             return s;
+        }
+
+        /// <summary>
+        /// Address of a farmacia-nube service. ZENVIREL_NUBE_URL (e.g. a local stand-in,
+        /// "http://127.0.0.1:8765/") replaces the production host; unset, nothing changes.
+        /// </summary>
+        internal static string NubeUrl(string ruta)
+        {
+            string host = Environment.GetEnvironmentVariable("ZENVIREL_NUBE_URL");
+            return (string.IsNullOrWhiteSpace(host) ? "https://farmacia-nube.example/" : host.TrimEnd('/') + "/") + ruta;
         }
 
         /// <summary>Versión del ensamblado (AssemblyVersion).</summary>
@@ -613,7 +623,7 @@ namespace ZenviRel.UI
         {
             // The connection delegate is rebuilt on each call and does not require primary.
             // Nube.IsPrimary is read once here and passed as a value.
-            var baseUrl = "https://farmacia-nube.example/farmacia-local-traspasos/api/v1/";
+            var baseUrl = NubeUrl("farmacia-local-traspasos/api/v1/");
             Traspasos = new TransferService(
                 Factory,
                 new TransferClient(null, baseUrl),
