@@ -21,6 +21,7 @@ namespace ZenviRel.Reports
         /// </summary>
         public static void Generar(CfdiImpresion d, string negocioNombre, string rutaArchivo)
         {
+            PdfFuentes.Asegurar();
             var doc = new PdfDocument();
             doc.Info.Title = "CFDI " + d.Serie + d.Folio;
             doc.Info.Author = negocioNombre ?? "ZenviRel";

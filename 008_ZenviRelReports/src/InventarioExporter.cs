@@ -72,6 +72,7 @@ namespace ZenviRel.Reports
         public static void ExportarPdf(ReporteInventario reporte, string negocio, string moneda, string ruta)
         {
             if (reporte == null) throw new ArgumentNullException("reporte");
+            PdfFuentes.Asegurar();
             using (PdfDocument doc = new PdfDocument())
             {
                 doc.Info.Title = "Inventario";

@@ -147,6 +147,7 @@ namespace ZenviRel.Reports
         }
         public void SavePdf(string path)
         {
+            PdfFuentes.Asegurar();
             using (PdfDocument doc = new PdfDocument())
             {
                 doc.Info.Title = "Nota de venta " + Clean(data.Folio); doc.Info.Author = Clean(data.NegocioNombre);
