@@ -67,7 +67,8 @@ public sealed class AsistenteInicialForm : Form
         var logo = IntegratedLogo.Create(155, 58); logo.Dock = DockStyle.Right;
         var textArea = new Panel { Dock = DockStyle.Fill };
         textArea.Controls.Add(title); textArea.Controls.Add(step); header.Controls.Add(textArea); header.Controls.Add(logo);
-        header.Controls.Add(backToBusiness);
+        // In front of the logo, whose docked area reaches below the link's row.
+        header.Controls.Add(backToBusiness); backToBusiness.BringToFront();
         // Initial placement before the first header Resize event positions it.
         backToBusiness.Location = new Point(Width - 180, 76);
         header.Resize += (_, _) => backToBusiness.Location = new Point(
