@@ -466,7 +466,8 @@ namespace ZenviRel.UI
                 s.Factory,
                 AppPaths.DataDirectory,
                 s.VersionApp,
-                EmailReportLocation.IsLocalData(AppPaths.DataDirectory));
+                EmailReportLocation.IsLocalData(AppPaths.DataDirectory),
+                NubeUrl("farmacia-local-respaldos/api/v1/"));
             s.CuentaNube = new OwnerAccountSession(
                 s.Session,
                 () => s.Nube.BoundAccount,
