@@ -63,6 +63,14 @@ namespace FarmaciaNube
             lock (gate) Log?.WriteLine("[" + DateTime.Now.ToString("HH:mm:ss") + "] " + text);
         }
 
+        /// <summary>
+        /// For a handler that waits on other requests (a long poll, a relayed query): lets them
+        /// through while it waits, until Pulse or the timeout.
+        /// </summary>
+        public void Wait(TimeSpan timeout) { if (timeout > TimeSpan.Zero) Monitor.Wait(gate, timeout); }
+
+        public void Pulse() { Monitor.PulseAll(gate); }
+
         public void Start()
         {
             listener.Start();
