@@ -25,7 +25,7 @@ namespace ZenviRel.Services
         readonly bool isLocalData;
         readonly CloudBackupClient client;
         volatile string lastError;
-        DateTimeOffset? lastAttempt;
+        DateTimeOffset? lastFailure;
         int running;
 
         public CloudBackupService(IDbConnectionFactory factory, string dataDirectory, string appVersion, bool isLocalData, string baseUrl)
@@ -55,6 +55,9 @@ namespace ZenviRel.Services
 
         /// <summary>Owner account this database belongs to; it stays after the device link is lost.</summary>
         public string BoundAccount => NullIfEmpty(Read().Value("nube.cuenta-id"));
+
+        /// <summary>Branch this database belongs to, kept like BoundAccount.</summary>
+        public string BoundBranch => NullIfEmpty(Read().Value("nube.sucursal-id"));
 
         public string LastError => lastError;
 
@@ -129,11 +132,11 @@ namespace ZenviRel.Services
                 if (!Linked(link) || link.Value("nube.principal") != "1") return;
                 var now = DateTimeOffset.UtcNow;
                 if (!force && !Due(link, now)) return;
-                lastAttempt = now;
                 Upload(link);
                 lastError = null;
+                lastFailure = null;
             }
-            catch (Exception ex) { lastError = ex.Message; }
+            catch (Exception ex) { lastError = ex.Message; lastFailure = DateTimeOffset.UtcNow; }
             finally { Interlocked.Exchange(ref running, 0); }
         }
 
@@ -144,7 +147,7 @@ namespace ZenviRel.Services
         bool Due(Settings link, DateTimeOffset now)
         {
             if (link.Value("nube.automatico", "1") != "1") return false;
-            if (lastAttempt.HasValue && now - lastAttempt.Value < Retry) return false;
+            if (lastFailure.HasValue && now - lastFailure.Value < Retry) return false;
             DateTimeOffset last;
             return !DateTimeOffset.TryParse(link.Value("nube.ultimo"), CultureInfo.InvariantCulture, DateTimeStyles.None, out last)
                 || now - last >= TimeSpan.FromMinutes(AutomaticMinutes);
@@ -187,6 +190,93 @@ namespace ZenviRel.Services
             if (proof == null || proof.ClientId == link.Value("nube.informes-cliente")) return;
             Wait(client.ReportSender(link.Value("nube.equipo-token"), proof));
             Save(new Dictionary<string, string> { { "nube.informes-cliente", proof.ClientId } });
+        }
+
+        /// <summary>Owner sign-in; with create, the account is created first.</summary>
+        public Task<CloudReply> SignIn(string email, string password, bool create)
+        {
+            if (string.IsNullOrWhiteSpace(email) || string.IsNullOrEmpty(password))
+                throw new ArgumentException("Escribe el correo y la contraseña de la cuenta del dueño.");
+            return client.SignIn(email.Trim(), password, create);
+        }
+
+        public Task<List<CloudBranch>> Branches(CloudReply owner) => client.Branches(owner.Token);
+
+        /// <summary>A new branch of the business, or of a new business when businessId is empty.</summary>
+        public Task<CloudBranch> CreateBranch(CloudReply owner, string businessId, string business, string name) =>
+            client.CreateBranch(owner.Token, new CloudBranchRequest { BusinessId = businessId, Business = business, Name = name });
+
+        public Task<List<CloudBackupEntry>> Backups(CloudReply owner, CloudBranch branch) => client.Backups(owner.Token, branch.Id);
+
+        /// <summary>
+        /// Makes this computer the branch's primary device and saves the link. A database already
+        /// bound to an account or branch is never moved to another one; the server also refuses a
+        /// branch whose database is another one.
+        /// </summary>
+        public async Task<CloudLinkState> Link(CloudReply owner, CloudBranch branch)
+        {
+            if (!isLocalData) throw new InvalidOperationException("Vincula la sucursal desde la computadora que guarda la base de datos.");
+            var current = Read();
+            string account = current.Value("nube.cuenta-id"), bound = current.Value("nube.sucursal-id");
+            if (account.Length > 0 && account != owner.AccountId)
+                throw new InvalidOperationException("Esta base pertenece a otra cuenta de dueño. No se pueden mezclar negocios.");
+            if (bound.Length > 0 && bound != branch.Id)
+                throw new InvalidOperationException("Esta base ya pertenece a la sucursal " + current.Value("nube.sucursal") + ". No se puede vincular a otra.");
+            var link = await client.Link(owner.Token, new CloudDeviceRequest
+            {
+                BranchId = branch.Id, DatabaseId = current.Value("nube.base-id"), Machine = Environment.MachineName, Version = appVersion
+            }).ConfigureAwait(false);
+            Save(new Dictionary<string, string>
+            {
+                { "nube.cuenta-id", owner.AccountId }, { "nube.cuenta-correo", owner.Email },
+                { "nube.negocio-id", link.Branch.BusinessId }, { "nube.negocio", link.Branch.Business },
+                { "nube.sucursal-id", link.Branch.Id }, { "nube.sucursal", link.Branch.Name },
+                { "nube.base-id", link.Branch.DatabaseId },
+                { "nube.generacion", link.Branch.Generation.ToString(CultureInfo.InvariantCulture) },
+                { "nube.equipo-id", link.DeviceId }, { "nube.equipo-token", link.DeviceToken },
+                { "nube.principal", "1" }, { "nube.informes-cliente", "" }
+            });
+            lastError = null;
+            lastFailure = null;
+            return State();
+        }
+
+        /// <summary>Turns automatic uploads on or off and sets their interval.</summary>
+        public void SetAutomatic(bool enabled, int minutes)
+        {
+            if (minutes < 15 || minutes > 1440) throw new ArgumentException("Elige de 15 a 1440 minutos entre copias.");
+            Save(new Dictionary<string, string>
+            {
+                { "nube.automatico", enabled ? "1" : "0" }, { "nube.minutos", minutes.ToString(CultureInfo.InvariantCulture) }
+            });
+        }
+
+        /// <summary>
+        /// Restores a branch's cloud package into this data folder, which must not have a database
+        /// yet, and then links this computer as the branch's primary. The package must belong to
+        /// the signed-in owner and the chosen branch. If only the link fails, the data stay restored
+        /// and LastError says so.
+        /// </summary>
+        public async Task<BackupPackageManifest> Restore(CloudReply owner, CloudBranch branch, CloudBackupEntry backup)
+        {
+            string full = Path.GetFullPath(dataDirectory);
+            // Next to the data folder, so the stage moves into place on the same disk.
+            string work = Path.Combine(Path.GetDirectoryName(full), ".zenvirel-recuperacion-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(work);
+            BackupPackageManifest manifest;
+            try
+            {
+                string zip = Path.Combine(work, "paquete.zip"), stage = Path.Combine(work, "datos");
+                await client.Download(owner.Token, backup.Id, zip).ConfigureAwait(false);
+                manifest = BackupPackageService.PrepareRestore(zip, stage, owner, branch);
+                BackupPackageService.InstallRestore(stage, full);
+            }
+            finally { try { Directory.Delete(work, true); } catch (IOException) { } }
+            // The restored settings still name the old computer's device.
+            Save(new Dictionary<string, string> { { "nube.equipo-id", "" }, { "nube.equipo-token", "" }, { "nube.principal", "0" } });
+            try { await Link(owner, branch).ConfigureAwait(false); }
+            catch (Exception ex) { lastError = "La información se recuperó, pero esta computadora no quedó vinculada: " + ex.Message; }
+            return manifest;
         }
 
         /// <summary>Unwraps the task; a 409 means another device became the primary.</summary>

@@ -20,6 +20,10 @@ namespace ZenviRel.Services
         public EmailReportSettings Settings() { throw new NotImplementedException(); }
         public SignedRequest CloudProof(string operation) { throw new NotImplementedException(); }
         public void RetireForCloudTransfer() { throw new NotImplementedException(); }
+        public System.Threading.Tasks.Task BeginReports(string email, string branch) { throw new NotImplementedException(); }
+        public System.Threading.Tasks.Task ConfirmReports(string code) { throw new NotImplementedException(); }
+        public void SaveSettings(bool enabled, bool cuts, bool daily, bool weekly, bool alerts, int hour) { throw new NotImplementedException(); }
+        public System.Collections.Generic.List<EmailReportHistory> History(int max = 50) { throw new NotImplementedException(); }
     }
 
     public sealed class EmailReportClient : IDisposable
