@@ -185,11 +185,18 @@ namespace ZenviRel.Services
                 }
                 catch (Exception ex) { messages[Reports] = ex.Message; }
             }
-            else if (!choices.Reports && reports.Settings().Enabled)
+            else if (!choices.Reports)
             {
-                var settings = reports.Settings();
-                reports.SaveSettings(false, settings.Cuts, settings.Daily, settings.Weekly, settings.Alerts, settings.Hour);
-                Audit("Desactivó los informes por correo");
+                try
+                {
+                    var settings = reports.Settings();
+                    if (settings.Enabled)
+                    {
+                        reports.SaveSettings(false, settings.Cuts, settings.Daily, settings.Weekly, settings.Alerts, settings.Hour);
+                        Audit("Desactivó los informes por correo");
+                    }
+                }
+                catch (Exception ex) { messages[Reports] = ex.Message; }
             }
             return Result(preparation, choices, messages, false);
         }
