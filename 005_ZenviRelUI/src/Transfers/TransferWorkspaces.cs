@@ -15,11 +15,9 @@ namespace ZenviRel.UI.Transfers
         void SetAlertHours(int hours);
     }
 
-    /// <summary>Envío, borradores y recepción de traspasos.</summary>
-    public interface ITransferWorkspace
+    /// <summary>Envío, borradores, recepción y devolución de traspasos.</summary>
+    public interface ITransferWorkspace : ITransferReturnWorkspace
     {
-        TransferWorkspaceState State();
-        bool Can(string permission);
         List<TransferDocument> List();
         TransferDocument Detail(string id);
         List<Producto> Products(string search);
