@@ -8,7 +8,7 @@ namespace ZenviRel.Services
     /// <summary>
     /// Programa de puntos (monedero del cliente):
     ///   - Cada venta cobrada a un cliente del catálogo genera
-    ///     floor(monto * AcumulaPorPeso) puntos.
+    ///     floor(monto / AcumulaPorPeso) puntos.
     ///   - Cada punto canjeado vale ValorPunto pesos, descontado al cobrar.
     /// Los puntos se acumulan y se revierten de forma AUTOMÁTICA con la venta
     /// (no hacen falta botones manuales):
