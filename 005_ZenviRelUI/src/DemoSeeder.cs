@@ -120,7 +120,7 @@ namespace ZenviRel.UI
 
             // The promotion is tied to the id returned when Vitamina C was created, at 35 against
             // its regular 42.
-            s.Promociones.Crear(new Promocion { Nombre = "Vitamina C en oferta", ProductoId = vitaminaC, Tipo = "precio_especial", PrecioPromo = 35m, Activa = true });
+            s.Promociones.Crear(new Promocion { Nombre = "Vitamina C en oferta", ProductoId = vitaminaC, PrecioPromo = 35m, Activa = true });
         }
 
         /// <summary>

@@ -162,15 +162,25 @@ namespace ZenviRel.UI.Forms
 
             _chart = new System.Windows.Forms.DataVisualization.Charting.Chart { Dock = DockStyle.Fill, BackColor = UiTheme.Panel };
             var ca = new System.Windows.Forms.DataVisualization.Charting.ChartArea("a");
-            ca.AxisX.MajorGrid.Enabled = false;
-            // Interval 1 labels every category, so no product or weekday name is skipped.
-            ca.AxisX.Interval = 1;
-            ca.AxisX.LabelStyle.Angle = -25;
-            // Y axis is currency with no decimals, matching money values.
-            ca.AxisY.LabelStyle.Format = "C0";
-            _chart.ChartAreas.Add(ca);
+            // Mono's charting library is incomplete (no axes, ChartAreas.Add not implemented): there
+            // the tab says so and the rest of the report keeps working.
+            try
+            {
+                ca.AxisX.MajorGrid.Enabled = false;
+                // Interval 1 labels every category, so no product or weekday name is skipped.
+                ca.AxisX.Interval = 1;
+                ca.AxisX.LabelStyle.Angle = -25;
+                // Y axis is currency with no decimals, matching money values.
+                ca.AxisY.LabelStyle.Format = "C0";
+                _chart.ChartAreas.Add(ca);
+            }
+            catch (Exception ex) when (ex is NullReferenceException || ex is NotImplementedException)
+            {
+                _chart = null;
+                tab.Controls.Add(new Label { Text = "Las gráficas necesitan .NET Framework en Windows; este sistema no las puede dibujar.", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, ForeColor = UiTheme.TextoSuave });
+            }
 
-            tab.Controls.Add(_chart);
+            if (_chart != null) tab.Controls.Add(_chart);
             tab.Controls.Add(pTop);
             return tab;
         }
