@@ -441,6 +441,8 @@ namespace ZenviRel.UI
                 new Data.Repositories.ServicioCatalogoRepository(s.Factory),
                 s.Session,
                 s.Auditoria);
+            // With the farmacia-nube stand-in, its own access key checks its answers.
+            accessModulus = accessModulus ?? LlaveAccesoNube();
             s.CorreoAcceso = new EmailAccessService(
                 s.Factory,
                 s.Auth,
@@ -521,6 +523,16 @@ namespace ZenviRel.UI
         {
             string host = Environment.GetEnvironmentVariable("ZENVIREL_NUBE_URL");
             return (string.IsNullOrWhiteSpace(host) ? "https://farmacia-nube.example/" : host.TrimEnd('/') + "/") + ruta;
+        }
+
+        /// <summary>
+        /// Modulus of the key the stand-in signs access answers with (ZENVIREL_ACCESO_LLAVE, printed
+        /// when it starts); read only together with ZENVIREL_NUBE_URL, otherwise null.
+        /// </summary>
+        internal static string LlaveAccesoNube()
+        {
+            string llave = Environment.GetEnvironmentVariable("ZENVIREL_ACCESO_LLAVE");
+            return string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("ZENVIREL_NUBE_URL")) || string.IsNullOrWhiteSpace(llave) ? null : llave.Trim();
         }
 
         /// <summary>Versión del ensamblado (AssemblyVersion).</summary>

@@ -197,7 +197,7 @@ namespace ZenviRel.Services
         internal void Queue(EmailReportSettings settings, DateTime now)
         {
             var reports = new EmailReportBuilder(factory, settings);
-            var cuts = new CajaRepository(factory).ListarCortes(DateTime.MinValue, now.Date.AddDays(2))
+            var cuts = new CajaRepository(factory).ListarCortes(DateTime.MinValue, DateTime.MaxValue)
                 .Where(c => c.Id > settings.LastCut).OrderBy(c => c.Id).ToList();
             foreach (var cut in cuts)
             {
