@@ -58,6 +58,8 @@ namespace ZenviRel.Services
                 var settings = Settings();
                 if (!settings.Enabled || string.IsNullOrEmpty(settings.ClientId) || settings.PrimaryMachine != machine
                     || !identity.Exists || identity.ClientId != settings.ClientId) return;
+                // With a cloud link, only the branch's primary sends.
+                EnsureCloudPrimary?.Invoke();
                 Queue(settings, now);
                 SendPending(settings.ClientId, now);
             }

@@ -18,7 +18,7 @@ namespace FarmaciaNube
         public sealed class ReportSender { public string ClientId, Modulus, Exponent, Machine, Email, Business, Branch, Code; public bool Verified; public int Attempts; }
         public sealed class ReportReceived { public string ClientId, Email; public ReportMessage Message; }
 
-        public readonly Dictionary<string, ReportSender> ReportSenders = new Dictionary<string, ReportSender>();
+        public readonly Dictionary<string, ReportSender> ReportClients = new Dictionary<string, ReportSender>();
         public readonly List<ReportReceived> Reports = new List<ReportReceived>();
         public readonly HashSet<string> ReportNonces = new HashSet<string>();
     }
@@ -63,18 +63,18 @@ namespace FarmaciaNube
                 var code = new byte[4];
                 using (var random = RandomNumberGenerator.Create()) random.GetBytes(code);
                 sender.Code = (BitConverter.ToUInt32(code, 0) % 1000000).ToString("000000");
-                store.ReportSenders[sender.ClientId] = sender;
+                store.ReportClients[sender.ClientId] = sender;
                 server.Say("informes-pos: correo a " + sender.Email + " — Verifica los informes de " + sender.Business + " · " + sender.Branch + " — código " + sender.Code);
                 return new ReportReply { Message = "Te enviamos un código a " + sender.Email + ".", RetryAfterSeconds = 60 };
             }
-            if (!store.ReportSenders.TryGetValue(request.ClientId, out sender)) throw new NubeException(401, "Este equipo no está registrado para enviar informes.");
+            if (!store.ReportClients.TryGetValue(request.ClientId, out sender)) throw new NubeException(401, "Este equipo no está registrado para enviar informes.");
             Check(request, sender);
             switch (operation)
             {
                 case "verificacion":
                     if (Payload<ReportVerification>(request).Code != sender.Code)
                     {
-                        if (++sender.Attempts >= 5) store.ReportSenders.Remove(sender.ClientId);
+                        if (++sender.Attempts >= 5) store.ReportClients.Remove(sender.ClientId);
                         throw new NubeException(400, "El código no es correcto.");
                     }
                     sender.Verified = true;
@@ -89,7 +89,7 @@ namespace FarmaciaNube
                         + ", firmado por " + sender.ClientId.Substring(0, 12) + "…)");
                     return new ReportReply { Message = "Informe recibido." };
                 default:
-                    store.ReportSenders.Remove(sender.ClientId);
+                    store.ReportClients.Remove(sender.ClientId);
                     server.Say("informes-pos: " + sender.Email + " ya no recibe informes de " + sender.Business + " · " + sender.Branch);
                     return new ReportReply { Message = "Informes desactivados." };
             }

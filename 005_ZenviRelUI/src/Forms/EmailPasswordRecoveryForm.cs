@@ -80,7 +80,7 @@ public sealed class EmailPasswordRecoveryForm : Form
         {
             // Rounded up: 0.2 s left still shows "1 s", and sending stays disabled until none
             // remains.
-            var wait = Math.Max(0, (int)Math.Ceiling((resendAfter - DateTime.UtcNow).TotalSeconds));
+            var wait = (int)Math.Ceiling(Math.Max(0, (resendAfter - DateTime.UtcNow).TotalSeconds));
             send.Enabled = !busy && wait == 0;
             send.Text = busy ? "Enviando…" : wait > 0 ? $"Reenviar en {wait} s" : requestId is null ? "Enviar correo" : "Reenviar correo";
             TakeLink();

@@ -52,7 +52,7 @@ public sealed class EmailRegistrationForm : Form
         AcceptButton = send;
         timer.Tick += (_, _) =>
         {
-            var wait = Math.Max(0, (int)Math.Ceiling((resendAfter - DateTime.UtcNow).TotalSeconds));
+            var wait = (int)Math.Ceiling(Math.Max(0, (resendAfter - DateTime.UtcNow).TotalSeconds));
             send.Enabled = !busy && wait == 0;
             send.Text = busy ? "Enviando…" : wait > 0 ? $"Reenviar en {wait} s" : requestId is null ? "Enviar código de verificación" : "Reenviar correo";
             TakeLink();

@@ -36,6 +36,7 @@ namespace ZenviRel.UI.Forms
             status = AccessFormLayout.Status(layout);
             done.Click += (_, _) => { DialogResult = DialogResult.OK; };
             AcceptButton = done;
+            ActiveControl = done;
             FormClosed += (_, _) => list.Clear();
         }
 

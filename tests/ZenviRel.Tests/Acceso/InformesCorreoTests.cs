@@ -13,7 +13,7 @@ namespace ZenviRel.Tests.Acceso
         static async Task<EmailReportService> Activar(NubeLocal n, EmailReportService informes)
         {
             await informes.BeginReports("Duena@Farmacia.mx", "Centro");
-            await informes.ConfirmReports(n.Nube.Store.ReportSenders.Values.Single().Code);
+            await informes.ConfirmReports(n.Nube.Store.ReportClients.Values.Single().Code);
             return informes;
         }
 
