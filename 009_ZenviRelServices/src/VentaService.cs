@@ -448,7 +448,7 @@ namespace ZenviRel.Services
                 MonedaSimbolo = _config.MonedaSimbolo,
                 AnchoMm = _config.TicketAncho,
                 MostrarLotesCaducidad = _config.TicketMostrarLotesCaducidad,
-                AbrirCajon = _config.AbrirCajon
+                AbrirCajon = _config.AbrirCajon && venta.Pagos.Exists(p => p.Metodo == "efectivo")
             };
 
             foreach (var d in venta.Detalles)

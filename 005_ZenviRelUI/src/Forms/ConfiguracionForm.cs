@@ -29,6 +29,9 @@ namespace ZenviRel.UI.Forms
         private CheckBox _chkElegirLotes, _chkNotaCarta, _chkLotesTicket, _chkCajon, _chkImpActivo, _chkImpIncluido,
             _chkPuntos, _chkCfdi;
         private Label _lblFolios;
+        private CheckBox _chkBalanza;
+        private ComboBox _cboBalanzaTipo, _cboBalanzaPuerto, _cboBalanzaBaud, _cboBalanzaUnidad;
+        private TextBox _txtBalanzaPrefijos, _txtBalanzaDivisor;
         private TextBox _txtMulticaja;
         private ListView _lvTerminales;
         private Panel _settingsPanel;
@@ -270,6 +273,39 @@ namespace ZenviRel.UI.Forms
 
             _chkCajon = Check(panel, "Abrir cajón de dinero al cobrar en efectivo", ref y);
 
+            panel.Controls.Add(new Label
+            {
+                Text = "Báscula: etiquetas con peso o precio en el código de barras, y báscula conectada por puerto serie.",
+                Left = 16, Top = y, Width = 500, Height = 44, ForeColor = UiTheme.TextoSuave
+            });
+            y += 52;
+            _chkBalanza = Check(panel, "Leer etiquetas de báscula al escanear", ref y);
+            var lblBalanzaTipo = new Label { Text = "La etiqueta trae", Left = 16, Top = y, Width = 250 };
+            y += 22;
+            _cboBalanzaTipo = new ComboBox { Left = 16, Top = y, Width = 250, DropDownStyle = ComboBoxStyle.DropDownList };
+            _cboBalanzaTipo.Items.AddRange(new object[] { "El peso", "El precio" });
+            panel.Controls.Add(lblBalanzaTipo); panel.Controls.Add(_cboBalanzaTipo); y += 40;
+            _txtBalanzaPrefijos = Campo(panel, "Prefijos de las etiquetas (ej. 20,21,22 … 29)", ref y);
+            _txtBalanzaDivisor = Campo(panel, "Divisor del valor (1000 = gramos a kg; 100 = centavos a pesos)", ref y);
+
+            var lblPuerto = new Label { Text = "Puerto de la báscula conectada", Left = 16, Top = y, Width = 400 };
+            y += 22;
+            _cboBalanzaPuerto = new ComboBox { Left = 16, Top = y, Width = 360, DropDownStyle = ComboBoxStyle.DropDown };
+            _cboBalanzaPuerto.Items.AddRange(BasculaSerial.ListarPuertos());
+            var btnProbarBascula = new Button { Text = "Probar báscula", Left = 386, Top = y - 2, Width = 130, Height = 30 };
+            UiTheme.EstiloBoton(btnProbarBascula, UiTheme.Acento); btnProbarBascula.Height = 30;
+            btnProbarBascula.Font = UiTheme.FuenteBase;
+            btnProbarBascula.Click += (_, _) => ProbarBascula();
+            panel.Controls.Add(lblPuerto); panel.Controls.Add(_cboBalanzaPuerto); panel.Controls.Add(btnProbarBascula); y += 40;
+
+            var lblBaud = new Label { Text = "Velocidad (baudios) y unidad del peso que envía", Left = 16, Top = y, Width = 400 };
+            y += 22;
+            _cboBalanzaBaud = new ComboBox { Left = 16, Top = y, Width = 120, DropDownStyle = ComboBoxStyle.DropDownList };
+            _cboBalanzaBaud.Items.AddRange(new object[] { "1200", "2400", "4800", "9600", "19200", "38400" });
+            _cboBalanzaUnidad = new ComboBox { Left = 146, Top = y, Width = 100, DropDownStyle = ComboBoxStyle.DropDownList };
+            _cboBalanzaUnidad.Items.AddRange(new object[] { "kg", "g", "lb", "oz" });
+            panel.Controls.Add(lblBaud); panel.Controls.Add(_cboBalanzaBaud); panel.Controls.Add(_cboBalanzaUnidad); y += 40;
+
             // ========== Impuestos y moneda ==========
             Seccion(panel, "Impuestos y moneda", ref y);
             _txtMoneda = Campo(panel, "Símbolo de moneda", ref y);
@@ -450,7 +486,7 @@ namespace ZenviRel.UI.Forms
             var categories = new[]
             {
                 new[] { "negocio", "Negocio y apariencia", "Datos de tu farmacia, logo y presentación del sistema." },
-                new[] { "equipos", "Ticket y dispositivos", "Impresión, tamaño del ticket y cajón de dinero." },
+                new[] { "equipos", "Ticket y dispositivos", "Impresión, tamaño del ticket, cajón de dinero y báscula." },
                 new[] { "clientes", "Clientes y puntos", "Configura cómo se acumulan y se usan los puntos de lealtad." },
                 new[] { "fiscal", "Impuestos y facturación", "Moneda, impuestos, datos fiscales, sellos y timbres." },
                 new[] { "cajas", "Cajas conectadas", "Prepara la principal, conecta otras cajas y revisa su estado." },
@@ -981,6 +1017,15 @@ try {
             _chkElegirLotes.Checked = c.VentaElegirLotes;
             _chkNotaCarta.Checked = c.VentaNotaCarta;
             _chkCajon.Checked = c.AbrirCajon;
+            _chkBalanza.Checked = c.GetBool("balanza.activa", false);
+            _cboBalanzaTipo.SelectedIndex = c.Get("balanza.tipo", "peso") == "precio" ? 1 : 0;
+            _txtBalanzaPrefijos.Text = c.Get("balanza.prefijos", "20,21,22,23,24,25,26,27,28,29");
+            _txtBalanzaDivisor.Text = c.GetDecimal("balanza.divisor", 1000m).ToString("0.##", CultureInfo.CurrentCulture);
+            _cboBalanzaPuerto.Text = c.Get("balanza.puerto", "");
+            _cboBalanzaBaud.SelectedItem = c.GetInt("balanza.baud", 9600).ToString(CultureInfo.InvariantCulture);
+            if (_cboBalanzaBaud.SelectedIndex < 0) _cboBalanzaBaud.SelectedItem = "9600";
+            _cboBalanzaUnidad.SelectedItem = c.Get("balanza.unidad_serial", "kg");
+            if (_cboBalanzaUnidad.SelectedIndex < 0) _cboBalanzaUnidad.SelectedIndex = 0;
             _txtMoneda.Text = c.MonedaSimbolo;
             _chkImpActivo.Checked = c.ImpuestoActivo;
             _txtTasa.Text = (c.ImpuestoTasa * 100m).ToString("0.##", CultureInfo.CurrentCulture);
@@ -1022,6 +1067,9 @@ try {
                 decimal valorPunto;
                 if (!decimal.TryParse(_txtPuntosValor.Text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out valorPunto) || valorPunto <= 0)
                     valorPunto = 1m;
+                decimal divisorBalanza;
+                if (!decimal.TryParse(_txtBalanzaDivisor.Text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out divisorBalanza) || divisorBalanza <= 0)
+                    divisorBalanza = 1000m;
 
                 string tema = UiTheme.Temas[_cboTema.SelectedIndex < 0 ? 0 : _cboTema.SelectedIndex].Clave;
                 bool temaCambio = tema != UiTheme.TemaActual;
@@ -1042,6 +1090,13 @@ try {
                     ["venta.elegir_lotes"] = _chkElegirLotes.Checked ? "1" : "0",
                     ["venta.nota_carta"] = _chkNotaCarta.Checked ? "1" : "0",
                     ["ticket.abrir_cajon"] = _chkCajon.Checked ? "1" : "0",
+                    ["balanza.activa"] = _chkBalanza.Checked ? "1" : "0",
+                    ["balanza.tipo"] = _cboBalanzaTipo.SelectedIndex == 1 ? "precio" : "peso",
+                    ["balanza.prefijos"] = _txtBalanzaPrefijos.Text.Trim(),
+                    ["balanza.divisor"] = divisorBalanza.ToString(CultureInfo.InvariantCulture),
+                    ["balanza.puerto"] = _cboBalanzaPuerto.Text.Trim(),
+                    ["balanza.baud"] = _cboBalanzaBaud.SelectedItem?.ToString() ?? "9600",
+                    ["balanza.unidad_serial"] = _cboBalanzaUnidad.SelectedItem?.ToString() ?? "kg",
                     ["moneda.simbolo"] = string.IsNullOrWhiteSpace(_txtMoneda.Text) ? "$" : _txtMoneda.Text.Trim(),
                     ["impuesto.activo"] = _chkImpActivo.Checked ? "1" : "0",
                     ["impuesto.tasa"] = factor.ToString(CultureInfo.InvariantCulture),
@@ -1088,6 +1143,19 @@ try {
                 if (!mostrarConfirmacion) throw;
                 MessageBox.Show(ex.Message, "ZenviRel", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
+        }
+
+        private void ProbarBascula()
+        {
+            string puerto = _cboBalanzaPuerto.Text.Trim();
+            if (puerto.Length == 0)
+            {
+                MessageBox.Show("Elige o escribe el puerto de la báscula.", "ZenviRel", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            int baud = int.Parse(_cboBalanzaBaud.SelectedItem?.ToString() ?? "9600", CultureInfo.InvariantCulture);
+            using var dlg = new BasculaPruebaForm(puerto, baud, _cboBalanzaUnidad.SelectedItem?.ToString() ?? "kg");
+            dlg.ShowDialog(this);
         }
 
         private void ProbarImpresora()
