@@ -128,22 +128,29 @@ namespace ZenviRel.Services
         {
             var choices = Choices();
             var messages = new Dictionary<int, string>();
+            bool reportsCode = false;
             if (choices.Cloud && !preparation.CloudDone)
             {
                 try
                 {
                     ((AccountServicesAuthorization)preparation.Authorization).Require(1);
-                    var branch = await ChooseBranch(preparation, choices, selection).ConfigureAwait(false);
-                    if (branch == null) return Result(preparation, choices, messages, true);
-                    await cloud.Link(preparation.Owner, branch).ConfigureAwait(false);
+                    var branch = cloud.State().Branch;
+                    // A computer that is already the branch's primary keeps its link.
+                    if (!cloud.IsPrimary)
+                    {
+                        branch = await ChooseBranch(preparation, choices, selection).ConfigureAwait(false);
+                        if (branch == null) return Result(preparation, choices, messages, true, false);
+                        await cloud.Link(preparation.Owner, branch).ConfigureAwait(false);
+                        Audit("Vinculó esta computadora como principal de " + branch.Business + " / " + branch.Name);
+                    }
                     cloud.SetAutomatic(true, cloud.AutomaticMinutes);
                     preparation.CloudDone = true;
                     preparation.SelectedBusinessId = branch.BusinessId;
                     preparation.SelectedBusinessName = branch.Business;
-                    Audit("Vinculó esta computadora como principal de " + branch.Business + " / " + branch.Name + " y activó el respaldo en la nube");
-                    // The first copy goes up now; a failure is shown and retried by the heartbeat.
+                    Audit("Activó el respaldo en la nube");
+                    // A copy goes up now; a failure is shown and retried by the heartbeat.
                     await Task.Run(() => cloud.Tick(true)).ConfigureAwait(false);
-                    if (cloud.LastError != null) messages[Cloud] = "Vinculada. La primera copia no se pudo subir: " + cloud.LastError;
+                    if (cloud.LastError != null) messages[Cloud] = "Vinculada. La copia no se pudo subir: " + cloud.LastError;
                 }
                 catch (Exception ex) { messages[Cloud] = ex.Message; }
             }
@@ -181,7 +188,11 @@ namespace ZenviRel.Services
                 {
                     var settings = reports.Settings();
                     if (!string.IsNullOrEmpty(settings.ClientId) && settings.Email == choices.Email) SaveReports(preparation, choices);
-                    else await reports.BeginReports(choices.Email, choices.Branch).ConfigureAwait(false);
+                    else
+                    {
+                        await reports.BeginReports(choices.Email, choices.Branch).ConfigureAwait(false);
+                        reportsCode = true;
+                    }
                 }
                 catch (Exception ex) { messages[Reports] = ex.Message; }
             }
@@ -198,7 +209,7 @@ namespace ZenviRel.Services
                 }
                 catch (Exception ex) { messages[Reports] = ex.Message; }
             }
-            return Result(preparation, choices, messages, false);
+            return Result(preparation, choices, messages, false, reportsCode);
         }
 
         public async Task<AccountServicesResult> Confirm(AccountServicesPreparation preparation, string recoveryCode, string reportsCode)
@@ -233,7 +244,8 @@ namespace ZenviRel.Services
                 }
                 catch (Exception ex) { messages[Reports] = ex.Message; }
             }
-            return Result(preparation, choices, messages, false);
+            // A wrong code leaves the one sent still waiting.
+            return Result(preparation, choices, messages, false, choices.Reports && !preparation.ReportsDone);
         }
 
         void SaveReports(AccountServicesPreparation preparation, EmailServicesSetupDraft choices)
@@ -267,7 +279,7 @@ namespace ZenviRel.Services
             return created;
         }
 
-        AccountServicesResult Result(AccountServicesPreparation preparation, EmailServicesSetupDraft choices, Dictionary<int, string> messages, bool needsBranch)
+        AccountServicesResult Result(AccountServicesPreparation preparation, EmailServicesSetupDraft choices, Dictionary<int, string> messages, bool needsBranch, bool reportsCode)
         {
             string Message(int service) { string text; return messages.TryGetValue(service, out text) ? text : null; }
             AccountServiceResult Service(int service, bool requested, bool done, string pending)
@@ -281,15 +293,14 @@ namespace ZenviRel.Services
                 };
             }
             var link = cloud.State();
-            bool waiting = choices.Cloud && !preparation.CloudDone;
             var result = new AccountServicesResult
             {
                 Email = preparation.Email,
                 SetupId = preparation.SetupId,
                 Recovery = Service(Recovery, choices.Recovery, preparation.RecoveryDone,
-                    waiting ? null : preparation.RecoveryRequestId != null ? "Escribe el código de recuperación que enviamos a " + choices.Email + "." : null),
+                    preparation.RecoveryRequestId != null ? "Escribe el código de recuperación que enviamos a " + choices.Email + "." : null),
                 Reports = Service(Reports, choices.Reports, preparation.ReportsDone,
-                    waiting || Message(Reports) != null ? null : "Escribe el código de informes que enviamos a " + choices.Email + "."),
+                    reportsCode ? "Escribe el código de informes que enviamos a " + choices.Email + "." : null),
                 Cloud = Service(Cloud, choices.Cloud, preparation.CloudDone, null),
                 Transfers = Service(Transfers, choices.Transfers, preparation.TransfersDone, null),
                 BusinessName = link.Branch?.Business,

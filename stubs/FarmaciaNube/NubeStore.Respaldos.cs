@@ -17,7 +17,7 @@ namespace FarmaciaNube
 
         public readonly List<OwnerSession> OwnerSessions = new List<OwnerSession>();
         /// <summary>Report identity (client id) each branch's primary registered.</summary>
-        public readonly Dictionary<string, string> ReportSenders = new Dictionary<string, string>();
+        public readonly Dictionary<string, string> BranchReportSenders = new Dictionary<string, string>();
         /// <summary>Backup packages, one folder per branch id.</summary>
         public string BackupFolder { get; set; } = Path.Combine(Path.GetTempPath(), "farmacia-nube-respaldos-" + NewId().Substring(0, 8));
 

@@ -155,7 +155,7 @@ namespace FarmaciaNube
             var device = Primary(request);
             var proof = Body<SignedRequest>(request);
             if (string.IsNullOrEmpty(proof.ClientId) || string.IsNullOrEmpty(proof.Signature)) throw new NubeException(400, "Falta la firma de la identidad de informes.");
-            store.ReportSenders[device.BranchId] = proof.ClientId;
+            store.BranchReportSenders[device.BranchId] = proof.ClientId;
             server.Say("Respaldos: la principal de " + store.BranchOf(device).Name + " envía informes como " + proof.ClientId.Substring(0, Math.Min(12, proof.ClientId.Length)));
             return Ok(new CloudReply { State = "ok" });
         }

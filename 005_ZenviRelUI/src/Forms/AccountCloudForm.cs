@@ -40,8 +40,9 @@ namespace ZenviRel.UI.Forms
             services.Finished += _ => Close();
             services.BusyChanged += busy => { if (!busy) summary.Text = s.Nube.Summary(); };
             FormClosing += (_, e) => e.Cancel = services.IsBusy;
-            Controls.Add(services); Controls.Add(summary);
-            services.Show();
+            Controls.Add(summary);
+            // Added once this dialog shows: a modal dialog disables the forms already open when it starts.
+            Load += (_, _) => { Controls.Add(services); services.BringToFront(); services.Show(); };
         }
 
         void Reports()
@@ -57,7 +58,9 @@ namespace ZenviRel.UI.Forms
             var hour = new NumericUpDown { Name = "HoraInformes", Minimum = 0, Maximum = 23, Width = 60 };
             var save = new Button { Name = "GuardarInformes", Text = "Guardar preferencias", AutoSize = true, Height = 34 };
             var account = new Button { Name = "CuentaInformes", Text = "Cambiar correo o activar informes", AutoSize = true, Height = 34 };
-            UiTheme.EstiloBoton(save); UiTheme.EstiloBoton(account, UiTheme.Primario);
+            var close = new Button { Name = "CerrarInformes", Text = "Cerrar", AutoSize = true, Height = 34, DialogResult = DialogResult.Cancel };
+            UiTheme.EstiloBoton(save); UiTheme.EstiloBoton(account, UiTheme.Primario); UiTheme.EstiloBoton(close, UiTheme.TextoSuave);
+            CancelButton = close;
             var status = new Label { Name = "EstadoInformes", AutoSize = true, MaximumSize = new Size(700, 0) };
             var grid = new DataGridView { Name = "HistorialInformes", Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
             UiTheme.EstiloGrid(grid);
@@ -88,7 +91,7 @@ namespace ZenviRel.UI.Forms
             var hourRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
             hourRow.Controls.Add(new Label { Text = "Hora de envío", AutoSize = true, Margin = new Padding(0, 6, 6, 0) }); hourRow.Controls.Add(hour);
             var buttons = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
-            buttons.Controls.Add(save); buttons.Controls.Add(account);
+            buttons.Controls.Add(save); buttons.Controls.Add(account); buttons.Controls.Add(close);
             page.Controls.AddRange(new Control[] { summary, enabled, cuts, daily, weekly, alerts, hourRow, buttons, status,
                 new Label { Text = "Historial de envíos", AutoSize = true, Font = UiTheme.FuenteGrande, Margin = new Padding(0, 10, 0, 4) } });
             var body = new Panel { Dock = DockStyle.Fill, Padding = new Padding(20, 0, 20, 16) };

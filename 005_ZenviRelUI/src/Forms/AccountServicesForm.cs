@@ -84,6 +84,8 @@ namespace ZenviRel.UI.Forms
             recoveryCodeLabel = Field("Código de recuperación recibido por correo", recoveryCode, false);
             reportsCodeLabel = Field("Código de informes recibido por correo", reportsCode, false);
             Add(Row(confirm, retry, done), false);
+            // Room below the last row, so scrolling reaches it when the rows below appear.
+            Add(new Label { Height = 60, Width = 1 }, false);
 
             var choices = defaults.Choices;
             recovery.Checked = choices?.Recovery ?? !string.IsNullOrEmpty(defaults.CurrentRecoveryEmail);

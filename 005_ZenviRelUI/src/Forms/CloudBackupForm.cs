@@ -77,7 +77,7 @@ namespace ZenviRel.UI.Forms
             signIn.Click += async (_, _) => await Run(SignIn);
             branches.SelectedIndexChanged += async (_, _) => await Run(ListBackups);
             restore.Click += async (_, _) => await Run(Restore);
-            FormClosing += (_, e) => { if (busy) e.Cancel = true; };
+            FormClosing += (_, e) => { if (busy && DialogResult != DialogResult.OK) e.Cancel = true; };
         }
 
         async Task SignIn()
@@ -134,7 +134,7 @@ namespace ZenviRel.UI.Forms
             DateTimeOffset created;
             string when = DateTimeOffset.TryParse(backup.CreatedUtc, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out created)
                 ? created.ToLocalTime().ToString("dd/MM/yyyy HH:mm") : backup.Id;
-            return when + " · " + (backup.Bytes / 1048576.0).ToString("0.0") + " MB";
+            return when + " · " + (backup.Bytes >= 1048576 ? (backup.Bytes / 1048576.0).ToString("0.0") + " MB" : Math.Max(1, backup.Bytes / 1024) + " KB");
         }
 
         async Task Run(Func<Task> work)

@@ -25,6 +25,7 @@ namespace ZenviRel.UI.Forms
         readonly CheckBox _nubeAutomatica = new CheckBox { Name = "NubeAutomatica", Text = "Copias automáticas en la nube", AutoSize = true };
         readonly NumericUpDown _minutos = new NumericUpDown { Name = "NubeMinutos", Minimum = 15, Maximum = 1440, Increment = 15, Width = 80 };
         readonly Label _estado = new Label { Name = "EstadoRespaldos", AutoSize = true, MaximumSize = new Size(660, 0) };
+        readonly Button _subir = Boton("Subir copia ahora", "SubirCopiaNube", UiTheme.Primario);
         bool _ocupado;
 
         public RespaldoForm(AppServices s)
@@ -58,10 +59,13 @@ namespace ZenviRel.UI.Forms
 
             Titulo(panel, "Respaldo en la nube");
             panel.Controls.Add(_nube);
-            var subir = Boton("Subir copia ahora", "SubirCopiaNube", UiTheme.Primario);
             var cuenta = Boton("Cuenta y nube…", "AbrirCuentaNube", UiTheme.TextoSuave);
-            panel.Controls.Add(Fila(subir, cuenta));
+            var cerrar = Boton("Cerrar", "CerrarRespaldos", UiTheme.TextoSuave);
+            cerrar.DialogResult = DialogResult.Cancel;
+            CancelButton = cerrar;
+            panel.Controls.Add(Fila(_subir, cuenta, cerrar));
             panel.Controls.Add(_estado);
+            panel.Controls.Add(new Label { Height = 40, Width = 1 });
 
             respaldar.Click += async (_, __) => await Ejecutar(async () =>
             {
@@ -94,7 +98,7 @@ namespace ZenviRel.UI.Forms
                 }
                 catch (Exception ex) { Decir(ex.Message, true); }
             };
-            subir.Click += async (_, __) => await Ejecutar(async () =>
+            _subir.Click += async (_, __) => await Ejecutar(async () =>
             {
                 Decir("Preparando y subiendo la copia…", false);
                 await Task.Run(() => _s.Nube.Tick(true));
@@ -123,12 +127,12 @@ namespace ZenviRel.UI.Forms
             _ultimo.Text = ultimo.Length > 0 ? "Último respaldo local: " + ultimo : "Todavía no hay respaldo local.";
             _lista.DataSource = _s.Backup.ListarRespaldos(Carpeta())
                 .Select(f => new { Fecha = f.LastWriteTime.ToString("dd/MM/yyyy HH:mm"), Archivo = f.Name, Tamaño = (f.Length / 1024) + " KB", Ruta = f.FullName }).ToList();
-            if (_lista.Columns.Contains("Ruta")) _lista.Columns["Ruta"].Visible = false;
             bool vinculada = _s.Nube.State().Branch != null;
             _nube.Text = _s.Nube.Summary();
             _nubeAutomatica.Checked = _s.Nube.AutomaticEnabled;
             _minutos.Value = _s.Nube.AutomaticMinutes;
             _nubeAutomatica.Enabled = _minutos.Enabled = vinculada;
+            _subir.Enabled = _s.Nube.IsPrimary;
         }
 
         void Restaurar()
