@@ -151,6 +151,14 @@ namespace ZenviRel.UI.Forms
             catch (Exception ex) { Decir(ex.Message, true); return; }
             MessageBox.Show(this, "Se restauró el respaldo. Abre ZenviRel de nuevo para continuar.", "Restaurar respaldo",
                 MessageBoxButtons.OK, MessageBoxIcon.Information);
+            // The program ends once this dialog has closed, so no open screen keeps the old data.
+            Application.Idle += Salir;
+            Close();
+        }
+
+        static void Salir(object sender, EventArgs e)
+        {
+            Application.Idle -= Salir;
             Application.Exit();
         }
 
