@@ -186,7 +186,7 @@ namespace ZenviRel.Services
             if (!Linked(link)) return;
             if (!isLocalData || link.Value("nube.principal") != "1")
                 throw new InvalidOperationException("Los informes de esta sucursal los envía su computadora principal.");
-            var proof = ReportProof?.Invoke(link.Value("nube.sucursal-id") + ":" + link.Value("nube.equipo-id") + ":" + link.Value("nube.generacion"));
+            var proof = ReportProof?.Invoke("nube-principal");
             if (proof == null || proof.ClientId == link.Value("nube.informes-cliente")) return;
             Wait(client.ReportSender(link.Value("nube.equipo-token"), proof));
             Save(new Dictionary<string, string> { { "nube.informes-cliente", proof.ClientId } });

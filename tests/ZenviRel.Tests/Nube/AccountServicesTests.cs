@@ -48,5 +48,36 @@ namespace ZenviRel.Tests.Nube
                 await Assert.ThrowsAsync<CloudRequestException>(() => service.Prepare(choices, "otra-clave-9", false));
             }
         }
+
+        /// <summary>A new database in an account that has branches asks which one; a branch with its own database is refused.</summary>
+        [Fact]
+        public async Task NewDatabase_InAnAccountWithBranches_AsksForTheBranch()
+        {
+            using (var first = new TempDb())
+            using (var second = new TempDb())
+            {
+                var owner = await nube.Cloud(first).SignIn("duena@farmacia.mx", "clave-segura-1", true);
+                var centro = await nube.Cloud(first).CreateBranch(owner, null, "Farmacia Sol", "Centro");
+                await nube.Cloud(first).Link(owner, centro);
+
+                var config = new ConfiguracionService(new ConfiguracionRepository(second.Factory));
+                var session = new AppSession();
+                session.Iniciar(new Usuario { Id = 1, Nombre = "Dueña" }, new HashSet<string> { "configuracion.editar" });
+                var cloud = nube.Cloud(second);
+                var service = new AccountServicesService(second.Factory, session, null, config, null, null, cloud, null, null);
+                var choices = new EmailServicesSetupDraft("duena@farmacia.mx", "Norte", false, true, false, false, false, false, 8);
+                var preparation = await service.Prepare(choices, "clave-segura-1", false);
+
+                var result = await service.Apply(preparation, null, null);
+                Assert.True(result.NeedsBranchSelection);
+                Assert.Equal(centro.Id, Assert.Single(result.Branches).Id);
+
+                result = await service.Apply(preparation, null, new CloudBranch { Id = centro.Id });
+                Assert.Equal("error", result.Cloud.State);
+                result = await service.Apply(preparation, null, new CloudBranch { BusinessId = centro.BusinessId });
+                Assert.True(result.Complete);
+                Assert.Equal("Norte", cloud.State().Branch.Name);
+            }
+        }
     }
 }
