@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Text;
 using System.Xml;
 
@@ -195,12 +196,13 @@ namespace ZenviRel.Cfdi
             string certificadoBase64, string sello,
             decimal subTotal, decimal descTotal, decimal trasTotal, decimal total)
         {
-            var sb = new StringBuilder();
+            var ms = new MemoryStream();
             var ajustes = new XmlWriterSettings
             {
                 Encoding = new UTF8Encoding(false), Indent = false, OmitXmlDeclaration = false
             };
-            using (XmlWriter w = XmlWriter.Create(sb, ajustes))
+            // Written to bytes so the declaration says UTF-8, the encoding the PAC receives.
+            using (XmlWriter w = XmlWriter.Create(ms, ajustes))
             {
                 w.WriteStartDocument();
                 w.WriteStartElement("cfdi", "Comprobante", NsCfdi);
@@ -322,7 +324,7 @@ namespace ZenviRel.Cfdi
                 w.WriteEndElement(); // Comprobante
                 w.WriteEndDocument();
             }
-            return sb.ToString();
+            return Encoding.UTF8.GetString(ms.ToArray());
         }
 
         // --------------------------------------------------------------------
@@ -403,7 +405,6 @@ namespace ZenviRel.Cfdi
 
             if (grupos.Count > 0)
             {
-                items.Add(M(trasTotal));
                 foreach (KeyValuePair<decimal, decimal[]> g in grupos)
                 {
                     items.Add(MConcepto(g.Value[0]));
@@ -412,6 +413,8 @@ namespace ZenviRel.Cfdi
                     items.Add(Tasa(g.Key));
                     items.Add(M(g.Value[1]));
                 }
+                // The SAT's cadena original puts TotalImpuestosTrasladados after the Traslados.
+                items.Add(M(trasTotal));
             }
             // Example: items "4.0", "A" give "||4.0|A||".
             return "||" + string.Join("|", items) + "||";

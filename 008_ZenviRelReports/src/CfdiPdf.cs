@@ -152,7 +152,8 @@ namespace ZenviRel.Reports
                 {
                     QRCodeData data = gen.CreateQrCode(cadena, QRCodeGenerator.ECCLevel.M);
                     var png = new PngByteQRCode(data);
-                    return png.GetGraphic(10);
+                    // Colours given as RGBA: PDFsharp cannot read the 1-bit greyscale PNG of the plain overload.
+                    return png.GetGraphic(10, new byte[] { 0, 0, 0, 255 }, new byte[] { 255, 255, 255, 255 });
                 }
             }
             catch { return null; }

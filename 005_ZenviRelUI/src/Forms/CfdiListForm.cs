@@ -128,7 +128,7 @@ namespace ZenviRel.UI.Forms
                     UiTheme.Money(c.Total),
                     EstadoTexto(c.Estado));
             }
-            _lblResumen.Text = _docs.Count + " comprobantes — " + timbrados + " timbrados";
+            _lblResumen.Text = _visibles.Count + " comprobantes — " + timbrados + " timbrados";
         }
 
         /// <summary>

@@ -276,6 +276,7 @@ namespace ZenviRel.UI.Forms
             CategoriaMenu("administracion", "ADMINISTRACIÓN");
             Nav(59158, "Clientes", () => AbrirOverlay(new ClientesForm(_s)));
             Nav(59858, "Reportes", () => Gated("reportes.ver", "Reportes", () => new ReporteVentasForm(_s)));
+            Nav(59557, "Facturas (CFDI)", () => Gated("reportes.ver", "Ver facturas (CFDI)", () => new CfdiListForm(_s)));
             Nav(59259, "Usuarios", () => Gated("usuarios.administrar", "Usuarios", () => new UsuariosForm(_s)));
             Nav(59234, "Bitácora", () => Gated("reportes.ver", "Bitácora", () => new BitacoraForm(_s)));
 
