@@ -58,6 +58,8 @@ namespace ZenviRel.Services
                 var settings = Settings();
                 if (!settings.Enabled || string.IsNullOrEmpty(settings.ClientId) || settings.PrimaryMachine != machine
                     || !identity.Exists || identity.ClientId != settings.ClientId) return;
+                // With a cloud link, only the branch's primary sends.
+                EnsureCloudPrimary?.Invoke();
                 Queue(settings, now);
                 SendPending(settings.ClientId, now);
             }
@@ -197,7 +199,7 @@ namespace ZenviRel.Services
         internal void Queue(EmailReportSettings settings, DateTime now)
         {
             var reports = new EmailReportBuilder(factory, settings);
-            var cuts = new CajaRepository(factory).ListarCortes(DateTime.MinValue, now.Date.AddDays(2))
+            var cuts = new CajaRepository(factory).ListarCortes(DateTime.MinValue, DateTime.MaxValue)
                 .Where(c => c.Id > settings.LastCut).OrderBy(c => c.Id).ToList();
             foreach (var cut in cuts)
             {
