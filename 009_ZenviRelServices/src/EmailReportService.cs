@@ -414,13 +414,13 @@ namespace ZenviRel.Services
     public static class EmailReportLocation
     {
         /// <summary>
-        /// False when the data folder is a shared multi-register folder (datos.ruta) or lies on a
-        /// network path: another computer owns those data, so this one neither backs them up nor
-        /// sends their reports.
+        /// False when the data folder lies on a network path (a register's datos.ruta naming the
+        /// shared folder): another computer owns those data, so this one neither backs them up nor
+        /// sends their reports. The main register may name its own local folder in datos.ruta, so
+        /// the registers share it in rollback-journal mode, and stays the owner.
         /// </summary>
         public static bool IsLocalData(string dataDirectory)
         {
-            if (AppPaths.EsMulticaja) return false;
             if (dataDirectory.StartsWith(@"\\", StringComparison.Ordinal) || dataDirectory.StartsWith("//", StringComparison.Ordinal)) return false;
             string full = Path.GetFullPath(dataDirectory);
             try { return new DriveInfo(Path.GetPathRoot(full)).DriveType != DriveType.Network; }

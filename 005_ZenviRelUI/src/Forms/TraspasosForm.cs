@@ -33,6 +33,7 @@ namespace ZenviRel.UI.Forms
         private readonly TextBox note = new TextBox { Name = "NotaTraspaso", AccessibleName = "Nota del envío", MaxLength = 1000, Multiline = true, Dock = DockStyle.Top, Height = 44 };
         private readonly Label sendMessage = TransferUi.Copy(string.Empty, 10, false);
         private readonly List<SendLine> selected = new List<SendLine>();
+        private readonly Dictionary<string, string> names = new Dictionary<string, string>();
         /// <summary>
         /// One id per composed envío, kept across retries; any change to it starts a new one, since
         /// the same id with other lots is refused.
@@ -156,7 +157,14 @@ namespace ZenviRel.UI.Forms
                 + (string.IsNullOrEmpty(state.LastError) ? "" : "\nÚltimo error: " + state.LastError);
             var selectedId = Current()?.Id;
             var list = workspace.List();
-            documents.DataSource = list.Select(x => new DocumentRow(x, context?.BranchId)).ToList();
+            // Drafts carry no branch names; they come from the other documents and the destinations.
+            foreach (var document in list)
+            {
+                if (document.FromBranchName != null) names[document.FromBranchId] = document.FromBranchName;
+                if (document.ToBranchName != null) names[document.ToBranchId] = document.ToBranchName;
+            }
+            if (context != null) names[context.BranchId] = context.BranchName;
+            documents.DataSource = list.Select(x => new DocumentRow(x, context?.BranchId, names)).ToList();
             foreach (DataGridViewRow row in documents.Rows)
                 if (((DocumentRow)row.DataBoundItem).Document.Id == selectedId) { documents.CurrentCell = row.Cells[0]; break; }
             var found = context == null ? new List<TransferAlert>() : TransferAlerts.Build(list, context.BusinessId, context.BranchId, DateTimeOffset.Now, state.AlertHours);
@@ -164,13 +172,15 @@ namespace ZenviRel.UI.Forms
             ShowDetail();
         }
 
+        private string BranchName(string branch) => branch != null && names.TryGetValue(branch, out var name) ? name : "sucursal del negocio";
+
         private TransferDocument Current() => (documents.CurrentRow?.DataBoundItem as DocumentRow)?.Document;
 
         private void ShowDetail()
         {
             var document = Current();
             if (document == null) { detail.Text = "Selecciona un traspaso para ver sus lotes."; return; }
-            detail.Text = TransferUi.Folio(document.Id) + " · " + document.FromBranchName + " → " + document.ToBranchName + " · " + TransferUi.Status(document.Status) + " · " + document.Actor
+            detail.Text = TransferUi.Folio(document.Id) + " · " + BranchName(document.FromBranchId) + " → " + BranchName(document.ToBranchId) + " · " + TransferUi.Status(document.Status) + " · " + document.Actor
                 + (string.IsNullOrEmpty(document.ReturnOfTransferId) ? "" : " · Devolución de " + TransferUi.Folio(document.ReturnOfTransferId)) + Environment.NewLine
                 + string.Join(Environment.NewLine, document.Lines.Select(x => x.LineNumber + ". " + x.Name + " · " + TransferUi.Lot(x.LotCode) + " · Caducidad " + TransferUi.Expiry(x.ExpiryDate)
                     + " · Enviado " + TransferUi.Quantity(x.Quantity) + " " + TransferUi.Unit(x.Unit) + " · Recibido " + TransferUi.Quantity(x.ReceivedQuantity)
@@ -239,7 +249,7 @@ namespace ZenviRel.UI.Forms
         {
             var peers = await workspace.PeersAsync();
             destination.Items.Clear();
-            foreach (var peer in peers) destination.Items.Add(new Choice<TransferPeer>(peer, peer.Name));
+            foreach (var peer in peers) { destination.Items.Add(new Choice<TransferPeer>(peer, peer.Name)); names[peer.BranchId] = peer.Name; }
             if (destination.Items.Count > 0) destination.SelectedIndex = 0;
             else sendMessage.Text = "No hay otras sucursales del negocio con traspasos habilitados.";
         }
@@ -365,12 +375,12 @@ namespace ZenviRel.UI.Forms
         /// <summary>Property names match the list's columns.</summary>
         private sealed class DocumentRow
         {
-            public DocumentRow(TransferDocument document, string branch)
+            public DocumentRow(TransferDocument document, string branch, Dictionary<string, string> names)
             {
                 Document = document;
                 var outgoing = document.FromBranchId == branch;
                 Direction = (string.IsNullOrEmpty(document.ReturnOfTransferId) ? (outgoing ? "Envío a " : "Recepción de ") : (outgoing ? "Devolución a " : "Devolución de "))
-                    + ((outgoing ? document.ToBranchName : document.FromBranchName) ?? "sucursal del negocio");
+                    + (names.TryGetValue(outgoing ? document.ToBranchId : document.FromBranchId, out var name) ? name : "sucursal del negocio");
             }
             public TransferDocument Document { get; }
             public string Folio => TransferUi.Folio(Document.Id);
