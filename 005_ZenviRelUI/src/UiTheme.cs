@@ -52,7 +52,7 @@ namespace ZenviRel.UI
             }
         }
 
-        // Temas disponibles (se persisten en la tabla Configuracion como "tema")
+        // Temas disponibles (se persisten en la tabla Configuracion como "ui.tema")
         public static string TemaActual { get; private set; } = "azul";
         /// <summary>
         /// Keys must match the case labels in Aplicar, because any other key gets the blue colours.

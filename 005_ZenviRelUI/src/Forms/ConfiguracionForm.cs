@@ -392,7 +392,7 @@ namespace ZenviRel.UI.Forms
             panel.Controls.Add(new System.Windows.Forms.Label
             {
                 Text = "Cajas conectadas a esta base de datos:",
-                Left = 16, Top = y, Width = 400
+                Left = 16, Top = y, Width = 390
             });
             var btnActualizarTerminales = new System.Windows.Forms.Button { Text = "Actualizar", Left = 416, Top = y - 4, Width = 100, Height = 28 };
             btnActualizarTerminales.Click += (_, __) => CargarTerminales();
