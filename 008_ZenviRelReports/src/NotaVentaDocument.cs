@@ -49,6 +49,8 @@ namespace ZenviRel.Reports
             }
             catch (ArgumentException) { logo = null; }
             catch (FormatException) { logo = null; }
+            // Build already measures text with XFont, so the font resolver is set first.
+            PdfFuentes.Asegurar();
             Build();
         }
 
