@@ -43,7 +43,8 @@ namespace ZenviRel.Core.Models
         public decimal TotalTransferencia { get; set; }
         public decimal TotalEntradas { get; set; }
         public decimal TotalSalidas { get; set; }
-        public decimal EfectivoEsperado { get; set; }
+        /// <summary>Fondo inicial más ventas en efectivo y entradas, menos salidas.</summary>
+        public decimal EfectivoEsperado => MontoInicial + TotalEfectivo + TotalEntradas - TotalSalidas;
     }
 
     /// <summary>Corte de caja guardado al cerrar una sesión.</summary>

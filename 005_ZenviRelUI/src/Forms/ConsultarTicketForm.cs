@@ -158,6 +158,9 @@ namespace ZenviRel.UI.Forms
 
         private void CargarDetalle()
         {
+            // Mono's DataGridView clears its selection while the closing form disposes it, after
+            // the detail grid is already gone.
+            if (_gridDetalle.IsDisposed) return;
             _gridDetalle.Rows.Clear();
             // State is reset first, so every action sees null when there is no selection or the
             // sale is not found.
@@ -168,7 +171,7 @@ namespace ZenviRel.UI.Forms
             if (_ventaActual == null) return;
             foreach (var d in _ventaActual.Detalles)
             {
-                bool promo = false;
+                bool promo = d.PromocionId.HasValue;
                 _gridDetalle.Rows.Add(d.Cantidad.ToString("0.###"), d.Descripcion, UiTheme.Money(d.PrecioUnitario),
                     promo ? "Sí" : "-", d.Descuento > 0 ? UiTheme.Money(d.Descuento) : "-", UiTheme.Money(d.Subtotal));
             }

@@ -45,9 +45,13 @@ namespace ZenviRel.UI.Forms
 
             Controls.Add(new Label { Text = "Tipo de descuento:", Left = 20, Top = 102, Width = 340, ForeColor = UiTheme.TextoSuave });
             // Percentage is the default type.
-            _rbPorc = new RadioButton { Text = "Porcentaje (%)", Left = 24, Top = 126, Width = 160, Checked = true };
-            _rbMonto = new RadioButton { Text = "Cantidad ($)", Left = 200, Top = 126, Width = 160 };
-            Controls.Add(_rbPorc); Controls.Add(_rbMonto);
+            // The type pair sits in its own panel: radio buttons sharing a parent form one group, so
+            // on the form itself choosing "Toda la venta" would clear "Porcentaje (%)".
+            var grupoTipo = new Panel { Left = 0, Top = 126, Width = 380, Height = 26 };
+            _rbPorc = new RadioButton { Text = "Porcentaje (%)", Left = 24, Top = 0, Width = 160, Checked = true };
+            _rbMonto = new RadioButton { Text = "Cantidad ($)", Left = 200, Top = 0, Width = 160 };
+            grupoTipo.Controls.Add(_rbPorc); grupoTipo.Controls.Add(_rbMonto);
+            Controls.Add(grupoTipo);
 
             Controls.Add(new Label { Text = "Valor:", Left = 20, Top = 170, Width = 60 });
             _txtValor = new TextBox { Left = 84, Top = 162, Width = 270, Height = 30, Font = UiTheme.FuenteGrande };

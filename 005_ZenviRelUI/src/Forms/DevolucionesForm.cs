@@ -153,6 +153,9 @@ namespace ZenviRel.UI.Forms
 
         private void CargarDetalle()
         {
+            // Mono's DataGridView clears its selection while the closing form disposes it, after
+            // the detail grid is already gone.
+            if (_gridDetalle.IsDisposed) return;
             // Cleared first so a missing selection or failed lookup leaves _ventaActual null and
             // Devolver refuses.
             _gridDetalle.Rows.Clear();
