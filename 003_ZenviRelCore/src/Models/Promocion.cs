@@ -9,7 +9,8 @@ namespace ZenviRel.Core.Models
         public string Nombre { get; set; }
         public int ProductoId { get; set; }
         public string ProductoNombre { get; set; }
-        public string Tipo { get; set; }
+        /// <summary>'precio_especial' (como el valor por omisión de la tabla) o 'dos_por_uno'.</summary>
+        public string Tipo { get; set; } = "precio_especial";
         /// <summary>Precio con la promoción (solo 'precio_especial').</summary>
         public decimal PrecioPromo { get; set; }
         public bool Activa { get; set; }
