@@ -840,7 +840,7 @@ namespace ZenviRel.Data.Repositories
                 // The lot is read again inside the transaction. It must be this product's, active,
                 // not expired as of today and hold at least the chosen amount.
                 if (lote == null || lote.ProductoId != d.ProductoId || !lote.Activo || lote.Cantidad < l.Cantidad || (lote.FechaCaducidad.HasValue && lote.FechaCaducidad.Value.Date < DateTime.Today)) throw new InvalidOperationException("El lote elegido ya no está disponible, está caducado o no tiene suficiente existencia. Revisa los lotes antes de cobrar.");
-                c.Execute("UPDATE lotes SET cantidad=@cantidad WHERE id=@id", new { cantidad = lote.Cantidad - l.Cantidad, lote.Id }, tx);
+                c.Execute("UPDATE lotes SET cantidad=@cantidad WHERE id=@id", new { cantidad = lote.Cantidad - l.Cantidad, id = lote.Id }, tx);
                 RegistrarLote(c, tx, ventaId, d.Id, d.ProductoId, lote.Id, l.Cantidad);
             }
             // This is checked after the lot updates. The exception leaves the transaction
