@@ -65,7 +65,7 @@ namespace ZenviRel.UI.Forms
 
             var lu = new Label { Text = "Unidad", Left = 24, Top = y, Width = 412 }; y += 22;
             _cboUnidad = new ComboBox { Left = 24, Top = y, Width = 412, Height = 28, DropDownStyle = ComboBoxStyle.DropDownList };
-            _cboUnidad.Items.AddRange(new object[] { "pieza", "caja", "frasco", "tubo", "ampolleta" });
+            _cboUnidad.Items.AddRange(new object[] { "pieza", "caja", "frasco", "tubo", "ampolleta", "granel" });
             Controls.Add(lu); Controls.Add(_cboUnidad); y += 40;
 
             _txtCosto = Campo("Costo", ref y, true);
