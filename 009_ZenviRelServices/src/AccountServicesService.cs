@@ -175,10 +175,15 @@ namespace ZenviRel.Services
             {
                 try
                 {
-                    if (string.Equals(access.Profile(session.UsuarioActual.Id, false)?.Email, choices.Email, StringComparison.OrdinalIgnoreCase))
+                    string current = access.Profile(session.UsuarioActual.Id, false)?.Email;
+                    if (string.Equals(current, choices.Email, StringComparison.OrdinalIgnoreCase))
                         preparation.RecoveryDone = true;
                     else
+                    {
                         preparation.RecoveryRequestId = (await access.BeginEmail(choices.Email, localPassword).ConfigureAwait(false)).RequestId;
+                        // Changing an address: the current one gets the first code, the new one the second.
+                        preparation.RecoveryBinding = current ?? choices.Email;
+                    }
                 }
                 catch (Exception ex) { messages[Recovery] = ex.Message; }
             }
@@ -221,11 +226,8 @@ namespace ZenviRel.Services
                 try
                 {
                     var saved = await access.ConfirmEmail(preparation.RecoveryRequestId, recoveryCode.Trim()).ConfigureAwait(false);
-                    if (saved.NeedsNewEmailCode)
-                    {
-                        preparation.RecoveryRequestId = null;
-                        messages[Recovery] = "El código ya no es válido. Pide uno nuevo con Reintentar.";
-                    }
+                    // The current address is confirmed; the new one gets its code under the same request.
+                    if (saved.NeedsNewEmailCode) preparation.RecoveryBinding = choices.Email;
                     else
                     {
                         preparation.RecoveryDone = true;
@@ -298,7 +300,7 @@ namespace ZenviRel.Services
                 Email = preparation.Email,
                 SetupId = preparation.SetupId,
                 Recovery = Service(Recovery, choices.Recovery, preparation.RecoveryDone,
-                    preparation.RecoveryRequestId != null ? "Escribe el código de recuperación que enviamos a " + choices.Email + "." : null),
+                    preparation.RecoveryRequestId != null ? "Escribe el código de recuperación que enviamos a " + (preparation.RecoveryBinding ?? choices.Email) + "." : null),
                 Reports = Service(Reports, choices.Reports, preparation.ReportsDone,
                     reportsCode ? "Escribe el código de informes que enviamos a " + choices.Email + "." : null),
                 Cloud = Service(Cloud, choices.Cloud, preparation.CloudDone, null),

@@ -43,6 +43,8 @@ namespace ZenviRel.UI.Forms
         IAccountServicesFlow flow;
         AccountServicesPreparation preparation;
         bool codesShown;
+        readonly string currentRecoveryEmail;
+        readonly bool needsLocalPassword;
 
         public event Action<bool> BusyChanged;
         public event Action<AccountServicesFinish> Finished;
@@ -73,7 +75,8 @@ namespace ZenviRel.UI.Forms
             Add(new Label { Text = "Esta computadora es…", AutoSize = true, Margin = new Padding(0, 6, 0, 2) }, true);
             purpose.Items.AddRange(new object[] { "La sucursal de esta base (elegir al vincular)", "Un negocio nuevo", "Una sucursal nueva de mi negocio", "Una sucursal existente (reemplaza su computadora)" });
             Add(purpose, true);
-            localPasswordLabel = Field("Tu contraseña local (para registrar el correo de recuperación)", localPassword);
+            // Not a choice: after a wrong password the right one is typed and Reintentar goes on.
+            localPasswordLabel = Field("Tu contraseña local (para registrar el correo de recuperación)", localPassword, false);
             var actions = Row(activate);
             skip = ensureLocal != null ? Action("Omitir y empezar", "OmitirServicios", UiTheme.TextoSuave) : Action("Cerrar", "CerrarServicios", UiTheme.TextoSuave);
             actions.Controls.Add(skip);
@@ -99,12 +102,13 @@ namespace ZenviRel.UI.Forms
             email.ReadOnly = !string.IsNullOrEmpty(defaults.BoundEmail);
             branch.Text = defaults.Branch ?? "";
             purpose.SelectedIndex = Math.Max(0, Array.IndexOf(new[] { null, "new-business", "new-branch", "existing" }, defaults.BranchPurpose ?? choices?.BranchPurpose));
-            localPassword.Visible = localPasswordLabel.Visible = freshLocalPassword == null && defaults.NeedsLocalPassword;
+            currentRecoveryEmail = defaults.CurrentRecoveryEmail;
+            needsLocalPassword = defaults.NeedsLocalPassword;
             foreach (var control in new Control[] { recoveryCode, recoveryCodeLabel, reportsCode, reportsCodeLabel, useBranch, confirm, retry, done }) control.Visible = false;
 
             reports.CheckedChanged += (_, _) => UpdateChoices(); cloud.CheckedChanged += (_, _) => UpdateChoices();
             transfers.CheckedChanged += (_, _) => { if (transfers.Checked) cloud.Checked = true; UpdateChoices(); };
-            recovery.CheckedChanged += (_, _) => UpdateChoices();
+            recovery.CheckedChanged += (_, _) => UpdateChoices(); email.TextChanged += (_, _) => UpdateChoices();
             activate.Click += async (_, _) => await Run(Start);
             skip.Click += (_, _) =>
             {
@@ -133,6 +137,9 @@ namespace ZenviRel.UI.Forms
         {
             foreach (var control in new Control[] { cuts, daily, weekly, alerts, hour }) control.Enabled = reports.Checked && preparation == null;
             ownerPassword.Enabled = createAccount.Enabled = purpose.Enabled = cloud.Checked && preparation == null;
+            // Registering a new recovery address asks for the local password, as EmailRegistrationForm does.
+            localPassword.Visible = localPasswordLabel.Visible = freshLocalPassword == null && (needsLocalPassword ||
+                recovery.Checked && !string.Equals(email.Text.Trim(), currentRecoveryEmail, StringComparison.OrdinalIgnoreCase));
         }
 
         async Task Start()

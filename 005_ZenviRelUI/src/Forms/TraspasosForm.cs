@@ -228,7 +228,7 @@ namespace ZenviRel.UI.Forms
         private void DispatchDraft()
         {
             var document = OwnDraft();
-            if (document == null || !TransferUi.Confirm(this, "Enviar " + TransferUi.Folio(document.Id) + " a " + document.ToBranchName + "?\n\nLos lotes se descuentan de esta sucursal una sola vez.")) return;
+            if (document == null || !TransferUi.Confirm(this, "Enviar " + TransferUi.Folio(document.Id) + " a " + BranchName(document.ToBranchId) + "?\n\nLos lotes se descuentan de esta sucursal una sola vez.")) return;
             Run(async () => { await workspace.DispatchDraftAsync(document.Id); Reload(); message.Text = "Borrador enviado."; }, message);
         }
 

@@ -1,11 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Dalrarel.Access.Backups;
 using Xunit;
 using ZenviRel.Core.Models;
 using ZenviRel.Data.Repositories;
 using ZenviRel.Services;
+using ZenviRel.Tests.Acceso;
+using ZenviRel.UI.Forms;
 
 namespace ZenviRel.Tests.Nube
 {
@@ -78,6 +83,60 @@ namespace ZenviRel.Tests.Nube
                 Assert.True(result.Complete);
                 Assert.Equal("Norte", cloud.State().Branch.Name);
             }
+        }
+
+        /// <summary>
+        /// Cuenta y nube: a user with a recovery e-mail types a new address, is asked for the local password,
+        /// corrects a wrong one and retries, and the stand-in gets the request.
+        /// </summary>
+        [Fact]
+        public void RegisteredUser_ChangesTheRecoveryAddress_WithTheLocalPassword()
+        {
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            try
+            {
+                using (var n = new NubeLocal())
+                {
+                    var start = n.Correo.BeginEmail("duena@farmacia.mx", "admin123").GetAwaiter().GetResult();
+                    n.Correo.ConfirmEmail(start.RequestId, n.Code).GetAwaiter().GetResult();
+                    n.Nube.Store.AccessSent.Clear();
+                    var config = new ConfiguracionService(new ConfiguracionRepository(n.Db.Factory));
+                    var service = new AccountServicesService(n.Db.Factory, n.Session, n.Auth, config, n.Correo, n.Reports(), nube.Cloud(n.Db), null, null);
+                    using (var form = new AccountServicesForm(null, () => service, service.Defaults(), null, null))
+                    {
+                        form.Show();
+                        T Find<T>(string name) where T : Control => (T)form.Controls.Find(name, true).Single();
+                        void Click(string name)
+                        {
+                            Find<Button>(name).PerformClick();
+                            for (int i = 0; i < 400 && form.IsBusy; i++) { Application.DoEvents(); Thread.Sleep(10); }
+                        }
+                        var password = Find<TextBox>("PasswordLocal");
+                        Assert.False(password.Visible);
+                        Find<TextBox>("CorreoCuenta").Text = "nueva@farmacia.mx";
+                        Assert.True(password.Visible);
+
+                        password.Text = "equivocada";
+                        Click("ActivarServicios");
+                        Assert.Contains("La contraseña actual no es correcta.", Find<Label>("EstadoServicios").Text);
+                        Assert.True(password.Enabled);
+
+                        int mails = n.Nube.Store.AccessMail.Count;
+                        password.Text = "admin123";
+                        Click("ReintentarServicios");
+                        Assert.True(Find<TextBox>("CodigoRecuperacion").Visible);
+                        // The current address confirms the change first, then the new one gets its code.
+                        Assert.Equal("duena@farmacia.mx", n.Nube.Store.AccessMail.Skip(mails).Single().Item1);
+                        Assert.Contains("enviamos a duena@farmacia.mx", Find<Label>("EstadoServicios").Text);
+                        Find<TextBox>("CodigoRecuperacion").Text = n.Code;
+                        Click("ConfirmarCodigos");
+                        Assert.Equal("nueva@farmacia.mx", n.Nube.Store.AccessMail.Last().Item1);
+                        Assert.Contains("enviamos a nueva@farmacia.mx", Find<Label>("EstadoServicios").Text);
+                    }
+                }
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
         }
     }
 }
