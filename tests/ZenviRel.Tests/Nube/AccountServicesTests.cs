@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -93,7 +94,7 @@ namespace ZenviRel.Tests.Nube
         public void RegisteredUser_ChangesTheRecoveryAddress_WithTheLocalPassword()
         {
             var previous = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            var pump = new Pump();
             try
             {
                 using (var n = new NubeLocal())
@@ -106,11 +107,13 @@ namespace ZenviRel.Tests.Nube
                     using (var form = new AccountServicesForm(null, () => service, service.Defaults(), null, null))
                     {
                         form.Show();
+                        // Set after Show, which installs the Windows Forms context.
+                        SynchronizationContext.SetSynchronizationContext(pump);
                         T Find<T>(string name) where T : Control => (T)form.Controls.Find(name, true).Single();
                         void Click(string name)
                         {
                             Find<Button>(name).PerformClick();
-                            for (int i = 0; i < 400 && form.IsBusy; i++) { Application.DoEvents(); Thread.Sleep(10); }
+                            pump.Until(() => !form.IsBusy);
                         }
                         var password = Find<TextBox>("PasswordLocal");
                         Assert.False(password.Visible);
@@ -137,6 +140,14 @@ namespace ZenviRel.Tests.Nube
                 }
             }
             finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        }
+
+        /// <summary>Runs the form's continuations on the test's thread, which pumps no window messages.</summary>
+        sealed class Pump : SynchronizationContext
+        {
+            readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+            public override void Post(SendOrPostCallback d, object state) => work.Add(() => d(state));
+            public void Until(Func<bool> done) { while (!done() && work.TryTake(out var next, 30000)) next(); }
         }
     }
 }
