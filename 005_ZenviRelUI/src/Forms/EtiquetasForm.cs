@@ -72,10 +72,13 @@ namespace ZenviRel.UI.Forms
 
     /// <summary>
     /// Acomoda las etiquetas en el papel elegido (LabelPaperMode) y las manda a imprimir con
-    /// PrintDocument. Medidas en centésimas de pulgada, la unidad de la impresión.
+    /// PrintDocument. Medidas en centésimas de pulgada, la unidad de la impresión; al imprimir se
+    /// dibujan en puntos (Pt por centésima), porque Mono toma ahí GraphicsUnit.Display como puntos.
     /// </summary>
     internal static class EtiquetaDocumento
     {
+        private const float Pt = 0.72f;
+
         private static readonly (LabelPaperMode Modo, string Nombre)[] Papeles =
         {
             (LabelPaperMode.Individual, "Etiqueta individual (50 × 25 mm)"),
@@ -155,57 +158,68 @@ namespace ZenviRel.UI.Forms
             doc.BeginPrint += (_, _) => siguiente = 0;
             doc.PrintPage += (_, e) =>
             {
-                e.Graphics.PageUnit = GraphicsUnit.Display;
+                // The preview stays in hundredths: Mono's screen Graphics places no text in points.
+                float k = doc.PrintController?.IsPreview == true ? 1f : Pt;
+                e.Graphics.PageUnit = k == 1f ? GraphicsUnit.Display : GraphicsUnit.Point;
                 for (int fila = 0; fila < filas && siguiente < etiquetas.Count; fila++)
                     for (int col = 0; col < columnas && siguiente < etiquetas.Count; col++)
                         Dibujar(e.Graphics, etiquetas[siguiente++],
-                            new Rectangle(margenX + col * etiqueta.Width, margenY + fila * etiqueta.Height, etiqueta.Width, etiqueta.Height));
+                            new RectangleF((margenX + col * etiqueta.Width) * k, (margenY + fila * etiqueta.Height) * k, etiqueta.Width * k, etiqueta.Height * k), k);
                 e.HasMorePages = siguiente < etiquetas.Count;
             };
             return doc;
         }
 
-        private static void Dibujar(Graphics g, Etiqueta et, Rectangle r)
+        /// <summary>k: unidades de la página por centésima de pulgada.</summary>
+        private static void Dibujar(Graphics g, Etiqueta et, RectangleF r, float k)
         {
-            r.Inflate(-6, -5);
-            using var fNombre = new Font("Arial", 7.5f, FontStyle.Bold);
-            using var fPrecio = new Font("Arial", r.Height >= 100 ? 15f : 12f, FontStyle.Bold);
-            using var fChica = new Font("Arial", 6f);
+            r.Inflate(-6 * k, -5 * k);
+            using var fNombre = Letra(7.5f, FontStyle.Bold, k);
+            using var fPrecio = Letra(r.Height >= 100 * k ? 15f : 12f, FontStyle.Bold, k);
+            using var fChica = Letra(6f, FontStyle.Regular, k);
             var corte = new StringFormat { Trimming = StringTrimming.EllipsisWord };
 
             // Nombre (dos renglones como máximo) y precio.
             float y = r.Top;
-            g.DrawString(et.Nombre ?? "", fNombre, Brushes.Black, new RectangleF(r.Left, y, r.Width, fNombre.GetHeight(g) * 2), corte);
-            y += fNombre.GetHeight(g) * 2;
+            g.DrawString(et.Nombre ?? "", fNombre, Brushes.Black, new RectangleF(r.Left, y, r.Width, Alto(fNombre) * 2), corte);
+            y += Alto(fNombre) * 2;
             g.DrawString(UiTheme.Money(et.Precio), fPrecio, Brushes.Black, r.Left, y);
-            y += fPrecio.GetHeight(g);
+            y += Alto(fPrecio);
 
             if (!string.IsNullOrEmpty(et.Lote) || et.Caducidad.HasValue)
             {
                 string lote = "Lote: " + (string.IsNullOrWhiteSpace(et.Lote) ? "Sin código" : et.Lote)
                     + "   Cad.: " + (et.Caducidad.HasValue ? et.Caducidad.Value.ToString("dd/MM/yyyy") : "Sin caducidad");
-                g.DrawString(lote, fChica, Brushes.Black, new RectangleF(r.Left, y, r.Width, fChica.GetHeight(g)), corte);
-                y += fChica.GetHeight(g);
+                g.DrawString(lote, fChica, Brushes.Black, new RectangleF(r.Left, y, r.Width, Alto(fChica)), corte);
+                y += Alto(fChica);
             }
 
             // Código de barras (Code 128) en lo que resta, con el código en texto debajo.
             if (string.IsNullOrEmpty(et.Codigo)) return;
-            float alturaTexto = fChica.GetHeight(g);
-            float alturaBarras = r.Bottom - y - alturaTexto - 2;
-            if (alturaBarras >= 8)
+            float alturaTexto = Alto(fChica);
+            float alturaBarras = r.Bottom - y - alturaTexto - 2 * k;
+            if (alturaBarras >= 8 * k)
             {
                 try
                 {
                     var barras = new ZXing.OneD.Code128Writer().encode(et.Codigo, ZXing.BarcodeFormat.CODE_128, 0, 0);
-                    float modulo = (float)r.Width / barras.Width;
+                    float modulo = r.Width / barras.Width;
                     for (int x = 0; x < barras.Width; x++)
-                        if (barras[x, 0]) g.FillRectangle(Brushes.Black, r.Left + x * modulo, y + 1, modulo, alturaBarras);
+                        if (barras[x, 0]) g.FillRectangle(Brushes.Black, r.Left + x * modulo, y + k, modulo, alturaBarras);
                 }
                 catch (ArgumentException) { }   // caracteres que Code 128 no admite: sólo el texto
-                y += alturaBarras + 2;
+                y += alturaBarras + 2 * k;
             }
             var centro = new StringFormat { Alignment = StringAlignment.Center };
             g.DrawString(et.Codigo, fChica, Brushes.Black, new RectangleF(r.Left, y, r.Width, alturaTexto), centro);
         }
+
+        /// <summary>
+        /// Letra en unidades de la página, con el alto de renglón de las medidas de la fuente: Mono
+        /// dibuja la letra en puntos a 96/72 de su tamaño al imprimir y mide otro alto.
+        /// </summary>
+        private static Font Letra(float puntos, FontStyle estilo, float k) => new Font("Arial", puntos * k / Pt, estilo, GraphicsUnit.World);
+
+        private static float Alto(Font f) => f.Size * f.FontFamily.GetLineSpacing(f.Style) / f.FontFamily.GetEmHeight(f.Style);
     }
 }

@@ -56,7 +56,8 @@ namespace ZenviRel.UI.Forms
             {
                 Reload();
                 var state = workspace.State();
-                if (state.IsPrimary && state.Enabled) Run(async () => { await workspace.SyncAsync(); Reload(); }, message);
+                // Drafts name their destination from the branches of the business.
+                if (state.IsPrimary && state.Enabled) Run(async () => { await workspace.SyncAsync(); Reload(); await LoadPeersAsync(); Reload(); }, message);
             };
         }
 

@@ -21,6 +21,7 @@ using ZenviRel.UI.Forms;
 
 namespace ZenviRel.Tests.Configuracion
 {
+    [Collection("Formularios")]
     public class ConfiguracionTests
     {
         /// <summary>The services ConfiguracionForm uses, wired as AppServices.Crear wires them, over the store's database.</summary>

@@ -15,6 +15,7 @@ using ZenviRel.UI.Forms;
 
 namespace ZenviRel.Tests.Nube
 {
+    [Collection("Formularios")]
     public class AccountServicesTests : IDisposable
     {
         readonly NubeStandIn nube = new NubeStandIn();
@@ -143,7 +144,7 @@ namespace ZenviRel.Tests.Nube
         }
 
         /// <summary>Runs the form's continuations on the test's thread, which pumps no window messages.</summary>
-        sealed class Pump : SynchronizationContext
+        internal sealed class Pump : SynchronizationContext
         {
             readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
             public override void Post(SendOrPostCallback d, object state) => work.Add(() => d(state));

@@ -3,16 +3,22 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Dalrarel.Access.BranchStock;
 using Dalrarel.Access.Backups;
 using Dalrarel.Access.Transfers;
 using Xunit;
+using ZenviRel.Data.Repositories;
 using ZenviRel.Services;
 using ZenviRel.Tests.Nube;
+using ZenviRel.UI;
+using ZenviRel.UI.Forms;
+using ZenviRel.UI.Transfers;
 
 namespace ZenviRel.Tests.Traspasos
 {
     /// <summary>Two branches of one business linked to the stand-in, as the jobs use them.</summary>
+    [Collection("Formularios")]
     public class TraspasosTests : IDisposable
     {
         readonly NubeStandIn nube = new NubeStandIn();
@@ -97,6 +103,36 @@ namespace ZenviRel.Tests.Traspasos
             Assert.Equal("draft_cancelled", centro.Traspasos.GetDetalle(borrador.Id).Status);
             Assert.Equal("A1:3", centro.Lotes(p1));
             Assert.Empty(nube.Server.Store.TransferDocuments);
+        }
+
+        /// <summary>J61: a draft saved earlier names its destination when Traspasos is opened again.</summary>
+        [Fact]
+        public async Task Borrador_GuardadoAntes_NombraSuDestinoAlAbrirTraspasos()
+        {
+            await Negocio();
+            int p1 = centro.Producto("Paracetamol 500 mg", "750100", "Paracetamol", ("A1", "2099-01-31", 3));
+            centro.Traspasos.GuardarBorrador(norte.Id, new List<TransferSendItem> { new TransferSendItem { ProductId = p1, LotId = centro.Lote(p1, "A1"), Quantity = 1 } }, "", Id());
+            var s = new AppServices();
+            typeof(AppServices).GetProperty("Traspasos").SetValue(s, centro.Traspasos);
+            typeof(AppServices).GetProperty("Session").SetValue(s, centro.Session);
+            typeof(AppServices).GetProperty("Config").SetValue(s, new ConfiguracionService(new ConfiguracionRepository(centro.Db.Factory)));
+            var previous = SynchronizationContext.Current;
+            var pump = new AccountServicesTests.Pump();
+            // The Shown sync's continuations run on the test's thread, not in a Windows Forms context.
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            SynchronizationContext.SetSynchronizationContext(pump);
+            try
+            {
+                using (var form = new TraspasosForm(new TransferWorkspaceAdapter(s), null, true))
+                {
+                    form.Show();
+                    Application.DoEvents();
+                    var detail = (TextBox)form.Controls.Find("DetalleTraspaso", true).Single();
+                    pump.Until(() => detail.Text.Contains("Norte"));
+                    Assert.Contains("Centro → Norte", detail.Text);
+                }
+            }
+            finally { WindowsFormsSynchronizationContext.AutoInstall = true; SynchronizationContext.SetSynchronizationContext(previous); }
         }
 
         /// <summary>J64: the background round never throws, offline or unlinked; the error is kept for the screen.</summary>

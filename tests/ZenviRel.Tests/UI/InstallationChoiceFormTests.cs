@@ -4,6 +4,11 @@ using ZenviRel.UI.Forms;
 
 namespace ZenviRel.Tests.UI
 {
+    /// <summary>libgdiplus' text path is not safe from two threads at once: the test classes that build forms run alone.</summary>
+    [CollectionDefinition("Formularios", DisableParallelization = true)]
+    public class FormulariosCollection { }
+
+    [Collection("Formularios")]
     public class InstallationChoiceFormTests
     {
         [Fact]
