@@ -39,7 +39,7 @@ namespace ZenviRel.Data.Repositories
                 // puede faltarle a la fila agregada: se cubre primero esa parte y el lote
                 // seleccionado se mueve aparte.
                 var lotes = c.Query<Lote>(
-                    "SELECT id, codigo_lote, cantidad FROM lotes WHERE producto_id = @ProductoId", new { m.ProductoId }, tx).AsList();
+                    "SELECT id, codigo_lote, cantidad FROM lotes WHERE producto_id = @ProductoId AND activo = 1", new { m.ProductoId }, tx).AsList();
                 // Negative lot quantities count as 0 toward the sum.
                 var sumaLotes = lotes.Sum(l => Math.Max(0m, l.Cantidad));
 

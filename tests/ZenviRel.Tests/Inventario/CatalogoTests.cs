@@ -114,6 +114,9 @@ namespace ZenviRel.Tests.Inventario
                 Assert.Throws<ArgumentException>(() => t.Productos.AjustarInventario(p.Id, -1m, "ajuste", " ", t.Admin.Id));
                 // The general stock may not fall below what its lots hold.
                 Assert.Throws<InvalidOperationException>(() => t.Productos.AjustarInventario(p.Id, -7m, "ajuste", "Conteo", t.Admin.Id, 12m));
+                // A lot given de baja no longer counts toward that sum.
+                t.Lotes.Eliminar(lote.Id);
+                Assert.Equal(5m, t.Productos.AjustarInventario(p.Id, -7m, "ajuste", "Conteo", t.Admin.Id, 12m));
             }
         }
 
