@@ -122,7 +122,7 @@ namespace ZenviRel.Data.Repositories
                 c.Execute("INSERT INTO cliente_puntos (cliente_id, venta_id, tipo, puntos, valor_pesos, usuario_id, fecha) VALUES (@clienteId, @ventaId, 'acumula', @puntos, '0', @usuarioId, @fecha)",
                     new { clienteId = venta.ClienteId!.Value, ventaId, puntos = venta.PuntosGenerados, usuarioId = venta.UsuarioId, fecha = ahora }, tx);
             // Conserva el nombre y el RFC del cliente como aparecen en la nota.
-            if (venta.ClienteId.HasValue)
+            if (venta.ClienteId.HasValue && venta.ClienteId.Value > 0)
             {
                 // The name and RFC are copied onto the sale so the receipt keeps them even if the
                 // customer record changes later.
