@@ -352,17 +352,17 @@ namespace ZenviRel.Cfdi
         public string UrlTimbrado
         {
             // Any value other than Produccion, including the default Sandbox, selects the demo
-            // host, which uses plain http.
+            // host.
             get { return Ambiente == FinkokAmbiente.Produccion
                     ? "https://facturacion.finkok.com/servicios/soap/stamp.wsdl"
-                    : "http://demo-facturacion.finkok.com/servicios/soap/stamp.wsdl"; }
+                    : "https://demo-facturacion.finkok.com/servicios/soap/stamp.wsdl"; }
         }
 
         public string UrlCancelacion
         {
             get { return Ambiente == FinkokAmbiente.Produccion
                     ? "https://facturacion.finkok.com/servicios/soap/cancel.wsdl"
-                    : "http://demo-facturacion.finkok.com/servicios/soap/cancel.wsdl"; }
+                    : "https://demo-facturacion.finkok.com/servicios/soap/cancel.wsdl"; }
         }
     }
 

@@ -61,8 +61,10 @@ namespace ZenviRel.Tests.Cfdi
             libre.Stop();
             pac = new PacServer(puerto) { Log = TextWriter.Null };
             pac.Start();
-            // FinkokClient leaves HttpWebRequest.Proxy alone, so the default proxy carries its fixed sandbox URL here.
+            // FinkokClient leaves HttpWebRequest.Proxy alone, so the default proxy carries its fixed sandbox URL here;
+            // the stand-in's certificate is trusted for this test only.
             WebRequest.DefaultWebProxy = new WebProxy(pac.ProxyUrl, true);
+            ServicePointManager.ServerCertificateValidationCallback = (s, cert, chain, errors) => cert.GetCertHashString() == pac.Certificate.GetCertHashString();
         }
 
         /// <summary>Sells one cream (16 % IVA, 116.00) and two boxes of paracetamol (exempt, 35.50) in cash.</summary>
@@ -81,6 +83,7 @@ namespace ZenviRel.Tests.Cfdi
         public void Dispose()
         {
             WebRequest.DefaultWebProxy = proxyAnterior;
+            ServicePointManager.ServerCertificateValidationCallback = null;
             pac.Dispose();
             db.Dispose();
         }
