@@ -115,10 +115,17 @@ namespace ZenviRel.UI.Forms
                 _c.Cp = _txtCp.Text.Trim();
                 _c.RegimenFiscal = (_cboRegimen.SelectedItem as OpcionSat)?.Clave ?? "";
                 _c.UsoCfdi = (_cboUso.SelectedItem as OpcionSat)?.Clave ?? "";
-                // NumberStyles.Number accepts thousands separators. If parsing fails, lim stays 0,
-                // which means no limit.
-                decimal.TryParse(_txtLimite.Text.Trim(), System.Globalization.NumberStyles.Number,
-                    System.Globalization.CultureInfo.CurrentCulture, out decimal lim);
+                // NumberStyles.Number accepts thousands separators. A blank field leaves lim at 0,
+                // which means no limit; text that does not parse is rejected.
+                string limTxt = _txtLimite.Text.Trim();
+                decimal lim = 0;
+                if (limTxt.Length > 0 && !decimal.TryParse(limTxt, System.Globalization.NumberStyles.Number,
+                    System.Globalization.CultureInfo.CurrentCulture, out lim))
+                {
+                    MessageBox.Show("Límite de crédito no válido.", "ZenviRel");
+                    _txtLimite.Focus();
+                    return;
+                }
                 // Negative limits are clamped to 0, which also means no limit.
                 _c.LimiteCredito = lim < 0 ? 0 : lim;
                 if (_esNuevo) _s.Clientes.Crear(_c); else _s.Clientes.Actualizar(_c);
