@@ -15,8 +15,8 @@ namespace ZenviRel.UI.Forms
         private readonly AppServices _s;
         private DataGridView _grid;
         /// <summary>
-        /// Entries line up index for index with grid rows because Cargar adds them in order. Sel
-        /// and CellFormatting depend on that alignment.
+        /// Entries line up index for index with grid rows as Cargar adds them. Each row also keeps
+        /// its customer in Tag, which Sel and CellFormatting read so sorting does not matter.
         /// </summary>
         private List<Cliente> _datos = new List<Cliente>();
 
@@ -47,10 +47,11 @@ namespace ZenviRel.UI.Forms
             _grid.CellDoubleClick += (a, e) => { if (e.RowIndex >= 0) Editar(); };
             _grid.CellFormatting += (a, e) =>
             {
-                // Column 3 is Saldo by position. The range check covers rows asked for while the
-                // grid is refilled. Only a positive balance is painted red.
-                if (e.ColumnIndex == 3 && e.RowIndex >= 0 && e.RowIndex < _datos.Count
-                    && _datos[e.RowIndex].Saldo > 0)
+                // Column 3 is Saldo by position. The customer comes from the row's Tag, which is
+                // empty for rows asked for while the grid is refilled. Only a positive balance is
+                // painted red.
+                if (e.ColumnIndex == 3 && e.RowIndex >= 0
+                    && (_grid.Rows[e.RowIndex].Tag as Cliente)?.Saldo > 0)
                     _grid.Rows[e.RowIndex].Cells[3].Style.ForeColor = UiTheme.Peligro;
             };
 
@@ -92,8 +93,9 @@ namespace ZenviRel.UI.Forms
                 // the service again.
                 c.Saldo = _s.Credito.Saldo(c.Id);
                 // A zero or negative balance shows as a dash instead of an amount.
-                _grid.Rows.Add(c.Nombre, c.Telefono, c.Correo,
+                int r = _grid.Rows.Add(c.Nombre, c.Telefono, c.Correo,
                     c.Saldo > 0 ? UiTheme.Money(c.Saldo) : "—");
+                _grid.Rows[r].Tag = c;
             }
         }
 
@@ -125,9 +127,8 @@ namespace ZenviRel.UI.Forms
         private Cliente Sel()
         {
             if (_grid.CurrentRow == null) return null;
-            int i = _grid.CurrentRow.Index;
-            // Returns null when no row is current or its index falls outside _datos.
-            return i < 0 || i >= _datos.Count ? null : _datos[i];
+            // Returns null when no row is current or the row holds no customer.
+            return _grid.CurrentRow.Tag as Cliente;
         }
 
         private void Nuevo()
