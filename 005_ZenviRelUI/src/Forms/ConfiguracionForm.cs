@@ -1058,7 +1058,8 @@ try {
             try
             {
                 decimal tasa;
-                decimal.TryParse(_txtTasa.Text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out tasa);
+                if (!decimal.TryParse(_txtTasa.Text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out tasa) && _chkImpActivo.Checked)
+                    throw new FormatException("La tasa de impuesto no es válida. Escribe un número, por ejemplo 16.");
                 var factor = tasa / 100m; // 15 -> 0.15
 
                 decimal acumulaPeso;
