@@ -217,7 +217,7 @@ namespace ZenviRel.UI.Forms
         private DataGridView _grid;
         private Label _lblTotal;
         /// <summary>
-        /// Rows are added in the same order as this list, so a grid row index selects its Cliente.
+        /// Each grid row keeps its Cliente in its Tag, so sorting the grid keeps the match.
         /// </summary>
         private System.Collections.Generic.List<Cliente> _datos = new System.Collections.Generic.List<Cliente>();
 
@@ -264,9 +264,10 @@ namespace ZenviRel.UI.Forms
             decimal total = 0;
             foreach (var c in _datos)
             {
-                _grid.Rows.Add(c.Nombre, c.Telefono,
+                int r = _grid.Rows.Add(c.Nombre, c.Telefono,
                     c.LimiteCredito > 0 ? UiTheme.Money(c.LimiteCredito) : "—",
                     UiTheme.Money(c.Saldo));
+                _grid.Rows[r].Tag = c;
                 // The total is the plain sum of the listed balances; for example, 100.00 + 250.50
                 // + 49.50 gives 400.00.
                 total += c.Saldo;
@@ -276,9 +277,9 @@ namespace ZenviRel.UI.Forms
 
         private void AbrirCliente()
         {
-            int i = _grid.CurrentRow.Index;
-            if (i < 0 || i >= _datos.Count) return;
-            using (var f = new CreditoClienteForm(_s, _datos[i])) f.ShowDialog(this);
+            var cli = _grid.CurrentRow?.Tag as Cliente;
+            if (cli == null) return;
+            using (var f = new CreditoClienteForm(_s, cli)) f.ShowDialog(this);
             // Reloaded after the account closes, so payments made there update the list and the
             // total.
             Cargar();
