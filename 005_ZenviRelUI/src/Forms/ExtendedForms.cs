@@ -222,15 +222,14 @@ namespace ZenviRel.UI.Forms
             _resultados = _s.Productos.Buscar(_txt.Text.Trim(), 100);
             _grid.Rows.Clear();
             foreach (Producto p in _resultados)
-                _grid.Rows.Add(p.CodigoBarras, p.Nombre, UiTheme.Money(p.PrecioVenta), p.Existencia.ToString("0.###"));
+                _grid.Rows[_grid.Rows.Add(p.CodigoBarras, p.Nombre, UiTheme.Money(p.PrecioVenta), p.Existencia.ToString("0.###"))].Tag = p;
         }
 
         private void Elegir(int index)
         {
-            // Row indexes map straight to _resultados, so rows must keep the order Buscar added
-            // them.
+            // Each row carries its product in Tag, so the choice holds after the grid is sorted.
             if (index < 0 || index >= _resultados.Count) return;
-            Seleccionado = _resultados[index];
+            Seleccionado = (Producto)_grid.Rows[index].Tag;
             DialogResult = DialogResult.OK;
             Close();
         }
@@ -473,8 +472,9 @@ namespace ZenviRel.UI.Forms
             {
                 string fecha = l.FechaCaducidad.HasValue ? l.FechaCaducidad.Value.ToString("dd/MM/yyyy") : "—";
                 string dias = l.DiasParaCaducar.HasValue ? l.DiasParaCaducar.Value.ToString() : "—";
-                _grid.Rows.Add(l.ProductoNombre, string.IsNullOrEmpty(l.CodigoLote) ? "(sin lote)" : l.CodigoLote,
+                int r = _grid.Rows.Add(l.ProductoNombre, string.IsNullOrEmpty(l.CodigoLote) ? "(sin lote)" : l.CodigoLote,
                     fecha, dias, l.Cantidad.ToString("0.###"));
+                _grid.Rows[r].Tag = l;
                 total += l.Cantidad;
             }
             // Quantities show up to three decimals: 2.5 appears as "2.5" and 3 as "3".
@@ -484,10 +484,12 @@ namespace ZenviRel.UI.Forms
 
         private void Resaltar(object sender, DataGridViewCellFormattingEventArgs e)
         {
-            // Row indexes are used as indexes into _datos, so rows must stay in the order Cargar
-            // added them. The bounds check covers formatting while rows are being cleared.
+            // Each row carries its lot in Tag, so sorting the grid keeps the right colour. The
+            // bounds check covers formatting while rows are being cleared.
             if (e.RowIndex < 0 || e.RowIndex >= _datos.Count) return;
-            if (_datos[e.RowIndex].Caducado)
+            Lote lote = _grid.Rows[e.RowIndex].Tag as Lote;
+            if (lote == null) return;
+            if (lote.Caducado)
                 _grid.Rows[e.RowIndex].DefaultCellStyle.ForeColor = UiTheme.Peligro;
             else
                 _grid.Rows[e.RowIndex].DefaultCellStyle.ForeColor = UiTheme.Advertencia;
@@ -498,7 +500,7 @@ namespace ZenviRel.UI.Forms
             if (_grid.CurrentRow == null) { MessageBox.Show("Selecciona un lote.", "ZenviRel", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
             int i = _grid.CurrentRow.Index;
             if (i < 0 || i >= _datos.Count) return;
-            using (MermaForm f = new MermaForm(_s, _datos[i]))
+            using (MermaForm f = new MermaForm(_s, (Lote)_grid.CurrentRow.Tag))
             {
                 // The list is reloaded only when the write-off was confirmed.
                 if (f.ShowDialog(this) == DialogResult.OK) Cargar();
