@@ -63,14 +63,13 @@ namespace ZenviRel.UI.Forms
             _datos = _s.Proveedores.Listar(true);
             _grid.Rows.Clear();
             foreach (var p in _datos)
-                _grid.Rows.Add(p.Nombre, p.Contacto, p.Telefono);
+                _grid.Rows[_grid.Rows.Add(p.Nombre, p.Contacto, p.Telefono)].Tag = p;
         }
         private Proveedor Sel()
         {
             if (_grid.CurrentRow == null) return null;
-            int idx = _grid.CurrentRow.Index;
-            // Returns null when no row is current or the index falls outside the list.
-            return idx >= 0 && idx < _datos.Count ? _datos[idx] : null;
+            // Returns null when no row is current or the row carries no supplier.
+            return _grid.CurrentRow.Tag as Proveedor;
         }
         private void Nuevo()
         {
