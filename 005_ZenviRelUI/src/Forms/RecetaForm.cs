@@ -93,10 +93,8 @@ namespace ZenviRel.UI.Forms
                 if (!string.IsNullOrEmpty(path) && File.Exists(path))
                 {
                     // Cargar desde un MemoryStream para no bloquear el archivo en disco.
-                    using (var ms = new MemoryStream(File.ReadAllBytes(path)))
-                    {
-                        _foto.Image = Image.FromStream(ms);
-                    }
+                    var ms = new MemoryStream(File.ReadAllBytes(path));
+                    _foto.Image = Image.FromStream(ms);
                 }
                 else _foto.Image = null;
             }
