@@ -81,18 +81,21 @@ namespace ZenviRel.UI.Forms
             _datos = _s.Recetas.Listar(_dtDesde.Value.Date, _dtHasta.Value.Date);
             _grid.Rows.Clear();
             foreach (var r in _datos)
-                _grid.Rows.Add(r.Fecha.ToString("dd/MM/yyyy HH:mm"), r.Folio ?? "—", r.Medico, r.Cedula, r.Paciente,
+            {
+                int i = _grid.Rows.Add(r.Fecha.ToString("dd/MM/yyyy HH:mm"), r.Folio ?? "—", r.Medico, r.Cedula, r.Paciente,
                     string.IsNullOrEmpty(r.ImagenPath) ? "—" : "Sí (foto)");
+                _grid.Rows[i].Tag = r;
+            }
         }
 
         private void VerFoto()
         {
             if (_grid.CurrentRow == null) return;
-            // The row index is used as an index into _datos, so grid rows must stay in the order
-            // they were added.
+            // Each grid row carries its Receta in Tag, so sorting the grid does not change which
+            // receta is opened.
             int idx = _grid.CurrentRow.Index;
             if (idx < 0 || idx >= _datos.Count) return;
-            var r = _datos[idx];
+            var r = (Receta)_grid.CurrentRow.Tag;
             if (string.IsNullOrEmpty(r.ImagenPath) || !File.Exists(r.ImagenPath))
             {
                 MessageBox.Show("Esta receta no tiene foto/escaneo adjunto.", "Receta", MessageBoxButtons.OK, MessageBoxIcon.Information);
