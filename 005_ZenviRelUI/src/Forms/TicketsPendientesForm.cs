@@ -77,18 +77,17 @@ public class TicketsPendientesForm : Form
         _datos = _s.Pendientes.Listar();
         _grid.Rows.Clear();
         foreach (var p in _datos)
-            _grid.Rows.Add("#" + p.Numero, p.Partidas.ToString(), UiTheme.Money(p.Total), p.UsuarioNombre, p.Fecha.ToString("dd/MM HH:mm"));
+            _grid.Rows[_grid.Rows.Add("#" + p.Numero, p.Partidas.ToString(), UiTheme.Money(p.Total), p.UsuarioNombre, p.Fecha.ToString("dd/MM HH:mm"))].Tag = p;
     }
 
     /// <summary>
-    /// Cargar builds grid row i from _datos[i]. Null means there is no current row or no matching
+    /// Cargar stores each entry of _datos in the Tag of its grid row. Null means there is no current row or no matching
     /// entry.
     /// </summary>
     Pendiente? Sel()
     {
         if (_grid.CurrentRow == null) return null;
-        var i = _grid.CurrentRow.Index;
-        return i >= 0 && i < _datos.Count ? _datos[i] : null;
+        return _grid.CurrentRow.Tag as Pendiente;
     }
 
     void Recuperar()
