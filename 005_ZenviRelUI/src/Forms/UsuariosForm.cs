@@ -154,8 +154,8 @@ namespace ZenviRel.UI.Forms
         private readonly AppServices _s;
         private DataGridView _grid;
         /// <summary>
-        /// Sel maps the grid row index straight into this list, so rows must stay in the order
-        /// Cargar added them.
+        /// Users loaded by Cargar. Each grid row carries its user in Tag, which Sel reads, so
+        /// the grid may be sorted.
         /// </summary>
         private List<Usuario> _datos = new List<Usuario>();
 
@@ -212,16 +212,15 @@ namespace ZenviRel.UI.Forms
             _datos = _s.Usuarios.Listar(true);
             _grid.Rows.Clear();
             foreach (var u in _datos)
-                _grid.Rows.Add(u.Nombre, u.NombreUsuario, u.RolNombre, u.Activo ? "Sí" : "No", u.TienePin ? "Sí" : "No");
+                _grid.Rows[_grid.Rows.Add(u.Nombre, u.NombreUsuario, u.RolNombre, u.Activo ? "Sí" : "No", u.TienePin ? "Sí" : "No")].Tag = u;
         }
 
         private Usuario Sel()
         {
-            // Returns null when no row is current or the index falls outside _datos. Every action
+            // Returns null when no row is current or the row carries no user. Every action
             // then does nothing.
             if (_grid.CurrentRow == null) return null;
-            int i = _grid.CurrentRow.Index;
-            return i < 0 || i >= _datos.Count ? null : _datos[i];
+            return _grid.CurrentRow.Tag as Usuario;
         }
 
         private void Nuevo()
