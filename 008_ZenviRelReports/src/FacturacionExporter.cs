@@ -44,7 +44,8 @@ namespace ZenviRel.Reports
                     // Los totales de la venta sólo se repiten en la PRIMERA fila de cada ticket:
                     // así sumar la columna no duplica la venta.
                     filas.Add(Fila(v, i == 0,
-                        c.Descripcion ?? "", Num(c.Cantidad), Num(c.PrecioUnitario), Num(c.Importe)));
+                        c.Descripcion ?? "", c.Cantidad.ToString("0.00####", CultureInfo.InvariantCulture),
+                        Num(c.PrecioUnitario), Num(c.Importe)));
                 }
             }
 
