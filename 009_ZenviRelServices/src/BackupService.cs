@@ -57,6 +57,7 @@ namespace ZenviRel.Services
             // listing never count it.
             string seguro = Path.Combine(Path.GetTempPath(), "zenvirel_pre_restauracion_" + Guid.NewGuid().ToString("N") + ".db");
             CopiarBaseDatos(_dbPath, seguro, soloLecturaOrigen: true);
+            bool conservarSeguro = false;
             try
             {
                 // Si el respaldo está corrompido se detiene antes de alterar el archivo en uso.
@@ -69,12 +70,13 @@ namespace ZenviRel.Services
             {
                 // Puts the pre-restore snapshot back over the live file, then rethrows the
                 // original error.
-                CopiarBaseDatos(seguro, _dbPath, soloLecturaOrigen: true);
+                try { CopiarBaseDatos(seguro, _dbPath, soloLecturaOrigen: true); }
+                catch { conservarSeguro = true; }
                 throw;
             }
             finally
             {
-                try { if (File.Exists(seguro)) File.Delete(seguro); }
+                try { if (!conservarSeguro && File.Exists(seguro)) File.Delete(seguro); }
                 catch { /* un temporal que no se pudo borrar no afecta la restauración */ }
             }
         }
