@@ -588,10 +588,11 @@ namespace ZenviRel.Services
         }
 
         /// <summary>
-        /// Forma de pago SAT según el primer medio de pago reconocido de la venta; sin ninguno, 01 (efectivo).
+        /// Forma de pago SAT: 99 si la venta es PPD; si no, según el primer medio de pago reconocido; sin ninguno, 01 (efectivo).
         /// </summary>
         private static string FormaPagoSat(Venta venta)
         {
+            if (MetodoPagoSat(venta) == "PPD") return "99";
             if (venta.Pagos != null)
             {
                 // The first recognized method in list order wins, so a mixed cash and card sale
