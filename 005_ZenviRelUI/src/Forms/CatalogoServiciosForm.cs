@@ -114,16 +114,16 @@ namespace ZenviRel.UI.Forms
                 _visibles.Add(s);
                 int i = _grid.Rows.Add(s.Nombre, UiTheme.Money(s.Precio), s.Activo ? "Activo" : "Inactivo");
                 if (!s.Activo) _grid.Rows[i].DefaultCellStyle.ForeColor = UiTheme.TextoSuave;
+                _grid.Rows[i].Tag = s;
             }
             ActualizarBotonActivo();
         }
 
-        /// <summary>Rows follow _visibles, so the row index is the list index.</summary>
+        /// <summary>Each row keeps its service in Tag, so sorting the grid keeps the match.</summary>
         private ServicioCatalogo Sel()
         {
             if (_grid.CurrentRow == null) return null;
-            int i = _grid.CurrentRow.Index;
-            return i >= 0 && i < _visibles.Count ? _visibles[i] : null;
+            return _grid.CurrentRow.Tag as ServicioCatalogo;
         }
 
         private void ActualizarBotonActivo()

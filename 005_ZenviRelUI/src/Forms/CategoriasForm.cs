@@ -64,7 +64,7 @@ namespace ZenviRel.UI.Forms
         {
             _datos = _s.Productos.ListarCategorias(true);
             _grid.Rows.Clear();
-            foreach (var c in _datos) _grid.Rows.Add(c.Nombre);
+            foreach (var c in _datos) _grid.Rows[_grid.Rows.Add(c.Nombre)].Tag = c;
             _grid.ClearSelection();
             int i = seleccionar.HasValue ? _datos.FindIndex(c => c.Id == seleccionar.Value) : -1;
             if (i < 0) return;
@@ -76,8 +76,7 @@ namespace ZenviRel.UI.Forms
         private Categoria Sel()
         {
             if (_grid.CurrentRow == null) return null;
-            int i = _grid.CurrentRow.Index;
-            return i >= 0 && i < _datos.Count ? _datos[i] : null;
+            return _grid.CurrentRow.Tag as Categoria;
         }
 
         private void Elegida()

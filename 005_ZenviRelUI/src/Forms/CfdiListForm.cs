@@ -120,13 +120,13 @@ namespace ZenviRel.UI.Forms
                 if (string.Equals(c.Estado, "global", StringComparison.OrdinalIgnoreCase)) continue;
                 if (c.Timbrado) timbrados++;
                 _visibles.Add(c);
-                _grid.Rows.Add(
+                _grid.Rows[_grid.Rows.Add(
                     c.Fecha.HasValue ? c.Fecha.Value.ToString("dd/MM/yyyy HH:mm") : "",
                     c.Serie + c.Folio,
                     c.Uuid ?? "",
                     string.IsNullOrEmpty(c.NombreReceptor) ? c.RfcReceptor : c.NombreReceptor + " (" + c.RfcReceptor + ")",
                     UiTheme.Money(c.Total),
-                    EstadoTexto(c.Estado));
+                    EstadoTexto(c.Estado))].Tag = c;
             }
             _lblResumen.Text = _visibles.Count + " comprobantes — " + timbrados + " timbrados";
         }
@@ -147,9 +147,7 @@ namespace ZenviRel.UI.Forms
 
         private CfdiDocumento Seleccionado()
         {
-            if (_grid.CurrentRow == null || _grid.CurrentRow.Index < 0 || _grid.CurrentRow.Index >= _visibles.Count)
-                return null;
-            return _visibles[_grid.CurrentRow.Index];
+            return _grid.CurrentRow?.Tag as CfdiDocumento;
         }
 
         private void ReimprimirPdf()

@@ -119,8 +119,8 @@ namespace ZenviRel.UI.Forms
             _datos = _s.Compras.Listar(_dtDesde.Value, _dtHasta.Value, provId);
             _grid.Rows.Clear();
             foreach (var c in _datos)
-                _grid.Rows.Add(c.Id, c.Fecha.ToString("dd/MM/yyyy HH:mm"), string.IsNullOrEmpty(c.ProveedorNombre) ? "(sin proveedor)" : c.ProveedorNombre,
-                    c.UsuarioNombre, UiTheme.Money(c.Total));
+                _grid.Rows[_grid.Rows.Add(c.Id, c.Fecha.ToString("dd/MM/yyyy HH:mm"), string.IsNullOrEmpty(c.ProveedorNombre) ? "(sin proveedor)" : c.ProveedorNombre,
+                    c.UsuarioNombre, UiTheme.Money(c.Total))].Tag = c;
         }
 
         private void Nueva()
@@ -139,11 +139,10 @@ namespace ZenviRel.UI.Forms
 
         private void VerDetalle()
         {
-            int row = _grid.CurrentRow.Index;
-            if (row < 0 || row >= _datos.Count) return;
+            if (!(_grid.CurrentRow.Tag is Compra fila)) return;
             // Details are fetched again by Id; if the purchase is no longer found, nothing is
             // shown.
-            var c = _s.Compras.ObtenerPorId(_datos[row].Id);
+            var c = _s.Compras.ObtenerPorId(fila.Id);
             if (c == null) return;
             var sb = new System.Text.StringBuilder();
             sb.AppendLine("Compra #" + c.Id + "   " + c.Fecha.ToString("dd/MM/yyyy HH:mm"));

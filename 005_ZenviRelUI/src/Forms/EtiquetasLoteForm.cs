@@ -66,8 +66,8 @@ namespace ZenviRel.UI.Forms
             _lotes = _s.Lotes.ListarPorProducto(_producto.Id);
             _grid.Rows.Clear();
             foreach (var l in _lotes)
-                _grid.Rows.Add(true, l.CodigoLote, l.FechaCaducidad.HasValue ? l.FechaCaducidad.Value.ToString("dd/MM/yyyy") : "Sin caducidad",
-                    l.Cantidad.ToString("0.###"), "1");
+                _grid.Rows[_grid.Rows.Add(true, l.CodigoLote, l.FechaCaducidad.HasValue ? l.FechaCaducidad.Value.ToString("dd/MM/yyyy") : "Sin caducidad",
+                    l.Cantidad.ToString("0.###"), "1")].Tag = l;
             if (_lotes.Count == 0)
                 MessageBox.Show(this, "Este producto no tiene lotes activos.", "ZenviRel", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
@@ -77,17 +77,18 @@ namespace ZenviRel.UI.Forms
             if (_producto == null) { MessageBox.Show(this, "Elige primero un producto.", "ZenviRel", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
             _grid.EndEdit();
             var etiquetas = new List<Etiqueta>();
-            // Row i shows _lotes[i].
+            // Each row keeps its lot in Tag, so sorting the grid keeps the match.
             for (int i = 0; i < _lotes.Count; i++)
             {
                 var fila = _grid.Rows[i];
+                var lote = (Lote)fila.Tag;
                 if (!(fila.Cells["Imprimir"].Value is bool marcado) || !marcado) continue;
                 int.TryParse(Convert.ToString(fila.Cells["Copias"].Value), out int copias);
                 for (int c = 0; c < Math.Min(copias, 500); c++)
                     etiquetas.Add(new Etiqueta
                     {
                         Nombre = _producto.Nombre, Precio = _producto.PrecioVenta, Codigo = EtiquetaDocumento.Codigo(_producto),
-                        Lote = _lotes[i].CodigoLote, Caducidad = _lotes[i].FechaCaducidad
+                        Lote = lote.CodigoLote, Caducidad = lote.FechaCaducidad
                     });
             }
             EtiquetaDocumento.Mostrar(this, etiquetas, EtiquetaDocumento.Papel(_cboPapel), vistaPrevia);

@@ -83,7 +83,7 @@ namespace ZenviRel.UI.Forms
                 // lot with no date reads "Vigente".
                 string estado = l.Caducado ? "CADUCADO" : (l.DiasParaCaducar.HasValue && l.DiasParaCaducar.Value <= alerta ? "Por caducar" : "Vigente");
                 // An empty or null lot code is shown as "(sin lote)" so the row still has a label.
-                _grid.Rows.Add(string.IsNullOrEmpty(l.CodigoLote) ? "(sin lote)" : l.CodigoLote, cad, dias, l.Cantidad.ToString("0.###"), estado);
+                _grid.Rows[_grid.Rows.Add(string.IsNullOrEmpty(l.CodigoLote) ? "(sin lote)" : l.CodigoLote, cad, dias, l.Cantidad.ToString("0.###"), estado)].Tag = l;
             }
             // The total comes from the service, not from adding up the rows shown.
             _lblTotal.Text = "Existencia por lotes: " + _s.Lotes.ExistenciaTotal(_producto.Id).ToString("0.###");
@@ -92,9 +92,8 @@ namespace ZenviRel.UI.Forms
         private void Resaltar(object sender, DataGridViewCellFormattingEventArgs e)
         {
             // CellFormatting also fires for header cells (index -1) and while rows are being
-            // rebuilt, so rows outside _datos are skipped.
-            if (e.RowIndex < 0 || e.RowIndex >= _datos.Count) return;
-            var l = _datos[e.RowIndex];
+            // rebuilt, so rows without a lot in Tag are skipped.
+            if (e.RowIndex < 0 || !(_grid.Rows[e.RowIndex].Tag is Lote l)) return;
             int alerta = _s.Lotes.DiasAlerta;
             if (l.Caducado) _grid.Rows[e.RowIndex].DefaultCellStyle.ForeColor = UiTheme.Peligro;
             else if (l.DiasParaCaducar.HasValue && l.DiasParaCaducar.Value <= alerta) _grid.Rows[e.RowIndex].DefaultCellStyle.ForeColor = UiTheme.Advertencia;
@@ -104,8 +103,7 @@ namespace ZenviRel.UI.Forms
         {
             // CurrentRow is null when the grid is empty, so there is nothing to edit or delete.
             if (_grid.CurrentRow == null) return null;
-            int i = _grid.CurrentRow.Index;
-            return (i >= 0 && i < _datos.Count) ? _datos[i] : null;
+            return _grid.CurrentRow.Tag as Lote;
         }
 
         /// <summary>

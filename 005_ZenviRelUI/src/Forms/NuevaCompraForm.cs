@@ -254,9 +254,8 @@ namespace ZenviRel.UI.Forms
         private void Quitar()
         {
             if (_grid.CurrentRow == null) return;
-            int i = _grid.CurrentRow.Index;
-            // The bounds check skips any grid row with no matching list entry.
-            if (i >= 0 && i < _lineas.Count) { _lineas.RemoveAt(i); Refrescar(); }
+            // A grid row with no line in its Tag is skipped.
+            if (_grid.CurrentRow.Tag is CompraLinea l) { _lineas.Remove(l); Refrescar(); }
         }
 
         private void Refrescar()
@@ -268,8 +267,8 @@ namespace ZenviRel.UI.Forms
             foreach (var l in _lineas)
             {
                 string cad = l.FechaCaducidad.HasValue ? l.FechaCaducidad.Value.ToString("dd/MM/yyyy") : "—";
-                _grid.Rows.Add(l.Nombre, l.Cantidad.ToString("0.###"), string.IsNullOrEmpty(l.CodigoLote) ? "—" : l.CodigoLote,
-                    cad, UiTheme.Money(l.CostoUnitario), UiTheme.Money(l.Subtotal));
+                _grid.Rows[_grid.Rows.Add(l.Nombre, l.Cantidad.ToString("0.###"), string.IsNullOrEmpty(l.CodigoLote) ? "—" : l.CodigoLote,
+                    cad, UiTheme.Money(l.CostoUnitario), UiTheme.Money(l.Subtotal))].Tag = l;
                 total += l.Subtotal;
             }
             _lblTotal.Text = "TOTAL: " + UiTheme.Money(total);

@@ -85,6 +85,7 @@ namespace ZenviRel.UI.Forms
                 int i = _grid.Rows.Add(string.IsNullOrEmpty(p.Descripcion) ? p.Clave : p.Descripcion, p.Clave,
                     delRol.Contains(p.Clave) ? "Sí" : "No", ajuste, tiene ? "Sí" : "No");
                 _grid.Rows[i].Cells["Efectivo"].Style.ForeColor = tiene ? UiTheme.ExitoOscuro : UiTheme.Peligro;
+                _grid.Rows[i].Tag = p;
             }
             if (actual >= 0 && actual < _grid.Rows.Count) _grid.CurrentCell = _grid.Rows[actual].Cells[0];
         }
@@ -92,10 +93,7 @@ namespace ZenviRel.UI.Forms
         /// <summary>true concede, false quita, null vuelve a lo que diga el rol.</summary>
         private void Ajustar(bool? permitido)
         {
-            if (_grid.CurrentRow == null) return;
-            int i = _grid.CurrentRow.Index;
-            if (i < 0 || i >= _datos.Count) return;
-            var p = _datos[i];
+            if (!(_grid.CurrentRow?.Tag is Permiso p)) return;
             try
             {
                 // The repository refuses a change that would leave no administrator with a PIN.

@@ -82,23 +82,20 @@ namespace ZenviRel.UI.Forms
                              (p.Hasta.HasValue ? p.Hasta.Value.ToString("dd/MM") : "—");
                 // Two-for-one rows show "2 por 1" instead of a price. Any other Tipo is labelled a
                 // special price.
-                _grid.Rows.Add(p.Nombre, p.ProductoNombre,
+                _grid.Rows[_grid.Rows.Add(p.Nombre, p.ProductoNombre,
                     p.Tipo == "dos_por_uno" ? "2x1" : "Precio especial",
                     p.Tipo == "dos_por_uno" ? "2 por 1" : UiTheme.Money(p.PrecioPromo),
-                    (p.Activa ? "Sí" : "No"), vig);
+                    (p.Activa ? "Sí" : "No"), vig)].Tag = p;
             }
         }
 
         /// <summary>
-        /// Rows are added in _datos order, so the grid row index doubles as the list index.
-        /// Out-of-range indexes return null.
+        /// Each grid row keeps its promotion in Tag, so sorting the grid keeps the match. No
+        /// current row returns null.
         /// </summary>
         private Promocion Sel()
         {
-            if (_grid.CurrentRow == null) return null;
-            int i = _grid.CurrentRow.Index;
-            if (i < 0 || i >= _datos.Count) return null;
-            return _datos[i];
+            return _grid.CurrentRow?.Tag as Promocion;
         }
 
         private void Nuevo()

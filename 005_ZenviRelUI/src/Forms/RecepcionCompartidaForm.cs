@@ -181,8 +181,8 @@ namespace ZenviRel.UI.Forms
             foreach (var l in recepcion.Lineas)
             {
                 string cad = string.IsNullOrEmpty(l.Caducidad) ? "—" : DateTime.ParseExact(l.Caducidad, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
-                _grid.Rows.Add(l.Nombre, string.IsNullOrEmpty(l.CodigoLote) ? "—" : l.CodigoLote, cad,
-                    l.Cantidad.ToString("0.###"), UiTheme.Money(l.CostoUnitario), UiTheme.Money(l.Subtotal));
+                _grid.Rows[_grid.Rows.Add(l.Nombre, string.IsNullOrEmpty(l.CodigoLote) ? "—" : l.CodigoLote, cad,
+                    l.Cantidad.ToString("0.###"), UiTheme.Money(l.CostoUnitario), UiTheme.Money(l.Subtotal))].Tag = l;
                 total += l.Subtotal;
             }
             _lblTotal.Text = "TOTAL: " + UiTheme.Money(total);
@@ -199,8 +199,7 @@ namespace ZenviRel.UI.Forms
         private LineaRecepcion Sel()
         {
             if (_recepcion == null || _grid.CurrentRow == null) return null;
-            int i = _grid.CurrentRow.Index;
-            return i >= 0 && i < _recepcion.Lineas.Count ? _recepcion.Lineas[i] : null;
+            return _grid.CurrentRow.Tag as LineaRecepcion;
         }
 
         private void Escanear()

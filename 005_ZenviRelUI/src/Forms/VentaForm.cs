@@ -975,10 +975,8 @@ namespace ZenviRel.UI.Forms
         private VentaLinea? LineaSeleccionada()
             {
             if (_grid.CurrentRow == null) return null;
-            int idx = _grid.CurrentRow.Index;
-            // The grid rows are rebuilt from Carrito in the same order, so the row index is also
-            // the cart index. Out-of-range rows return null.
-            return (idx >= 0 && idx < Carrito.Count) ? Carrito[idx] : null;
+            // Each grid row keeps its cart line in Tag, so sorting the grid keeps the match.
+            return _grid.CurrentRow.Tag as VentaLinea;
             }
 
         // Reparte la línea entre lotes: los apartados por los DEMÁS renglones del
@@ -1028,7 +1026,7 @@ namespace ZenviRel.UI.Forms
             // leaves the line unchanged.
             if (l.LotesSeleccionados != null) { if (!ElegirLotes(l, l.Cantidad + 1)) return; }
             else l.Cantidad += 1;
-            Refrescar(_grid.CurrentRow.Index);
+            Refrescar(Carrito.IndexOf(l));
             }
 
         private void RestarCantidad()
@@ -1039,7 +1037,7 @@ namespace ZenviRel.UI.Forms
             if (l.Cantidad <= 1) { QuitarLinea(); return; }
             if (l.LotesSeleccionados != null) { if (!ElegirLotes(l, l.Cantidad - 1)) return; }
             else l.Cantidad -= 1;
-            Refrescar(_grid.CurrentRow.Index);
+            Refrescar(Carrito.IndexOf(l));
             }
 
         private void CambiarCantidad()
@@ -1052,7 +1050,7 @@ namespace ZenviRel.UI.Forms
             if (cant.Value <= 0) { QuitarLinea(); return; }
             if (l.LotesSeleccionados != null) { if (!ElegirLotes(l, cant.Value)) return; }
             else l.Cantidad = cant.Value;
-            Refrescar(_grid.CurrentRow.Index);
+            Refrescar(Carrito.IndexOf(l));
             }
 
         private void QuitarLinea()
@@ -1086,9 +1084,9 @@ namespace ZenviRel.UI.Forms
                     l.Descuento = dlg.EsPorcentaje ? 0m : Math.Round(dlg.Valor, 2);
                     }
                 }
-            // The current row can be null after a whole-ticket discount on an empty selection, so
-            // -1 skips reselecting.
-            Refrescar(_grid.CurrentRow != null ? _grid.CurrentRow.Index : -1);
+            // No line is selected after a whole-ticket discount on an empty selection, so -1
+            // skips reselecting.
+            Refrescar(l != null ? Carrito.IndexOf(l) : -1);
             }
 
         private void CancelarTicket()
@@ -1134,18 +1132,18 @@ namespace ZenviRel.UI.Forms
 
             // An empty checkbox cell reads as null and is treated as false.
             bool v = Convert.ToBoolean(_grid.Rows[e.RowIndex].Cells["Mayoreo"].Value ?? false);
-            var line = Carrito[e.RowIndex];
+            var line = (VentaLinea)_grid.Rows[e.RowIndex].Tag;
             // The refresh redraws the row from the line, which clears the check the cashier just
             // set.
             if (v && !line.TieneMayoreo)
                 {
                 MessageBox.Show("Este producto no tiene precio de mayoreo.", "ZenviRel");
-                Refrescar(e.RowIndex);
+                Refrescar(Carrito.IndexOf(line));
                 return;
                 }
 
             line.AplicarMayoreo(v);
-            Refrescar(e.RowIndex);
+            Refrescar(Carrito.IndexOf(line));
             }
 
         // ============================================================
@@ -1193,6 +1191,7 @@ namespace ZenviRel.UI.Forms
                 // The price colour marks wholesale first and promotion second.
                 if (li.Mayoreo) _grid.Rows[i].Cells["Precio"].Style.ForeColor = UiTheme.Exito;
                 else if (li.EsPromocion) _grid.Rows[i].Cells["Precio"].Style.ForeColor = UiTheme.Advertencia;
+                _grid.Rows[i].Tag = li;
                 }
             _grid.CellValueChanged += Grid_CellValueChanged;
 

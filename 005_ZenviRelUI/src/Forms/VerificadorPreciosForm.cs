@@ -55,7 +55,7 @@ namespace ZenviRel.UI.Forms
             _grid.Columns["Precio"].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
             _grid.Columns["Exist"].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
             // Double-clicking an equivalent shows its own card.
-            _grid.CellDoubleClick += (a, e) => { if (e.RowIndex >= 0 && e.RowIndex < _equivalentes.Count) Mostrar(_equivalentes[e.RowIndex]); };
+            _grid.CellDoubleClick += (a, e) => { if (e.RowIndex >= 0 && _grid.Rows[e.RowIndex].Tag is Producto p) Mostrar(p); };
 
             var pie = new Panel { Dock = DockStyle.Bottom, Height = 58, Padding = new Padding(10, 8, 10, 8) };
             var cerrar = new Button { Text = "Cerrar", Dock = DockStyle.Right, Width = 140, DialogResult = DialogResult.Cancel };
@@ -113,7 +113,7 @@ namespace ZenviRel.UI.Forms
 
             _equivalentes = _s.Productos.Equivalentes(p.Id);
             foreach (var e in _equivalentes)
-                _grid.Rows.Add(e.Nombre, e.Laboratorio, UiTheme.Money(e.PrecioVenta), e.Existencia.ToString("0.###"));
+                _grid.Rows[_grid.Rows.Add(e.Nombre, e.Laboratorio, UiTheme.Money(e.PrecioVenta), e.Existencia.ToString("0.###"))].Tag = e;
         }
     }
 }
