@@ -1265,7 +1265,8 @@ namespace ZenviRel.UI.Forms
             try
                 {
                 using (var ms = new System.IO.MemoryStream(System.IO.File.ReadAllBytes(path)))
-                    return Image.FromStream(ms);
+                using (var img = Image.FromStream(ms))
+                    return new Bitmap(img);
                 }
             catch { return null; }
             }
