@@ -1,449 +1,373 @@
+// ZenviRel.UI/Forms/ProductosForm.cs
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Windows.Forms;
 using ZenviRel.Core.Models;
+using ZenviRel.Services;
 
 namespace ZenviRel.UI.Forms
 {
-    public class ProductoEditForm : Form
+    /// <summary>Catálogo de productos y administración de inventario.</summary>
+    public class ProductosForm : Form
     {
         private readonly AppServices _s;
-        private readonly Producto _producto;
-        private readonly bool _esNuevo;
-        private TextBox _txtCodigo, _txtClave, _txtNombre, _txtCosto, _txtPrecio, _txtMayoreo, _txtExistencia, _txtMinimo;
-        private ComboBox _cboCategoria, _cboUnidad;
-        private PictureBox _foto;
-        private TextBox _txtSustancia, _txtLaboratorio, _txtPresentacion, _txtConcentracion, _txtRegistro;
-        private TextBox _txtPiezasCaja, _txtIva;
-        private ComboBox _cboGrupo;
-        private CheckBox _chkReceta, _chkFraccionable;
-        private readonly bool _paraRecepcion;
+        private TextBox _txtBuscar;
+        private DataGridView _grid;
+        private CheckBox _chkBajoStock;
+        private ComboBox _cmbCategoria;
         /// <summary>
-        /// Set only when a new product is created or an old one is reactivated. After editing an
-        /// existing product it stays null even though DialogResult is OK.
+        /// Set while the category combo is re-bound, so its SelectedIndexChanged does not reload
+        /// the grid mid-binding.
         /// </summary>
-        internal Producto ProductoGuardado { get; private set; }
+        private bool _cargandoCategorias;
+        /// <summary>
+        /// Rows currently shown in the grid. Export hands this same list on, so it must match the
+        /// visible filters.
+        /// </summary>
+        private List<Producto> _datos = new List<Producto>();
 
-        public ProductoEditForm(AppServices s, Producto producto, bool paraRecepcion = false, string codigoInicial = null)
+        public ProductosForm(AppServices s)
         {
             _s = s;
-            _esNuevo = producto == null;
-            // Reception mode only applies to a new product. When editing, paraRecepcion and
-            // codigoInicial are ignored.
-            _paraRecepcion = _esNuevo && paraRecepcion;
-            // Edits go to the object returned by Copiar(). A new product starts active with the
-            // unit "pieza".
-            _producto = producto != null ? producto.Copiar() : new Producto { Activo = true, Unidad = "pieza" };
-            if (_paraRecepcion) _producto.CodigoBarras = codigoInicial;
+            // Controls must exist before the loaders read them. Categories load before the grid so
+            // the filter combo already has a selection when Cargar reads it.
             ConstruirUi();
+            CargarCategorias();
             Cargar();
         }
 
         private void ConstruirUi()
         {
-            Text = _esNuevo ? "Nuevo producto" : "Editar producto";
+            Text = "Productos e inventario";
             StartPosition = FormStartPosition.CenterParent;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false; MinimizeBox = false;
-            ClientSize = new System.Drawing.Size(700, 772);
+            ClientSize = new Size(1160, 600);
             BackColor = UiTheme.Panel;
             Font = UiTheme.FuenteBase;
-            UiTheme.AjustarAlMonitor(this);
 
-            int y = 16;
-            _txtNombre = Campo("Nombre *", ref y); _txtCodigo = Campo("Código de barras", ref y);
-            _txtClave = Campo("Clave / SKU", ref y);
-            _txtCodigo.KeyPress += ConsumirTerminadorCodigo;
-            _txtClave.KeyPress += ConsumirTerminadorCodigo;
-
-            var lc = new Label { Text = "Categoría", Left = 24, Top = y, Width = 412 }; y += 22;
-            _cboCategoria = new ComboBox { Left = 24, Top = y, Width = 320, Height = 28, DropDownStyle = ComboBoxStyle.DropDownList };
-            var btnCat = new Button { Text = "+", Left = 352, Top = y, Width = 84, Height = 28 };
-            UiTheme.EstiloBoton(btnCat, UiTheme.Acento); btnCat.Height = 28;
-            btnCat.Click += (sender, e) => NuevaCategoria();
-            Controls.Add(lc); Controls.Add(_cboCategoria); Controls.Add(btnCat); y += 36;
-
-            var lu = new Label { Text = "Unidad", Left = 24, Top = y, Width = 412 }; y += 22;
-            _cboUnidad = new ComboBox { Left = 24, Top = y, Width = 412, Height = 28, DropDownStyle = ComboBoxStyle.DropDownList };
-            _cboUnidad.Items.AddRange(new object[] { "pieza", "caja", "frasco", "tubo", "ampolleta", "granel" });
-            Controls.Add(lu); Controls.Add(_cboUnidad); y += 40;
-
-            _txtCosto = Campo("Costo", ref y, true);
-            _txtPrecio = Campo("Precio de venta *", ref y, true, 210);
-            _txtMayoreo = Campo("Precio mayoreo", ref y, true);
-            _txtExistencia = Campo("Existencia", ref y, true, 210);
-            // Stock mínimo sits alone in the left column, so y does not move after it.
-            _txtMinimo = Campo("Stock mínimo", ref y, true);
-            // La existencia sólo se captura al crear (es donde se puede ingresar stock;
-            // al editar se ajusta desde Inventario para no saltarse el kardex).
-            if (!_esNuevo || _paraRecepcion) { _txtExistencia.Enabled = false; _txtExistencia.BackColor = UiTheme.Fondo; }
-
-            var lf = new Label { Text = "Imagen del producto", Left = 470, Top = 16, Width = 190 };
-            _foto = new PictureBox { Left = 470, Top = 40, Width = 190, Height = 190, BorderStyle = BorderStyle.FixedSingle, SizeMode = PictureBoxSizeMode.Zoom, BackColor = UiTheme.Fondo };
-            var bf = new Button { Left = 470, Top = 238, Width = 190, Height = 36, Text = "Elegir imagen..." };
-            UiTheme.EstiloBoton(bf, UiTheme.Acento); bf.Height = 36;
-            bf.Click += (sender, e) => ElegirImagen();
-            var bq = new Button { Left = 470, Top = 280, Width = 190, Height = 32, Text = "Quitar imagen" };
-            UiTheme.EstiloBoton(bq, UiTheme.TextoSuave); bq.Height = 32;
-            // Only the working copy is cleared. The path is stored when the form is saved.
-            bq.Click += (sender, e) => { _producto.ImagenPath = null; MostrarFoto(null); };
-            Controls.Add(lf); Controls.Add(_foto); Controls.Add(bf); Controls.Add(bq);
-
-            ConstruirSeccionMedicamento();
-
-            var bg = new Button { Text = "Guardar", Left = 24, Top = 716, Width = 320, Height = 44 };
-            var bc = new Button { Text = "Cancelar", Left = 356, Top = 716, Width = 320, Height = 44, DialogResult = DialogResult.Cancel };
-            UiTheme.EstiloBoton(bg); UiTheme.EstiloBoton(bc, UiTheme.TextoSuave);
-            bg.Click += (sender, e) => Guardar();
-            Controls.Add(bg); Controls.Add(bc);
-            AcceptButton = bg; CancelButton = bc;
-        }
-
-        /// <summary>Datos técnicos para medicamentos. Todo es opcional (solo útil en una farmacia).</summary>
-        private void ConstruirSeccionMedicamento()
-        {
-            Controls.Add(new Label { Text = "— Datos de medicamento (opcional) —", Left = 24, Top = 470, Width = 652,
-                ForeColor = UiTheme.Primario, Font = new System.Drawing.Font("Segoe UI", 10F, System.Drawing.FontStyle.Bold) });
-
-            // The medicine section uses fixed coordinates and ignores y.
-            _txtSustancia = TxtAbs("Sustancia activa", 24, 486, 652);
-            _txtLaboratorio = TxtAbs("Laboratorio", 24, 540, 314);
-            _txtPresentacion = TxtAbs("Presentación", 362, 540, 314);
-            _txtConcentracion = TxtAbs("Concentración", 24, 594, 200);
-            _txtRegistro = TxtAbs("Registro sanitario", 238, 594, 220);
-            _txtIva = TxtAbs("IVA %  (0=exento)", 470, 594, 180);
-
-            var lg = new Label { Text = "Grupo de control", Left = 24, Top = 648, Width = 230 };
-            _cboGrupo = new ComboBox { Left = 24, Top = 670, Width = 230, Height = 28, DropDownStyle = ComboBoxStyle.DropDownList };
-            _cboGrupo.Items.AddRange(GruposTexto);
-            _cboGrupo.SelectedIndex = 0;
-            // Any control group other than index 0 ("Venta libre") checks "Requiere receta". Going
-            // back to index 0 never unchecks it. The null test is there because the checkbox is
-            // created after this handler is attached.
-            _cboGrupo.SelectedIndexChanged += (sender, e) => { if (_chkReceta != null && _cboGrupo.SelectedIndex > 0) _chkReceta.Checked = true; };
-            Controls.Add(lg); Controls.Add(_cboGrupo);
-
-            _chkReceta = new CheckBox { Text = "Requiere receta", Left = 270, Top = 672, Width = 160 };
-            Controls.Add(_chkReceta);
-            _chkFraccionable = new CheckBox { Text = "Fraccionable (vender por pieza)", Left = 440, Top = 648, Width = 236 };
-            Controls.Add(_chkFraccionable);
-
-            var lpc = new Label { Text = "Pzas/caja", Left = 440, Top = 674, Width = 90 };
-            _txtPiezasCaja = new TextBox { Left = 536, Top = 670, Width = 70, Height = 28 };
-            Controls.Add(lpc); Controls.Add(_txtPiezasCaja);
-        }
-
-        private TextBox TxtAbs(string label, int x, int yTop, int w)
-        {
-            var l = new Label { Text = label, Left = x, Top = yTop, Width = w };
-            var t = new TextBox { Left = x, Top = yTop + 22, Width = w, Height = 28 };
-            Controls.Add(l); Controls.Add(t);
-            return t;
-        }
-
-        // Los lectores de código emulan el teclado y envían CR/LF al final del código.
-        // Aunque un formulario en segundo plano no los procese, se marcan como manejados
-        // para que ninguna captura ni botón predeterminado pueda recibirlos accidentalmente.
-        protected override bool ProcessDialogKey(Keys keyData)
-        {
-            // The Return key is swallowed only while focus is in the barcode or SKU box. Guardar
-            // is the AcceptButton, so without this the CR sent by a scanner would save the form in
-            // the middle of a scan.
-            if ((keyData & Keys.KeyCode) == Keys.Return &&
-                ((_txtCodigo != null && _txtCodigo.ContainsFocus) ||
-                 (_txtClave != null && _txtClave.ContainsFocus)))
-                return true;
-            return base.ProcessDialogKey(keyData);
-        }
-
-        private static void ConsumirTerminadorCodigo(object sender, KeyPressEventArgs e)
-        {
-            // KeyPress is handled as well, so a scanner's CR or LF never reaches the text of the
-            // barcode or SKU box.
-            if (e.KeyChar == '\r' || e.KeyChar == '\n') e.Handled = true;
-        }
-
-        /// <summary>Código que se guarda para cada grupo de control (mismo orden que GruposTexto).</summary>
-        private static readonly string[] GruposCodigo = { "libre", "antibiotico", "I", "II", "III", "IV", "V", "VI" };
-        /// <summary>
-        /// GruposTexto is read by position against GruposCodigo. Both arrays must keep the same
-        /// length and order, or the wrong code is saved.
-        /// </summary>
-        private static readonly string[] GruposTexto =
-        {
-            "Venta libre", "Antibiótico", "Controlado Fracc. I", "Controlado Fracc. II",
-            "Controlado Fracc. III", "Controlado Fracc. IV", "Controlado Fracc. V", "Controlado Fracc. VI"
-        };
-
-        private TextBox Campo(string etiqueta, ref int y, bool medio = false, int columnaX = 0)
-        {
-            if (!medio)
+            var panelBuscar = new Panel { Dock = DockStyle.Top, Height = 50, Padding = new Padding(8) };
+            _txtBuscar = new TextBox { Dock = DockStyle.Left, Width = 280, Font = new Font("Segoe UI", 12f) };
+            // Every keystroke re-queries the product service.
+            _txtBuscar.TextChanged += (a, b) => Cargar();
+            var lblBuscar = new Label { Text = "  Buscar: ", Dock = DockStyle.Left, Width = 70, TextAlign = ContentAlignment.MiddleLeft };
+            _chkBajoStock = new CheckBox { Text = "Solo bajo stock", Dock = DockStyle.Right, Width = 150, TextAlign = ContentAlignment.MiddleLeft };
+            _chkBajoStock.CheckedChanged += (a, b) => Cargar();
+            _cmbCategoria = new ComboBox
             {
-                var l = new Label { Text = etiqueta, Left = 24, Top = y, Width = 412 }; y += 22;
-                var c = new TextBox { Left = 24, Top = y, Width = 412, Height = 28 }; y += 36;
-                Controls.Add(l); Controls.Add(c);
-                return c;
-            }
-            // Any nonzero columnaX puts the field in the right column at 236, otherwise it goes at
-            // 24. For example, Costo and Precio share one row, and then y goes up by 58.
-            int x = columnaX == 0 ? 24 : 236;
-            var ll = new Label { Text = etiqueta, Left = x, Top = y, Width = 200 };
-            var cc = new TextBox { Left = x, Top = y + 22, Width = 190, Height = 28 };
-            Controls.Add(ll); Controls.Add(cc);
-            // El campo de la columna izquierda no baja la "y"; el de la derecha
-            // completa la fila y la baja para el siguiente par de campos.
-            if (columnaX != 0) y += 58;
-            return cc;
+                Dock = DockStyle.Left,
+                Width = 230,
+                DropDownStyle = ComboBoxStyle.DropDownList,
+                DisplayMember = nameof(Categoria.Nombre),
+                ValueMember = nameof(Categoria.Id),
+                AccessibleName = "Filtrar por categoría"
+            };
+            // Skipped while CargarCategorias swaps the data source; callers reload the grid
+            // themselves afterwards.
+            _cmbCategoria.SelectedIndexChanged += (a, b) => { if (!_cargandoCategorias) Cargar(); };
+            var lblCategoria = new Label { Text = "  Categoría:", Dock = DockStyle.Left, Width = 90, TextAlign = ContentAlignment.MiddleLeft };
+            // With Dock Left, controls added later dock further left, so the visual order is
+            // label, search box, category label, combo.
+            panelBuscar.Controls.Add(_cmbCategoria);
+            panelBuscar.Controls.Add(lblCategoria);
+            panelBuscar.Controls.Add(_txtBuscar);
+            panelBuscar.Controls.Add(lblBuscar);
+            panelBuscar.Controls.Add(_chkBajoStock);
+
+            var cloudStrip = new LinkLabel
+            {
+                Name = "InventarioInformesNube",
+                Dock = DockStyle.Bottom,
+                Height = 38,
+                Padding = new Padding(12, 7, 12, 5),
+                BackColor = Color.FromArgb(239, 245, 253),
+                Text = "Inventario de esta sucursal · Respaldos, informes por correo y conexiones en Cuenta y nube",
+                AccessibleName = "Consultar nube, informes y sucursales"
+            };
+            cloudStrip.LinkClicked += (a, b) =>
+            {
+                // Users without configuration rights get directions instead of the cloud dialog.
+                if (!_s.Session.TienePermiso("configuracion.editar"))
+                {
+                    MessageBox.Show(this, "El dueño puede consultar el estado y autorizar informes desde Configuración → Cuenta y nube.", "Cuenta y nube");
+                    return;
+                }
+                using (var cloud = new AccountCloudForm(_s, null, "informes")) cloud.ShowDialog(this);
+            };
+            Controls.Add(cloudStrip);
+
+            _grid = new DataGridView { Dock = DockStyle.Fill };
+            UiTheme.EstiloGrid(_grid);
+            // Fixed widths apply; only the name column stretches.
+            _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
+            _grid.Columns.Add(Col("Codigo", "Código", 130));
+            _grid.Columns.Add(Col("Nombre", "Producto", 280, true));
+            _grid.Columns.Add(Col("Categoria", "Categoría", 140));
+            _grid.Columns.Add(Col("Precio", "Precio", 100));
+            _grid.Columns.Add(Col("Exist", "Exist.", 80));
+            _grid.Columns.Add(Col("Min", "Mín.", 70));
+            // RowIndex is -1 on the header row, so double-clicking a header does not open the
+            // editor.
+            _grid.CellDoubleClick += (a, e) => { if (e.RowIndex >= 0) Editar(); };
+            _grid.CellFormatting += ResaltarBajoStock;
+
+            // Barra de botones
+            var barra = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(8), FlowDirection = FlowDirection.LeftToRight };
+            barra.Controls.Add(Boton("Nuevo (Ins)", UiTheme.Primario, (a, b) => Nuevo()));
+            barra.Controls.Add(Boton("Editar", UiTheme.Acento, (a, b) => Editar()));
+            barra.Controls.Add(Boton("Eliminar", UiTheme.Peligro, (a, b) => Eliminar()));
+            barra.Controls.Add(Boton("Ajustar inventario", UiTheme.Acento, (a, b) => Ajustar()));
+            barra.Controls.Add(Boton("Lotes", UiTheme.Exito, (a, b) => AbrirLotes()));
+            barra.Controls.Add(Boton("Categorías", UiTheme.TextoSuave, (a, b) => AbrirCategorias()));
+            barra.Controls.Add(Boton("Promociones", UiTheme.Primario, (a, b) => { using (var promociones = new PromocionesForm(_s)) promociones.ShowDialog(this); }));
+            barra.Controls.Add(Boton("Importar CSV", UiTheme.TextoSuave, (a, b) => Importar()));
+            var btnExport = Boton("Exportar inventario", UiTheme.Acento, (a, b) => ExportarInventario());
+            btnExport.Width = 164;
+            barra.Controls.Add(btnExport);
+            barra.Controls.Add(Boton("Etiquetas", UiTheme.Primario, (a, b) =>
+            {
+                var seleccionado = Seleccionado();
+                if (seleccionado == null) { MessageBox.Show(this, "Selecciona un producto para imprimir sus etiquetas.", "ZenviRel", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
+                using (var etiquetas = new EtiquetasForm(seleccionado)) etiquetas.ShowDialog(this);
+            }));
+            var btnEtiquetasLote = Boton("Etiquetas por lote", UiTheme.Exito, (a, b) => { using (var etiquetas = new EtiquetasLoteForm(_s)) etiquetas.ShowDialog(this); });
+            btnEtiquetasLote.Name = "AbrirEtiquetasLote";
+            btnEtiquetasLote.Width = 180;
+            barra.Controls.Add(btnEtiquetasLote);
+
+            // Added before the bars so they dock first and the Fill grid takes the remaining
+            // space.
+            Controls.Add(_grid);
+            Controls.Add(barra);
+            Controls.Add(panelBuscar);
+
+            KeyPreview = true;
+            // KeyPreview lets Insert reach the form even while the grid or search box has focus.
+            KeyDown += (a, e) => { if (e.KeyCode == Keys.Insert) Nuevo(); };
         }
 
+        private Button Boton(string texto, Color color, EventHandler h)
+        {
+            var b = new Button { Text = texto, Width = 132, Height = 42, Margin = new Padding(3) };
+            UiTheme.EstiloBoton(b, color);
+            b.Click += h;
+            return b;
+        }
+
+        private DataGridViewTextBoxColumn Col(string name, string header, int w, bool fill = false)
+        {
+            var c = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, Width = w };
+            if (fill) c.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
+            return c;
+        }
+
+        /// <summary>
+        /// Picks one source list: search text wins over low stock, which wins over the full list.
+        /// The category and low-stock filters are then applied on top of it.
+        /// </summary>
         private void Cargar()
         {
-            CargarCategorias();
-            _cboUnidad.SelectedItem = string.IsNullOrEmpty(_producto.Unidad) ? "pieza" : _producto.Unidad;
-            _txtNombre.Text = _producto.Nombre; _txtCodigo.Text = _producto.CodigoBarras; _txtClave.Text = _producto.Clave;
-            _txtCosto.Text = _producto.Costo.ToString("0.00");
-            _txtPrecio.Text = _producto.PrecioVenta.ToString("0.00");
-            _txtMayoreo.Text = _producto.PrecioMayoreo.HasValue ? _producto.PrecioMayoreo.Value.ToString("0.00") : "";
-            _txtExistencia.Text = _producto.Existencia.ToString("0.###");
-            _txtMinimo.Text = _producto.StockMinimo.ToString("0.###");
-            MostrarFoto(_producto.ImagenPath);
-            _txtSustancia.Text = _producto.SustanciaActiva;
-            _txtLaboratorio.Text = _producto.Laboratorio;
-            _txtPresentacion.Text = _producto.Presentacion;
-            _txtConcentracion.Text = _producto.Concentracion;
-            _txtRegistro.Text = _producto.RegistroSanitario;
-            // The fraction is shown as a percentage: 0.16 shows as "16".
-            _txtIva.Text = (_producto.IvaTasa * 100m).ToString("0.##");
-            // A stored value of zero or less shows as 1, which matches the rule applied when
-            // saving.
-            _txtPiezasCaja.Text = (_producto.PiezasPorCaja <= 0 ? 1m : _producto.PiezasPorCaja).ToString("0.###");
-            _chkReceta.Checked = _producto.RequiereReceta;
-            _chkFraccionable.Checked = _producto.Fraccionable;
-            // A stored code that is missing from GruposCodigo falls back to index 0. Saving then
-            // writes "libre" over it.
-            int gIdx = Array.IndexOf(GruposCodigo, string.IsNullOrEmpty(_producto.GrupoControl) ? "libre" : _producto.GrupoControl);
-            // This runs after the receta checkbox is loaded, so a saved product with a controlled
-            // group always shows receta checked, even if it was stored as false.
-            _cboGrupo.SelectedIndex = gIdx >= 0 ? gIdx : 0;
+            string buscar = _txtBuscar.Text.Trim();
+            if (buscar.Length > 0)
+                _datos = _s.Productos.Buscar(buscar, int.MaxValue);
+            else if (_chkBajoStock.Checked)
+                _datos = _s.Productos.ListarBajoStock();
+            else
+                _datos = _s.Productos.Listar(true);
+            var categoria = _cmbCategoria.SelectedItem as Categoria;
+            // Id 0 is the "Todas las categorías" entry added in CargarCategorias and means no
+            // filter.
+            if (categoria != null && categoria.Id != 0)
+                _datos = _datos.FindAll(p => p.CategoriaId == categoria.Id);
+            // Applied again because search results are not limited to low stock.
+            if (_chkBajoStock.Checked)
+                _datos = _datos.FindAll(p => p.BajoStock);
+            _grid.Rows.Clear();
+            foreach (var p in _datos)
+            {
+                // "0.###" shows up to three decimals without trailing zeros: 3 shows as "3", 2.5
+                // as "2.5", 1.23456 as "1.235".
+                var idx = _grid.Rows.Add(p.CodigoBarras, p.Nombre, p.CategoriaNombre,
+                    UiTheme.Money(p.PrecioVenta), p.Existencia.ToString("0.###"), p.StockMinimo.ToString("0.###"));
+                // The row keeps its Producto so Seleccionado does not depend on row position.
+                _grid.Rows[idx].Tag = p;
+            }
         }
 
-        private void ElegirImagen()
+        private void CargarCategorias(int? seleccionada = null)
         {
-            using (var dlg = new OpenFileDialog { Filter = "Imágenes|*.png;*.jpg;*.jpeg;*.bmp;*.gif" })
+            // An explicit id wins; otherwise the current selection is kept. With neither, it falls
+            // back to 0, the "all" entry.
+            int id = seleccionada ?? (_cmbCategoria.SelectedItem as Categoria)?.Id ?? 0;
+            var categorias = _s.Productos.ListarCategorias(true);
+            // This placeholder with Id 0 always sits at index 0.
+            categorias.Insert(0, new Categoria { Id = 0, Nombre = "Todas las categorías" });
+            _cargandoCategorias = true;
+            try
+            {
+                _cmbCategoria.DataSource = categorias;
+                // If the kept category is gone, the selection falls back to the "all" entry.
+                _cmbCategoria.SelectedItem = categorias.Find(c => c.Id == id) ?? categorias[0];
+            }
+            finally { _cargandoCategorias = false; }
+        }
+
+        private void ExportarInventario()
+        {
+            if (!PermisoHelper.Asegurar(_s, this, "reportes.ver", "Exportar inventario (incluye costos y precios)"))
+                return;
+            // Reloads first so the exported list and the criteria text reflect current data and
+            // filters.
+            Cargar();
+            var cat = _cmbCategoria.SelectedItem as Categoria;
+            string criterios = "Lista filtrada · Categoría: " + (cat?.Nombre ?? "Todas las categorías");
+            if (_txtBuscar.Text.Trim().Length > 0) criterios += " · Búsqueda: " + _txtBuscar.Text.Trim();
+            if (_chkBajoStock.Checked) criterios += " · Solo bajo stock";
+            using (var frm = new ExportarInventarioForm(_s, _datos, criterios))
+                frm.ShowDialog(this);
+        }
+
+        /// <summary>
+        /// Raised by CategoriasForm while it is open. It selects that category in the combo and
+        /// refreshes the grid.
+        /// </summary>
+        private void CategoriaCambiada(object sender, EventArgs e)
+        {
+            var categoria = ((CategoriasForm)sender).CategoriaSeleccionada;
+            if (categoria == null) return;
+            CargarCategorias(categoria.Id);
+            Cargar();
+        }
+
+        private void ResaltarBajoStock(object sender, DataGridViewCellFormattingEventArgs e)
+        {
+            if (e.RowIndex < 0) return;
+            // Colors the whole row on any of its cells being formatted; header cells are skipped.
+            if (_grid.Rows[e.RowIndex].Tag is Producto p && p.BajoStock)
+                _grid.Rows[e.RowIndex].DefaultCellStyle.ForeColor = UiTheme.Peligro;
+        }
+
+        private Producto Seleccionado()
+        {
+            // Null when nothing is selected or the row carries no Producto.
+            if (_grid.CurrentRow == null) return null;
+            return _grid.CurrentRow.Tag as Producto;
+        }
+
+        private void Nuevo()
+        {
+            using (var f = new ProductoEditForm(_s, null))
+            { var r = f.ShowDialog(this); CargarCategorias(); if (r == DialogResult.OK) Cargar(); }
+        }
+
+        private void Editar()
+        {
+            var p = Seleccionado();
+            if (p == null) return;
+            using (var f = new ProductoEditForm(_s, p))
+            { var r = f.ShowDialog(this); CargarCategorias(); if (r == DialogResult.OK) Cargar(); }
+        }
+
+        private void Eliminar()
+        {
+            var p = Seleccionado();
+            if (p == null) return;
+            // Permission is checked before asking for confirmation.
+            if (!PermisoHelper.Asegurar(_s, this, "producto.eliminar", "Eliminar producto")) return;
+            if (MessageBox.Show("¿Eliminar (dar de baja) el producto '" + p.Nombre + "'?", "ZenviRel",
+                MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
+            _s.Productos.Eliminar(p.Id);
+            _s.Auditoria.Registrar(_s.Session.UsuarioActual.Id, "producto.eliminar", "productos", p.Id.ToString(), p.Nombre);
+            Cargar();
+        }
+
+        private void Ajustar()
+        {
+            var p = Seleccionado();
+            if (p == null) return;
+            if (!PermisoHelper.Asegurar(_s, this, "inventario.ajustar", "Ajustar inventario")) return;
+            try
+            {
+                // Re-reads the product so the adjustment starts from stored stock rather than the
+                // grid copy. A missing or inactive product ends here with a warning.
+                p = _s.Productos.ObtenerPorId(p.Id);
+                if (p == null || !p.Activo) throw new InvalidOperationException("El producto ya no está disponible.");
+                var lotes = _s.Lotes.ListarPorProducto(p.Id, false);
+                using (var frm = new AjusteInventarioForm(p, lotes,
+                    (lote, cantidad, motivo) =>
+                    {
+                        // Converts the counted quantity into a delta. Example: general stock 10,
+                        // counted 7, diff -3. A lot holding 4 that is counted as 6 gives +2.
+                        decimal diff = cantidad - (lote?.Cantidad ?? p.Existencia);
+                        // No change means nothing is written or audited.
+                        if (diff == 0) return;
+                        decimal total = _s.Productos.AjustarInventario(p.Id, diff, "ajuste", motivo, _s.Session.UsuarioActual.Id,
+                            lote == null ? (decimal?)p.Existencia : null, lote);
+                        string ubicacion = lote == null ? "Existencia general" : "Lote #" + lote.Id;
+                        _s.Auditoria.Registrar(_s.Session.UsuarioActual.Id, "inventario.ajustar", "productos", p.Id.ToString(),
+                            ubicacion + " · total " + total.ToString("0.###") + " · " + motivo);
+                    }))
+                {
+                    if (frm.ShowDialog(this) == DialogResult.OK) Cargar();
+                }
+            }
+            catch (Exception ex) { MessageBox.Show(this, ex.Message, "ZenviRel", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
+        }
+
+        private void AbrirLotes()
+        {
+            var p = Seleccionado();
+            if (p == null) { MessageBox.Show("Selecciona un producto.", "ZenviRel", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
+            using (var f = new LotesForm(_s, p)) f.ShowDialog(this);
+            // Refreshes whatever the dialog result.
+            Cargar();
+        }
+
+        private void AbrirCategorias()
+        {
+            using (var f = new CategoriasForm(_s))
+            {
+                // Selections made inside the dialog update the combo while it is open.
+                f.SeleccionCambiada += CategoriaCambiada;
+                f.ShowDialog(this);
+            }
+            // Reloads again after close to pick up added, renamed or removed categories.
+            CargarCategorias();
+            Cargar();
+        }
+
+        private void Importar()
+        {
+            // The service reads columns in this order, so the listed order is the contract.
+            MessageBox.Show(
+                "Selecciona un archivo CSV con estas columnas (en este orden):\n\n" +
+                "codigo, nombre, precio, costo, existencia, categoria, clave, mayoreo, minimo\n\n" +
+                "• Solo 'nombre' y 'precio' son obligatorios.\n" +
+                "• Si el 'codigo' ya existe, el producto se actualiza.\n" +
+                "• Puedes exportar tu lista desde Excel como CSV.",
+                "Importar productos", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            using (var dlg = new OpenFileDialog { Filter = "Archivos CSV (*.csv)|*.csv|Texto (*.txt)|*.txt|Todos|*.*" })
             {
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
                 try
                 {
-                    // Se copia a la carpeta de la farmacia para hacerla autocontenida.
-                    var ext = System.IO.Path.GetExtension(dlg.FileName);
-                    // The file is named with 10 characters from a new GUID and keeps the source
-                    // extension. It overwrites any file with the same name.
-                    var dest = System.IO.Path.Combine(ZenviRel.Data.AppPaths.ImagenesDirectory,
-                        "prod_" + Guid.NewGuid().ToString("N").Substring(0, 10) + ext);
-                    System.IO.File.Copy(dlg.FileName, dest, true);
-                    _producto.ImagenPath = dest;
-                    MostrarFoto(dest);
+                    var r = _s.Productos.ImportarProductos(dlg.FileName);
+                    _s.Auditoria.Registrar(_s.Session.UsuarioActual.Id, "producto.importar", null, null,
+                        "Creados " + r.Creados + ", actualizados " + r.Actualizados + ", errores " + r.Errores);
+                    // CSV rows carry a category column, so categories are reloaded as well as
+                    // products.
+                    CargarCategorias();
+                    Cargar();
+                    string msg = "Importación terminada:\n\n• Creados: " + r.Creados +
+                        "\n• Actualizados: " + r.Actualizados + "\n• Con error: " + r.Errores;
+                    if (r.Mensajes.Count > 0) msg += "\n\nDetalles:\n" + string.Join("\n", r.Mensajes.ToArray());
+                    MessageBox.Show(msg, "Importar productos", MessageBoxButtons.OK,
+                        r.Errores > 0 ? MessageBoxIcon.Warning : MessageBoxIcon.Information);
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show("No se pudo cargar la imagen:\n" + ex.Message, "ZenviRel");
+                    MessageBox.Show("No se pudo importar:\n" + ex.Message, "ZenviRel", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
             }
-        }
-
-        private void MostrarFoto(string path)
-        {
-            var actual = _foto.Image;
-            // La imagen se carga en memoria para no bloquear el archivo; la anterior se libera.
-            _foto.Image = CargarImagenSegura(path);
-            // The old image is disposed only after the new one is assigned, so the PictureBox
-            // never holds a disposed image.
-            if (actual != null) actual.Dispose();
-        }
-
-        private static System.Drawing.Image CargarImagenSegura(string path)
-        {
-            if (string.IsNullOrEmpty(path) || !System.IO.File.Exists(path)) return null;
-            try
-            {
-                // The bytes are read into memory and copied into a new Bitmap, so the file on disk
-                // is not held open. The Bitmap also does not depend on the stream, which is
-                // disposed here.
-                using (var ms = new System.IO.MemoryStream(System.IO.File.ReadAllBytes(path)))
-                using (var img = System.Drawing.Image.FromStream(ms))
-                    return new System.Drawing.Bitmap(img);
-            }
-            catch { return null; }
-        }
-
-        private void CargarCategorias()
-        {
-            _cboCategoria.Items.Clear();
-            // The first item has a null Id and stands for "no category". It also matches a product
-            // whose CategoriaId is null.
-            _cboCategoria.Items.Add(new ItemCombo(null, "(Sin categoría)"));
-            foreach (var c in _s.Productos.ListarCategorias(true))
-                _cboCategoria.Items.Add(new ItemCombo(c.Id, c.Nombre));
-            _cboCategoria.DisplayMember = "Texto";
-            int idx = 0;
-            for (int i = 0; i < _cboCategoria.Items.Count; i++)
-                if (((ItemCombo)_cboCategoria.Items[i]).Id == _producto.CategoriaId) { idx = i; break; }
-            // If the product's category is not in the list, index 0 is selected and saving clears
-            // the category.
-            _cboCategoria.SelectedIndex = idx;
-        }
-
-        private void NuevaCategoria()
-        {
-            var nombre = PromptForm.Texto(this, "Nueva categoría", "Nombre de la categoría:");
-            if (string.IsNullOrWhiteSpace(nombre)) return;
-            try
-            {
-                int id = _s.Productos.CrearCategoria(nombre);
-                // The list is rebuilt first, then the new id is looked up. If it is not found, the
-                // selection CargarCategorias made is kept.
-                CargarCategorias();
-                for (int i = 0; i < _cboCategoria.Items.Count; i++)
-                    if (((ItemCombo)_cboCategoria.Items[i]).Id == id) { _cboCategoria.SelectedIndex = i; break; }
-            }
-            catch (Exception ex) { MessageBox.Show(ex.Message, "ZenviRel", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
-        }
-
-        private void Guardar()
-        {
-            try
-            {
-                // This runs first, so an exception from it reaches the catch below before anything
-                // is looked up or saved.
-                if (_paraRecepcion) _s.Recepciones.ComprobarAlta();
-                if (_esNuevo)
-                {
-                    // The check for a deactivated record runs only for new products. It uses the
-                    // barcode exactly as typed, without trimming, and it runs before the name
-                    // check, so a reactivation can go ahead with the form blank.
-                    var original = _s.Productos.BuscarInactivoPorCodigo(_txtCodigo.Text);
-                    if (original != null)
-                    {
-                        string pregunta = "Este código pertenece a una ficha dada de baja:" +
-                            "\n\nMedicamento: " + original.Nombre +
-                            "\nConcentración: " + (string.IsNullOrWhiteSpace(original.Concentracion) ? "(sin registrar)" : original.Concentracion) +
-                            "\nPresentación: " + (string.IsNullOrWhiteSpace(original.Presentacion) ? "(sin registrar)" : original.Presentacion) +
-                            "\nLaboratorio: " + (string.IsNullOrWhiteSpace(original.Laboratorio) ? "(sin registrar)" : original.Laboratorio) +
-                            "\nCódigo: " + original.CodigoBarras +
-                            "\n\n¿Es el mismo medicamento y desea reactivar su ficha original?" +
-                            "\n\nSe conservarán sus datos, precios, existencia, lotes, caducidades e historial. Los datos capturados en este formulario no se guardarán. Después podrá editar la ficha o ajustar inventario." +
-                            "\n\nSi es otro medicamento, elija No y revise su código para evitar mezclar historiales.";
-                        // The default button is No. Any answer other than Yes leaves the dialog
-                        // open and saves nothing.
-                        if (MessageBox.Show(this, pregunta, "Reactivar medicamento original",
-                            MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
-                        // Permission is asked only after the user agrees. On success nothing typed
-                        // in the form is stored, and ProductoGuardado is the inactive record as it
-                        // was read.
-                        if (!PermisoHelper.Asegurar(_s, this, "producto.eliminar", "Reactivar medicamento original")) return;
-                        _s.Productos.Reactivar(original.Id, original.CodigoBarras,
-                            original.FechaModificacion, _s.Session.UsuarioActual.Id);
-                        MessageBox.Show(this, "Se reactivó la ficha original de '" + original.Nombre +
-                            "'. Se conservaron sus datos y existencia. Puede editarla o ajustar inventario desde Productos.",
-                            "ZenviRel", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                        ProductoGuardado = original;
-                        DialogResult = DialogResult.OK; Close();
-                        return;
-                    }
-                }
-                // Fields are copied into _producto one by one, so a failure partway leaves the
-                // copy half updated. Nothing is saved in that case, and the next Guardar reads
-                // every field again.
-                if (string.IsNullOrWhiteSpace(_txtNombre.Text)) throw new ArgumentException("El nombre del producto es obligatorio.");
-                _producto.Nombre = _txtNombre.Text;
-                _producto.CodigoBarras = _txtCodigo.Text;
-                _producto.Clave = _txtClave.Text;
-                // SelectedItem is never null here, because CargarCategorias always selects an
-                // index of 0 or more.
-                _producto.CategoriaId = ((ItemCombo)_cboCategoria.SelectedItem).Id;
-                _producto.Unidad = (string)_cboUnidad.SelectedItem;
-                _producto.Costo = ProductoInputParser.DecimalNoNegativo(_txtCosto.Text, "Costo");
-                _producto.PrecioVenta = ProductoInputParser.DecimalNoNegativo(_txtPrecio.Text, "Precio de venta", obligatorio: true);
-                // A blank wholesale price is stored as null, not 0, so "no wholesale price" stays
-                // distinct from a price of zero.
-                _producto.PrecioMayoreo = string.IsNullOrWhiteSpace(_txtMayoreo.Text) ? (decimal?)null : ProductoInputParser.DecimalNoNegativo(_txtMayoreo.Text, "Precio mayoreo");
-                _producto.StockMinimo = ProductoInputParser.DecimalNoNegativo(_txtMinimo.Text, "Stock mínimo");
-                _producto.SustanciaActiva = _txtSustancia.Text.Trim();
-                _producto.Laboratorio = _txtLaboratorio.Text.Trim();
-                _producto.Presentacion = _txtPresentacion.Text.Trim();
-                _producto.Concentracion = _txtConcentracion.Text.Trim();
-                _producto.RegistroSanitario = _txtRegistro.Text.Trim();
-                _producto.GrupoControl = GruposCodigo[_cboGrupo.SelectedIndex < 0 ? 0 : _cboGrupo.SelectedIndex];
-                _producto.RequiereReceta = _chkReceta.Checked;
-                _producto.Fraccionable = _chkFraccionable.Checked;
-                // Las piezas por caja deben ser mayores que cero; sin valor se usa 1.
-                var ppc = ProductoInputParser.DecimalNoNegativo(_txtPiezasCaja.Text, "Piezas por caja");
-                _producto.PiezasPorCaja = ppc <= 0 ? 1m : ppc;
-                var iva = ProductoInputParser.DecimalNoNegativo(_txtIva.Text, "IVA %");
-                // The percentage is stored as a fraction: "16" becomes 0.16. Blank or 0 means
-                // exempt. There is no upper limit, so "150" is stored as 1.5.
-                _producto.IvaTasa = iva > 0 ? iva / 100m : 0m;
-                if (_esNuevo)
-                {
-                    // The stock typed here is stored only when creating outside reception, where
-                    // it is always 0. On an edit the existing stock on the copy is left as it is.
-                    _producto.Existencia = _paraRecepcion ? 0m
-                        : ProductoInputParser.DecimalNoNegativo(_txtExistencia.Text, "Existencia");
-                    int id = _s.Productos.Crear(_producto);
-                    // The new Id is set on the object so that ProductoGuardado and the audit entry
-                    // carry it.
-                    _producto.Id = id;
-                    ProductoGuardado = _producto;
-                    _s.Auditoria.Registrar(_s.Session.UsuarioActual.Id, "producto.crear", "productos", id.ToString(), _producto.Nombre);
-                }
-                else
-                {
-                    _s.Productos.Actualizar(_producto);
-                    _s.Auditoria.Registrar(_s.Session.UsuarioActual.Id, "producto.editar", "productos", _producto.Id.ToString(), _producto.Nombre);
-                }
-                // OK is set only after every step succeeds. A parse error or a service error shows
-                // a warning and keeps the dialog open.
-                DialogResult = DialogResult.OK; Close();
-            }
-            catch (Exception ex)
-            { MessageBox.Show(ex.Message, "ZenviRel", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
-        }
-
-        private class ItemCombo
-        {
-            public int? Id { get; private set; }
-            public string Texto { get; private set; }
-            public ItemCombo(int? id, string t) { Id = id; Texto = t; }
-            /// <summary>
-            /// ToString returns Texto, so the item still shows the right text when DisplayMember is
-            /// not used.
-            /// </summary>
-            public override string ToString() { return Texto; }
-        }
-    }
-
-    /// <summary>Convierte los campos numéricos del formulario sin permitir datos inválidos ni negativos.</summary>
-    internal static class ProductoInputParser
-    {
-        public static decimal DecimalNoNegativo(string texto, string campo, bool obligatorio = false)
-        {
-            // Null is treated as empty. An optional blank field returns 0, and "-0" parses to 0
-            // and passes.
-            texto = (texto ?? "").Trim();
-            if (texto.Length == 0)
-            {
-                if (obligatorio) throw new ArgumentException("El campo '" + campo + "' es obligatorio.");
-                return 0m;
-            }
-            decimal valor;
-            // This uses the current culture, the same one Cargar uses to format numbers, so shown
-            // values read back the same way. NumberStyles.Number accepts group separators and a
-            // sign, but not currency symbols or exponents.
-            if (!decimal.TryParse(texto, System.Globalization.NumberStyles.Number,
-                System.Globalization.CultureInfo.CurrentCulture, out valor))
-                throw new ArgumentException("El campo '" + campo + "' debe ser un número válido.");
-            if (valor < 0m) throw new ArgumentException("El campo '" + campo + "' no puede ser negativo.");
-            return valor;
         }
     }
 }
