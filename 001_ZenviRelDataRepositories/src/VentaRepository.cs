@@ -765,7 +765,7 @@ namespace ZenviRel.Data.Repositories
             // tocan; así los inactivos no absorben ni reducen stock disponible.
             var asignaciones = new List<Tuple<long, decimal>>();
             decimal restante = cantidad;
-            decimal trazable = 0, inactivo = 0;
+            decimal trazable = 0, enLotes = 0;
             var hoy = DateTime.Today;
             foreach (var l in lotes)
             {
@@ -773,25 +773,25 @@ namespace ZenviRel.Data.Repositories
                 // Empty or negative lots are skipped entirely, so they neither count as tracked
                 // stock nor offset the existence.
                 if (loteCantidad <= 0) continue;
-                inactivo += loteCantidad;
+                enLotes += loteCantidad;
                 if (Convert.ToInt32(l.activo) != 1) continue;
                 // No se vende caducado: el FEFO no debe tomar stock vencido.
                 if (l.fecha_caducidad != null)
                 {
                     DateTime caduca;
                     if (!DateTime.TryParseExact(Convert.ToString(l.fecha_caducidad, CultureInfo.InvariantCulture), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out caduca)) throw new InvalidOperationException("La fecha de caducidad de un lote no es válida. Revise y concilie los lotes antes de cobrar.");
-                    // Expired lots are skipped but still count in the inactivo sum, so their units
+                    // Expired lots are skipped but still count in the enLotes sum, so their units
                     // can't pass as untracked stock.
                     if (caduca.Date < hoy) continue;
                 }
                 asignaciones.Add(Tuple.Create((long)l.id, loteCantidad));
                 trazable += loteCantidad;
             }
-            // Stock that no lot with a positive quantity accounts for. The variable named inactivo
+            // Stock that no lot with a positive quantity accounts for. The variable enLotes
             // adds up every positive lot before the active and expiry filters. Example: existence
             // 10 and lots totalling 7 (5 sellable, 2 expired) give 3 untracked units. Selling 6
             // then passes, takes 5 from the lot and leaves 1 with no lot record.
-            decimal inconsistencia = Math.Max(0, existenciaAnterior - inactivo);
+            decimal inconsistencia = Math.Max(0, existenciaAnterior - enLotes);
             if (trazable + inconsistencia < cantidad)
                 throw new InvalidOperationException("No hay suficientes unidades vendibles del producto (ID " + productoId + "). Las unidades de lotes caducados o inactivos no están disponibles. Revise caducidades y concilie inventario y lotes antes de cobrar.");
             // Units beyond the sellable lots come from untracked stock and get no venta_lotes row.
