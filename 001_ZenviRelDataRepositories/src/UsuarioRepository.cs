@@ -89,9 +89,9 @@ namespace ZenviRel.Data.Repositories
       {
 
         // When inactive accounts are included, no WHERE clause is added.
-        string sw = incluirInactivos ? "" : "WHERE u.activo = 1 ";
+        string filtro = incluirInactivos ? "" : "WHERE u.activo = 1 ";
 
-        return c.Query<Usuario>(SelectBase + sw + "ORDER BY u.nombre").ToList();
+        return c.Query<Usuario>(SelectBase + filtro + "ORDER BY u.nombre").ToList();
 
       }
 

@@ -160,21 +160,21 @@ namespace ZenviRel.Cfdi
             //   203 -> es de otro RFC
             //   205 -> no existe
             // 202/201 dejan el CFDI ya cancelado; 203 y 205, no.
-            bool sinFoliosCancelados = false;
-            // sinFoliosCancelados turns true as soon as any single folio reports 201 or 202, even
+            bool algunFolioCancelado = false;
+            // algunFolioCancelado turns true as soon as any single folio reports 201 or 202, even
             // if others report 203 or 205.
             foreach (var f in r.Folios)
             {
                 // A missing status counts as empty, and Trim lets padded values such as " 201 "
                 // still match.
                 string e = (f.EstatusUuid ?? "").Trim();
-                if (e == "201" || e == "202") sinFoliosCancelados = true;
+                if (e == "201" || e == "202") algunFolioCancelado = true;
             }
 
             bool acuseNoVacio = !string.IsNullOrEmpty(r.Acuse);
             // Any incidence makes Ok false, even when an acuse came back. Without incidences,
             // either an acuse or one cancelled folio is enough.
-            r.Ok = r.Incidencias.Count == 0 && (acuseNoVacio || sinFoliosCancelados);
+            r.Ok = r.Incidencias.Count == 0 && (acuseNoVacio || algunFolioCancelado);
             return r;
         }
 

@@ -77,13 +77,13 @@ static class Program
                 // The hash is checked again while this read-only share is held, so the installer
                 // cannot be rewritten between this check and its launch.
                 UpdateTrust.VerifyFile(manifest, staged);
-                var py = new ProcessStartInfo(staged)
+                var inicioInstalador = new ProcessStartInfo(staged)
                 {
                     UseShellExecute = true,
                     Verb = "runas",
                     Arguments = "/SP- /SILENT /NORESTART /SUPPRESSMSGBOXES /NOCLOSEAPPLICATIONS /NORESTARTAPPLICATIONS /DIR=\"" + Path.GetDirectoryName(target) + "\" /LOG=\"" + Path.Combine(staging, "instalacion.log") + "\""
                 };
-                using var setup = Process.Start(py)!;
+                using var setup = Process.Start(inicioInstalador)!;
                 setup.WaitForExit();
                 if (setup.ExitCode != 0) { throw new IOException("Windows no completó la instalación (código " + setup.ExitCode + ")."); }
             }

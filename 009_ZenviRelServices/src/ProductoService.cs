@@ -257,12 +257,12 @@ namespace ZenviRel.Services
                 if (!catMap.ContainsKey(c.Nombre)) catMap[c.Nombre] = c.Id;
 
             // Cabecera con nombres (se omite si coincide con la esperada).
-            string[] cab0 = PartirCsv(lineas[0], sep);
+            string[] cabecera = PartirCsv(lineas[0], sep);
             int ini = 0;
             // The first line is skipped only when columns 2 and 3 read "nombre" and "precio". Any
             // other header is parsed as data.
-            if (string.Equals(Columna(cab0, 1), "nombre", StringComparison.OrdinalIgnoreCase)
-                && string.Equals(Columna(cab0, 2), "precio", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(Columna(cabecera, 1), "nombre", StringComparison.OrdinalIgnoreCase)
+                && string.Equals(Columna(cabecera, 2), "precio", StringComparison.OrdinalIgnoreCase))
                 ini = 1;
             // Row numbers in messages are 1-based file lines and include the header line.
             for (int i = ini; i < lineas.Length; i++)

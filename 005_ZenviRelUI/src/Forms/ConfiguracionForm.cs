@@ -1108,7 +1108,7 @@ try {
                     ["cfdi.activo"] = _chkCfdi.Checked ? "1" : "0",
                     ["negocio.razon_social"] = _txtRazonSocial.Text.Trim(),
                     ["negocio.cp"] = _txtCfdiCp.Text.Trim(),
-                    ["negocio.regimen_fiscal"] = (_cboRegimen.SelectedItem is OpcionSat ros) ? ros.Clave : "",
+                    ["negocio.regimen_fiscal"] = (_cboRegimen.SelectedItem is OpcionSat regimen) ? regimen.Clave : "",
                     ["cfdi.serie"] = string.IsNullOrWhiteSpace(_txtCfdiSerie.Text) ? "F" : _txtCfdiSerie.Text.Trim(),
                     ["cfdi.pac_ambiente"] = _cboCfdiAmbiente.SelectedIndex == 1 ? "produccion" : "sandbox",
                     ["cfdi.csd_cer_path"] = _txtCsdCer.Text.Trim(),
