@@ -658,19 +658,19 @@ namespace ZenviRel.Data.Repositories
             for (int dow = 0; dow < 7; dow++)
                 r.PorDiaSemana.Add(new VentaPorDiaSemana { DiaSemana = dow, Nombre = NombresDia[dow] });
 
-            foreach (var fila2 in c.Query(
+            foreach (var porDia in c.Query(
                 "SELECT CAST(strftime('%w', fecha) AS INTEGER) AS dia, COUNT(1) AS num, " +
                 "COALESCE(SUM(CAST(total AS REAL)),0) AS total " +
                 "FROM ventas WHERE fecha BETWEEN @desde AND @hasta AND estado = 'completada' GROUP BY dia",
                 new { desde, hasta }))
             {
-                int dia = Convert.ToInt32(fila2.dia);
+                int dia = Convert.ToInt32(porDia.dia);
                 // Values outside 0 to 6 are ignored so the index stays within the seven fixed
                 // rows.
                 if (dia < 0 || dia > 6) continue;
                 var entrada = r.PorDiaSemana[dia];
-                entrada.NumeroVentas = Convert.ToInt32(fila2.num);
-                entrada.Total = Convert.ToDecimal(fila2.total);
+                entrada.NumeroVentas = Convert.ToInt32(porDia.num);
+                entrada.Total = Convert.ToDecimal(porDia.total);
             }
 
             // Mejor día del periodo
@@ -764,7 +764,6 @@ namespace ZenviRel.Data.Repositories
             // Captura el orden FEFO antes de mutar las cantidades. Solo los lotes activos se
             // tocan; así los inactivos no absorben ni reducen stock disponible.
             var asignaciones = new List<Tuple<long, decimal>>();
-            decimal restante = cantidad;
             decimal trazable = 0, enLotes = 0;
             var hoy = DateTime.Today;
             foreach (var l in lotes)
@@ -825,8 +824,8 @@ namespace ZenviRel.Data.Repositories
             if (sel.Count == 0 || sel.Count > 1000) throw new InvalidOperationException("Selecciona las cantidades de los lotes antes de cobrar.");
             decimal cantidad = 0; var ids = new HashSet<int>();
             // Todo lote con cantidad positiva cuenta como stock con lote, aunque esté caducado o inactivo.
-            decimal trazable = c.ExecuteScalar<decimal>("SELECT COALESCE(SUM(CAST(cantidad AS REAL)),0) FROM lotes WHERE producto_id=@id AND CAST(cantidad AS REAL)>0", new { id = d.ProductoId }, tx);
-            decimal inconsistencia = Math.Max(0, existenciaAnterior - trazable);
+            decimal enLotes = c.ExecuteScalar<decimal>("SELECT COALESCE(SUM(CAST(cantidad AS REAL)),0) FROM lotes WHERE producto_id=@id AND CAST(cantidad AS REAL)>0", new { id = d.ProductoId }, tx);
+            decimal inconsistencia = Math.Max(0, existenciaAnterior - enLotes);
             foreach (var l in sel)
             {
                 // A repeated lot id, including 0, is rejected, so each lot is decremented at most
@@ -895,12 +894,12 @@ namespace ZenviRel.Data.Repositories
             r.TotalVendido = Convert.ToDecimal(fila!.total);
             r.TotalDescuentos = Convert.ToDecimal(fila!.descuento);
 
-            foreach (var fila2 in c.Query(
+            foreach (var pago in c.Query(
                 "SELECT pv.metodo AS metodo, COALESCE(SUM(CAST(pv.monto AS REAL)),0) AS monto FROM pagos_venta pv JOIN ventas v ON v.id = pv.venta_id WHERE v.fecha BETWEEN @desde AND @hasta AND v.estado = 'completada' GROUP BY pv.metodo",
                 new { desde, hasta }))
             {
-                var metodo = (string)fila2.metodo;
-                decimal monto = Convert.ToDecimal(fila2.monto);
+                var metodo = (string)pago.metodo;
+                decimal monto = Convert.ToDecimal(pago.monto);
                 // Credit payments have no field here and are not added to any payment total.
                 if (metodo == "efectivo") r.TotalEfectivo = monto;
                 else if (metodo == "tarjeta") r.TotalTarjeta = monto;
