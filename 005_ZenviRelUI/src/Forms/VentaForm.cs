@@ -111,7 +111,7 @@ namespace ZenviRel.UI.Forms
                 // The update entry is found by the same icon code given to Nav for
                 // "Actualizaciones". Changing that code in one place without the other leaves the
                 // label unchanged.
-                var item = _navItems.Find(n => n.Icono == 59542);
+                var item = _navItems.Find(n => n.Icono == IconHelper.Descargar);
                 if (item != null) { item.Texto = "Actualización lista"; item.Boton.Text = _colapsado ? "" : "   " + item.Texto; }
                 // The label is updated whenever an update is ready. The dialog itself is offered
                 // once per version, only while this form has focus with no owned window open and
@@ -244,50 +244,50 @@ namespace ZenviRel.UI.Forms
                 };
 
             CategoriaMenu("venta", "VENTA EN MOSTRADOR");
-            Nav(59169, "Verificador", () => AbrirOverlay(new ZenviRel.UI.Forms.VerificadorPreciosForm(_s)));
-            Nav(59152, "Nuevo ticket", NuevoTicket);
-            Nav(59427, "Pendientes", AbrirPendientes);
-            Nav(59557, "Servicios (F8)", AgregarServicio);
-            Nav(59628, "Prod. común", ProductoComun);
-            Nav(59626, "Recargas", AgregarRecarga);
-            Nav(59331, "Consultar", () => AbrirOverlay(new ConsultarTicketForm(_s)));
-            Nav(59303, "Devoluciones", () => AbrirOverlay(new DevolucionesForm(_s)));
+            Nav(IconHelper.Verificador, "Verificador", () => AbrirOverlay(new ZenviRel.UI.Forms.VerificadorPreciosForm(_s)));
+            Nav(IconHelper.Agregar, "Nuevo ticket", NuevoTicket);
+            Nav(IconHelper.Reloj, "Pendientes", AbrirPendientes);
+            Nav(IconHelper.Documento, "Servicios (F8)", AgregarServicio);
+            Nav(IconHelper.Etiqueta, "Prod. común", ProductoComun);
+            Nav(IconHelper.Celular, "Recargas", AgregarRecarga);
+            Nav(IconHelper.Pagina, "Consultar", () => AbrirOverlay(new ConsultarTicketForm(_s)));
+            Nav(IconHelper.Regresar, "Devoluciones", () => AbrirOverlay(new DevolucionesForm(_s)));
 
             CategoriaMenu("caja", "CAJA Y TURNOS");
-            Nav(59429, "Caja", AbrirCaja);
-            Nav(59897, "Corte de caja", AbrirCorte);
-            Nav(59427, "Turnos", () => Gated("reportes.ver", "Turnos", () => new TurnosForm(_s)));
+            Nav(IconHelper.Banco, "Caja", AbrirCaja);
+            Nav(IconHelper.Reporte, "Corte de caja", AbrirCorte);
+            Nav(IconHelper.Reloj, "Turnos", () => Gated("reportes.ver", "Turnos", () => new TurnosForm(_s)));
 
             CategoriaMenu("inventario", "INVENTARIO Y COMPRAS");
-            Nav(59575, "Productos", () => AbrirOverlay(new ProductosForm(_s)));
-            Nav(59303, "Traspasos", AbrirTraspasos);
-            Nav(59303, "Mis sucursales", () => Gated("traspasos.ver", "Mis sucursales", () => new MisSucursalesForm(new TransferWorkspaceAdapter(_s), owner =>
+            Nav(IconHelper.Carpeta, "Productos", () => AbrirOverlay(new ProductosForm(_s)));
+            Nav(IconHelper.Regresar, "Traspasos", AbrirTraspasos);
+            Nav(IconHelper.Regresar, "Mis sucursales", () => Gated("traspasos.ver", "Mis sucursales", () => new MisSucursalesForm(new TransferWorkspaceAdapter(_s), owner =>
                 { using (var f = new AccountCloudForm(_s, null, null)) f.ShowDialog(owner); }, false, true)));
-            Nav(59670, "Caducidades", () => AbrirOverlay(new CaducidadesForm(_s)));
-            Nav(59327, "Compras", () => Gated("compras.administrar", "Compras", () => new ComprasForm(_s)));
-            Nav(59575, "Existencias en sucursales", () => Gated("sucursales.stock.ver", "Consultar existencias",
+            Nav(IconHelper.Cronometro, "Caducidades", () => AbrirOverlay(new CaducidadesForm(_s)));
+            Nav(IconHelper.Carrito, "Compras", () => Gated("compras.administrar", "Compras", () => new ComprasForm(_s)));
+            Nav(IconHelper.Carpeta, "Existencias en sucursales", () => Gated("sucursales.stock.ver", "Consultar existencias",
                 () => new StockSucursalesForm(_s.BuscarStockSucursales)));
-            Nav(59161, "Proveedores", () => Gated("proveedores.administrar", "Proveedores", () => new ProveedoresForm(_s)));
+            Nav(IconHelper.Bolsa, "Proveedores", () => Gated("proveedores.administrar", "Proveedores", () => new ProveedoresForm(_s)));
 
             CategoriaMenu("farmacia", "CONTROL FARMACÉUTICO");
-            Nav(59557, "Recetas", () => Gated("reportes.ver", "Recetas", () => new RecetasForm(_s)));
-            Nav(59375, "Controlados", () => Gated("reportes.ver", "Controlados", () => new ControladosForm(_s)));
+            Nav(IconHelper.Documento, "Recetas", () => Gated("reportes.ver", "Recetas", () => new RecetasForm(_s)));
+            Nav(IconHelper.Escudo, "Controlados", () => Gated("reportes.ver", "Controlados", () => new ControladosForm(_s)));
 
             CategoriaMenu("administracion", "ADMINISTRACIÓN");
-            Nav(59158, "Clientes", () => AbrirOverlay(new ClientesForm(_s)));
-            Nav(59858, "Reportes", () => Gated("reportes.ver", "Reportes", () => new ReporteVentasForm(_s)));
-            Nav(59557, "Facturas (CFDI)", () => Gated("reportes.ver", "Ver facturas (CFDI)", () => new CfdiListForm(_s)));
-            Nav(59259, "Usuarios", () => Gated("usuarios.administrar", "Usuarios", () => new UsuariosForm(_s)));
-            Nav(59234, "Bitácora", () => Gated("reportes.ver", "Bitácora", () => new BitacoraForm(_s)));
+            Nav(IconHelper.Personas, "Clientes", () => AbrirOverlay(new ClientesForm(_s)));
+            Nav(IconHelper.Grafica, "Reportes", () => Gated("reportes.ver", "Reportes", () => new ReporteVentasForm(_s)));
+            Nav(IconHelper.Documento, "Facturas (CFDI)", () => Gated("reportes.ver", "Ver facturas (CFDI)", () => new CfdiListForm(_s)));
+            Nav(IconHelper.Persona, "Usuarios", () => Gated("usuarios.administrar", "Usuarios", () => new UsuariosForm(_s)));
+            Nav(IconHelper.Bitacora, "Bitácora", () => Gated("reportes.ver", "Bitácora", () => new BitacoraForm(_s)));
 
             CategoriaMenu("sistema", "SISTEMA Y RESPALDOS");
-            Nav(59155, "Configuración", () => Gated("configuracion.editar", "Configuración", () => new ConfiguracionForm(_s)));
-            Nav(59214, "Respaldos y nube", () => Gated("respaldo.administrar", "Respaldos y nube", () => new RespaldoForm(_s)));
-            Nav(59542, "Actualizaciones", () => UpdateCoordinator.Show(this, _s));
-            Nav(59182, "Licencia", () => AbrirOverlay(new ActivacionForm(new LicenseService())));
+            Nav(IconHelper.Engrane, "Configuración", () => Gated("configuracion.editar", "Configuración", () => new ConfiguracionForm(_s)));
+            Nav(IconHelper.Guardar, "Respaldos y nube", () => Gated("respaldo.administrar", "Respaldos y nube", () => new RespaldoForm(_s)));
+            Nav(IconHelper.Descargar, "Actualizaciones", () => UpdateCoordinator.Show(this, _s));
+            Nav(IconHelper.Candado, "Licencia", () => AbrirOverlay(new ActivacionForm(new LicenseService())));
             CategoriaMenu("ayuda", "AYUDA");
-            Nav(59158, "Centro de soporte", () => AbrirOverlay(new CentroSoporteForm(_s)));
-            Nav(59234, "Novedades", () => { using (var f = new WhatsNewForm()) f.ShowDialog(this); });
+            Nav(IconHelper.Personas, "Centro de soporte", () => AbrirOverlay(new CentroSoporteForm(_s)));
+            Nav(IconHelper.Bitacora, "Novedades", () => { using (var f = new WhatsNewForm()) f.ShowDialog(this); });
 
             _sidebar.Controls.Add(_navFlow);
             _sidebar.Controls.Add(btnCollapse);
@@ -1213,8 +1213,8 @@ namespace ZenviRel.UI.Forms
             {
             // Quantities are summed as decimals, so weighed items count by their fractional
             // amount.
-            decimal total4 = 0m;
-            foreach (var li in Carrito) total4 += li.Cantidad;
+            decimal cantidadProductos = 0m;
+            foreach (var li in Carrito) cantidadProductos += li.Cantidad;
 
             string caja = _s.Session.CajaActual != null ? "Caja ABIERTA" : "Caja CERRADA";
             string desc = TicketActivo.DescuentoGeneral > 0
@@ -1235,7 +1235,7 @@ namespace ZenviRel.UI.Forms
                 ? $"   ·   Usted ahorró: {UiTheme.Money(ahorroPromo)}"
                 : "";
 
-            _lblStatusIzq.Text = $"Ticket #{TicketActivo.Numero}   ·   Cant. Productos: {FormatCant(total4)}   ·   {caja}{desc}{ahorro}";
+            _lblStatusIzq.Text = $"Ticket #{TicketActivo.Numero}   ·   Cant. Productos: {FormatCant(cantidadProductos)}   ·   {caja}{desc}{ahorro}";
             }
 
         private void ActualizarPanelProducto()
@@ -1322,7 +1322,7 @@ namespace ZenviRel.UI.Forms
             // Totals are recomputed here, after the register and prescription dialogs, so they
             // match the cart at the moment of payment.
             var totales = CalcularTicketActual();
-            int clienteDefecto = 0;
+            int clienteElegido = 0;
             decimal puntosAplicados = 0m;
             bool programaPuntos = _s.Puntos != null && _s.Puntos.Activo;
             List<PagoInput> pagos;
@@ -1342,7 +1342,7 @@ namespace ZenviRel.UI.Forms
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
                 pagos = dlg.Pagos;
                 efectivoRecibidoFinal = dlg.EfectivoRecibido;
-                clienteDefecto = dlg.ClienteId;
+                clienteElegido = dlg.ClienteId;
                 puntosAplicados = dlg.PuntosACanjear;
                 }
 
@@ -1354,7 +1354,7 @@ namespace ZenviRel.UI.Forms
                 // cashier can retry.
                 var venta = _s.Ventas.RegistrarVenta(Carrito, pagos, TicketActivo.DescuentoGeneral,
                     _s.Session.UsuarioActual.Id, _s.Session.CajaActual.Id, out cambio,
-                    clienteId: clienteDefecto > 0 ? clienteDefecto : (int?)null,
+                    clienteId: clienteElegido > 0 ? clienteElegido : (int?)null,
                     puntosACanjear: puntosAplicados,
                     receta: receta);
 
