@@ -157,7 +157,7 @@ namespace ZenviRel.UI.Forms
             // Each quick button adds its own amount to the current cash; with 30 typed, "+50"
             // leaves 80.00.
             foreach (decimal b in new[] { 50m, 100m, 200m, 500m })
-                { decimal val = b; AgregarRapido(panelRapido, "+" + b.ToString("0"), () => SumarEfectivo(val)); }
+                AgregarRapido(panelRapido, "+" + b.ToString("0"), () => SumarEfectivo(b));
 
             _lblPagado = new Label { Left = 20, Top = 400 + extra, Width = 400, Height = 26, Font = UiTheme.FuenteGrande };
             _lblCambio = new Label { Left = 20, Top = 430 + extra, Width = 400, Height = 40,
@@ -311,20 +311,20 @@ namespace ZenviRel.UI.Forms
                 + Parse(_txtTransfer.Text) + Parse(_txtCredito.Text);
             decimal cambio = pagado - _totalAPagar;
             _lblPagado.Text = "Pagado: " + UiTheme.Money(pagado);
-            decimal electronico = Parse(_txtTarjeta.Text)
+            decimal sinEfectivo = Parse(_txtTarjeta.Text)
                 + Parse(_txtTransfer.Text)
                 + Parse(_txtCredito.Text);
-            _lblCambio.Text = electronico > _totalAPagar + 0.0001m
+            _lblCambio.Text = sinEfectivo > _totalAPagar + 0.0001m
                 ? "Revisa pagos sin efectivo"
                 : cambio >= 0m
                     ? "Cambio: " + UiTheme.Money(cambio)
                     : "Falta: " + UiTheme.Money(-cambio);
             _lblCambio.ForeColor = cambio >= 0m
-                && electronico <= _totalAPagar + 0.0001m
+                && sinEfectivo <= _totalAPagar + 0.0001m
                     ? UiTheme.Acento
                     : UiTheme.Peligro;
             _btnAceptar.Enabled = pagado + 0.0001m >= _totalAPagar
-                && electronico <= _totalAPagar + 0.0001m
+                && sinEfectivo <= _totalAPagar + 0.0001m
                 && _totalAPagar >= 0m;
         }
 
