@@ -116,7 +116,7 @@ public sealed class RecepcionCompartidaRepository(IDbConnectionFactory factory) 
             // The 300-line limit applies only when a new line would be inserted.
             if (c.ExecuteScalar<int>("SELECT COUNT(*) FROM recepciones_partidas WHERE recepcion_id=@id", new { id }, tx)
                 >= MaxPartidas)
-                throw new ArgumentException("La recepción admite hasta 300 partidas.");
+                throw new ArgumentException("La recepción admite hasta " + MaxPartidas + " partidas.");
             partidaId = c.ExecuteScalar<int>(
                 """
                 INSERT INTO recepciones_partidas

@@ -488,8 +488,7 @@ namespace ZenviRel.Services
 
         public void ImprimirTicket(TicketData ticket)
         {
-            var impresora = _config.TicketImpresora;
-            _printer.Imprimir(ticket, impresora);
+            _printer.Imprimir(ticket, _config.TicketImpresora);
         }
 
         /// <summary>Vista previa del ticket como texto.</summary>

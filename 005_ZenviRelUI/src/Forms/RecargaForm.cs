@@ -61,9 +61,7 @@ namespace ZenviRel.UI.Forms
                 var bm = new Button { Text = m.ToString(), Left = x, Top = 234, Width = 36, Height = 30 };
                 UiTheme.EstiloBoton(bm, UiTheme.Acento); bm.Height = 30;
                 bm.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
-                // Each lambda captures its own copy of the amount.
-                int mm = m;
-                bm.Click += (s, e) => _txtMonto.Text = mm.ToString();
+                bm.Click += (s, e) => _txtMonto.Text = m.ToString();
                 Controls.Add(bm); x += 38;
             }
 
