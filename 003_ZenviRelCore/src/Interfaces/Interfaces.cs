@@ -81,7 +81,7 @@ namespace ZenviRel.Core.Interfaces
         void EstablecerOverride(int usuarioId, int permisoId, bool? permitido);
     }
 
-    // ===== Puntos por cliente (Fase 7) =====
+    // ===== Puntos por cliente =====
 
     public interface IPuntosRepository
     {
@@ -101,7 +101,7 @@ namespace ZenviRel.Core.Interfaces
         decimal AcumuladoDeVenta(int ventaId);
     }
 
-    // ===== Recetas médicas (Fase 7) =====
+    // ===== Recetas médicas =====
 
     public interface IRecetaRepository
     {

@@ -50,7 +50,7 @@ namespace ZenviRel.Core.Models
         public const string RecuperacionConsumida = "seguridad.recuperacion.consumida";
         public const string FarmaciaDiasAlertaCaducidad = "farmacia.dias_alerta_caducidad";
 
-        // Sistema de puntos (Fase 7)
+        // Sistema de puntos
         public const string PuntosActivo = "puntos.activo";
         public const string PuntosAcumulaPorPeso = "puntos.acumula_por_peso";
         public const string PuntosValor = "puntos.valor_punto";
