@@ -1,4 +1,4 @@
-// Stand-in for Finkok's SOAP stamp and cancel services (the PAC that FinkokClient in 004_ZenviRelCfdi calls at
+// Stand-in for Finkok's SOAP stamp and cancel services (the PAC that FinkokClient in ZenviRel.Cfdi calls at
 // https://demo-facturacion.finkok.com/servicios/soap/{stamp,cancel}.wsdl). It is not Finkok: a small host that the
 // POS reaches as its HTTP proxy (http_proxy). The client asks the proxy to CONNECT to the PAC's host; the tunnel ends
 // here in TLS with pac.pfx (its certificate pac.crt names both Finkok hosts and must be trusted by the client), and
