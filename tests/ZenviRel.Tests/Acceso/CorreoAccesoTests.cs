@@ -7,7 +7,7 @@ using ZenviRel.UI;
 
 namespace ZenviRel.Tests.Acceso
 {
-    /// <summary>Recovery e-mail, reset by code, by link and offline (J7, J8, J9) through EmailAccessService and the stand-in.</summary>
+    /// <summary>Recovery e-mail, reset by code, by link and offline through EmailAccessService and the stand-in.</summary>
     public class CorreoAccesoTests
     {
         static async Task<string[]> Registrar(NubeLocal n)

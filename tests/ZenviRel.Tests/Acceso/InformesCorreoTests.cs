@@ -7,7 +7,7 @@ using ZenviRel.Services;
 
 namespace ZenviRel.Tests.Acceso
 {
-    /// <summary>E-mail reports (J60) through EmailReportService and the stand-in: due times and retries.</summary>
+    /// <summary>E-mail reports through EmailReportService and the stand-in: due times and retries.</summary>
     public class InformesCorreoTests
     {
         static async Task<EmailReportService> Activar(NubeLocal n, EmailReportService informes)

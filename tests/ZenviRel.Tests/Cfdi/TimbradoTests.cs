@@ -92,7 +92,7 @@ namespace ZenviRel.Tests.Cfdi
     public class TimbradoTests
     {
         [Fact]
-        public void J46_FacturarUnTicket_TimbraConElPacGuardaElXmlGastaUnTimbreYDaElPdf()
+        public void FacturarUnTicket_TimbraConElPacGuardaElXmlGastaUnTimbreYDaElPdf()
         {
             using (var f = new Farmacia())
             {
@@ -123,7 +123,7 @@ namespace ZenviRel.Tests.Cfdi
         }
 
         [Fact]
-        public void J47_ListaCancelaYFacturaGlobalDeLasVentasSinFacturarDelDia()
+        public void ListaCancelaYFacturaGlobalDeLasVentasSinFacturarDelDia()
         {
             using (var f = new Farmacia())
             {
@@ -149,7 +149,7 @@ namespace ZenviRel.Tests.Cfdi
         }
 
         [Fact]
-        public void J48_ProbarCsdYRecargarTimbres()
+        public void ProbarCsdYRecargarTimbres()
         {
             using (var f = new Farmacia())
             {

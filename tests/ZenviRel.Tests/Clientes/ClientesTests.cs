@@ -10,7 +10,7 @@ namespace ZenviRel.Tests.Clientes
     public class ClientesTests
     {
         [Fact]
-        public void J36_ClienteConDatosFiscales_SeListaActivo_YLaBajaLoOculta()
+        public void ClienteConDatosFiscales_SeListaActivo_YLaBajaLoOculta()
         {
             using (var t = new Tienda())
             {
@@ -26,7 +26,7 @@ namespace ZenviRel.Tests.Clientes
         }
 
         [Fact]
-        public void J37_VentaACredito_AbonoParcial_SaldoYMovimientos_ConLimiteYSinAbonarDeMas()
+        public void VentaACredito_AbonoParcial_SaldoYMovimientos_ConLimiteYSinAbonarDeMas()
         {
             using (var t = new Tienda())
             {
@@ -52,7 +52,7 @@ namespace ZenviRel.Tests.Clientes
         }
 
         [Fact]
-        public void J38_PuntosSeGananPorCadaDiezPesos_YSeCanjeanAlValorDelPunto()
+        public void PuntosSeGananPorCadaDiezPesos_YSeCanjeanAlValorDelPunto()
         {
             using (var t = new Tienda())
             {
@@ -72,7 +72,7 @@ namespace ZenviRel.Tests.Clientes
         }
 
         [Fact]
-        public void J39_J40_J41_HistorialDelPaciente_LibroDeRecetas_YLibroDeControlados()
+        public void HistorialDelPaciente_LibroDeRecetas_YLibroDeControlados()
         {
             using (var t = new Tienda())
             {
@@ -97,7 +97,7 @@ namespace ZenviRel.Tests.Clientes
         }
 
         [Fact]
-        public void J49_CajeroConPin_ElAjusteQuitaUnPermisoDelRol_ConcedeOtro_YHeredarVuelveAlRol()
+        public void CajeroConPin_ElAjusteQuitaUnPermisoDelRol_ConcedeOtro_YHeredarVuelveAlRol()
         {
             using (var t = new Tienda())
             {

@@ -46,7 +46,7 @@ namespace ZenviRel.Tests.Configuracion
             => (T)typeof(ConfiguracionForm).GetField(nombre, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
 
         [Fact]
-        public void J51_LoGuardadoEnConfiguracionSeVuelveALeerYSaleEnElTicketLosTotalesYLosPuntos()
+        public void LoGuardadoEnConfiguracionSeVuelveALeerYSaleEnElTicketLosTotalesYLosPuntos()
         {
             using (var t = new Tienda())
             {
@@ -116,7 +116,7 @@ namespace ZenviRel.Tests.Configuracion
         }
 
         [Fact]
-        public void J53_DosCajasEnLaCarpetaCompartidaVenCadaUnaLasVentasDeLaOtra()
+        public void DosCajasEnLaCarpetaCompartidaVenCadaUnaLasVentasDeLaOtra()
         {
             using (var db = new TempDb(false))
             {
@@ -150,7 +150,7 @@ namespace ZenviRel.Tests.Configuracion
         }
 
         [Fact]
-        public void J71_ElLatidoRegistraEstaCajaYLaListaMarcaFueraDeLineaALaQueCalla()
+        public void ElLatidoRegistraEstaCajaYLaListaMarcaFueraDeLineaALaQueCalla()
         {
             using (var db = new TempDb())
             {

@@ -21,7 +21,7 @@ namespace ZenviRel.Tests.Nube
         readonly NubeStandIn nube = new NubeStandIn();
         public void Dispose() => nube.Dispose();
 
-        /// <summary>J59: the owner signs in and turns on the cloud backup and transfers for a new business.</summary>
+        /// <summary>The owner signs in and turns on the cloud backup and transfers for a new business.</summary>
         [Fact]
         public async Task Owner_TurnsOnCloudAndTransfers_AndAWrongPasswordIsRefused()
         {

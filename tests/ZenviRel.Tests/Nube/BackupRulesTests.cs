@@ -123,7 +123,7 @@ namespace ZenviRel.Tests.Nube
             }
         }
 
-        /// <summary>J58: before migrating an older database, a verified copy is kept.</summary>
+        /// <summary>Before migrating an older database, a verified copy is kept.</summary>
         [Fact]
         public void Migration_KeepsAVerifiedCopyFirst()
         {

@@ -13,7 +13,7 @@ namespace ZenviRel.Tests.Nube
         readonly NubeStandIn nube = new NubeStandIn();
         public void Dispose() => nube.Dispose();
 
-        /// <summary>J57 upload, then J2 recovery on a new computer, which replaces the old primary.</summary>
+        /// <summary>Upload, then recovery on a new computer, which replaces the old primary.</summary>
         [Fact]
         public async Task Upload_ThenRecoverTheBranchIntoAFreshFolder_AndTheOldComputerStopsUploading()
         {

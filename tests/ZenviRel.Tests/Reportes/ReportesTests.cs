@@ -13,7 +13,7 @@ namespace ZenviRel.Tests.Reportes
     public class ReportesTests
     {
         [Fact]
-        public void J42_Promocion2x1_SeAplicaEnLaVenta_YSeReporta()
+        public void Promocion2x1_SeAplicaEnLaVenta_YSeReporta()
         {
             using (var t = new Tienda())
             {
@@ -28,7 +28,7 @@ namespace ZenviRel.Tests.Reportes
         }
 
         [Fact]
-        public void J43_J44_ReporteDelRango_SeExportaEnPdfExcelYCsv_YParaElContador()
+        public void ReporteDelRango_SeExportaEnPdfExcelYCsv_YParaElContador()
         {
             using (var t = new Tienda())
             {
@@ -79,7 +79,7 @@ namespace ZenviRel.Tests.Reportes
         }
 
         [Fact]
-        public void J45_BitacoraListaLoRegistradoEnElPeriodo()
+        public void BitacoraListaLoRegistradoEnElPeriodo()
         {
             using (var t = new Tienda())
             {

@@ -42,7 +42,7 @@ namespace ZenviRel.Tests.Traspasos
 
         static string Id() => Guid.NewGuid().ToString("N");
 
-        /// <summary>J61 send two lots, J62 receive them (one line into another local product, one expired lot accepted), J63 return part, J64 sync both ways.</summary>
+        /// <summary>Send two lots, receive them (one line into another local product, one expired lot accepted), return part, sync both ways.</summary>
         [Fact]
         public async Task EnvioRecepcionYDevolucion_MuevenLotesYExistenciasEnAmbasSucursales()
         {
@@ -89,7 +89,7 @@ namespace ZenviRel.Tests.Traspasos
             Assert.Equal("A1:6 A1:1", centro.Lotes(p1));
             Assert.Equal(7m, centro.Existencia(p1));
         }
-        /// <summary>J61 drafts: saved and cancelled without moving stock; more than the lot holds is refused.</summary>
+        /// <summary>Drafts: saved and cancelled without moving stock; more than the lot holds is refused.</summary>
         [Fact]
         public async Task Borrador_SeGuardaYCancela_YNoSeEnviaMasDeLoQueTieneElLote()
         {
@@ -105,7 +105,7 @@ namespace ZenviRel.Tests.Traspasos
             Assert.Empty(nube.Server.Store.TransferDocuments);
         }
 
-        /// <summary>J61: a draft saved earlier names its destination when Traspasos is opened again.</summary>
+        /// <summary>A draft saved earlier names its destination when Traspasos is opened again.</summary>
         [Fact]
         public async Task Borrador_GuardadoAntes_NombraSuDestinoAlAbrirTraspasos()
         {
@@ -135,7 +135,7 @@ namespace ZenviRel.Tests.Traspasos
             finally { WindowsFormsSynchronizationContext.AutoInstall = true; SynchronizationContext.SetSynchronizationContext(previous); }
         }
 
-        /// <summary>J64: the background round never throws, offline or unlinked; the error is kept for the screen.</summary>
+        /// <summary>The background round never throws, offline or unlinked; the error is kept for the screen.</summary>
         [Fact]
         public async Task Tick_SinServidorNoLanza_YGuardaElError()
         {
@@ -147,7 +147,7 @@ namespace ZenviRel.Tests.Traspasos
                 await new TransferService(db.Factory, new TransferClient(null, "http://127.0.0.1:9/"), () => null, true, new AppSession()).TickAsync();
         }
 
-        /// <summary>J65: the directory lists the business's branches; only the others with transfers on are destinations.</summary>
+        /// <summary>The directory lists the business's branches; only the others with transfers on are destinations.</summary>
         [Fact]
         public async Task Directorio_MuestraLasSucursalesDelNegocio()
         {
@@ -158,7 +158,7 @@ namespace ZenviRel.Tests.Traspasos
             Assert.Equal(new[] { norte.Id }, (await centro.Traspasos.ListarSucursalesAsync()).Select(x => x.BranchId));
         }
 
-        /// <summary>J66/J67: a search from one branch's primary is answered by the other branch's primary through the relay.</summary>
+        /// <summary>A search from one branch's primary is answered by the other branch's primary through the relay.</summary>
         [Fact]
         public async Task Existencias_LasContestaLaPrincipalDeLaOtraSucursal()
         {

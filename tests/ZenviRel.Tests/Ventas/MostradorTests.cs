@@ -35,7 +35,7 @@ namespace ZenviRel.Tests.Ventas
                 Assert.Equal(1L, m.Valor<long>("SELECT COUNT(*) FROM detalle_ventas WHERE producto_id IS NULL"));
                 Assert.Equal("2", m.Valor<string>("SELECT valor FROM configuracion WHERE clave = 'folio.consecutivo'"));
 
-                // J17: the lookup lists it and reads it back with its lot.
+                // The lookup lists it and reads it back with its lot.
                 var resumen = Assert.Single(m.Ventas.ListarTickets(DateTime.Today, DateTime.Today));
                 var leida = m.Ventas.ObtenerPorId(resumen.Id);
                 Assert.Equal("L-1", Assert.Single(leida.Detalles[0].Lotes).CodigoLote);
