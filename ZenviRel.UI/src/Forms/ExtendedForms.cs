@@ -484,11 +484,9 @@ namespace ZenviRel.UI.Forms
 
         private void Resaltar(object sender, DataGridViewCellFormattingEventArgs e)
         {
-            // Each row carries its lot in Tag, so sorting the grid keeps the right colour. The
-            // bounds check covers formatting while rows are being cleared.
-            if (e.RowIndex < 0 || e.RowIndex >= _datos.Count) return;
-            Lote lote = _grid.Rows[e.RowIndex].Tag as Lote;
-            if (lote == null) return;
+            // Each row carries its lot in Tag, so sorting the grid keeps the right colour. Rows
+            // without a lot, while the grid is refilled, are skipped.
+            if (e.RowIndex < 0 || !(_grid.Rows[e.RowIndex].Tag is Lote lote)) return;
             if (lote.Caducado)
                 _grid.Rows[e.RowIndex].DefaultCellStyle.ForeColor = UiTheme.Peligro;
             else
@@ -498,9 +496,8 @@ namespace ZenviRel.UI.Forms
         private void DarDeBaja()
         {
             if (_grid.CurrentRow == null) { MessageBox.Show("Selecciona un lote.", "ZenviRel", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
-            int i = _grid.CurrentRow.Index;
-            if (i < 0 || i >= _datos.Count) return;
-            using (MermaForm f = new MermaForm(_s, (Lote)_grid.CurrentRow.Tag))
+            if (!(_grid.CurrentRow.Tag is Lote lote)) return;
+            using (MermaForm f = new MermaForm(_s, lote))
             {
                 // The list is reloaded only when the write-off was confirmed.
                 if (f.ShowDialog(this) == DialogResult.OK) Cargar();

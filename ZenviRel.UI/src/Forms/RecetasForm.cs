@@ -93,9 +93,7 @@ namespace ZenviRel.UI.Forms
             if (_grid.CurrentRow == null) return;
             // Each grid row carries its Receta in Tag, so sorting the grid does not change which
             // receta is opened.
-            int idx = _grid.CurrentRow.Index;
-            if (idx < 0 || idx >= _datos.Count) return;
-            var r = (Receta)_grid.CurrentRow.Tag;
+            if (!(_grid.CurrentRow.Tag is Receta r)) return;
             if (string.IsNullOrEmpty(r.ImagenPath) || !File.Exists(r.ImagenPath))
             {
                 MessageBox.Show("Esta receta no tiene foto/escaneo adjunto.", "Receta", MessageBoxButtons.OK, MessageBoxIcon.Information);
