@@ -143,11 +143,14 @@ namespace ZenviRel.Cfdi
                 sumaDescuento += desc;
             }
 
-            // Agrupado de traslados por tasa (conceptos exentos no suman base en el Impuestos global)
+            // Agrupado de traslados por tasa; los conceptos exentos suman su base en un Traslado Exento
+            // y los que no son ObjetoImp "02" no llevan impuestos
             var grupos = new SortedDictionary<decimal, decimal[]>();   // tasa -> {base, importe}
+            decimal? baseExenta = null;
             foreach (ConceptoCalc cc in calc)
             {
-                if (cc.Exento) continue;
+                if ((Vacio(cc.Src.ObjetoImp) ? "02" : cc.Src.ObjetoImp) != "02") continue;
+                if (cc.Exento) { baseExenta = (baseExenta ?? 0m) + cc.Base; continue; }
                 decimal[] g;
                 if (!grupos.TryGetValue(cc.Tasa, out g)) { g = new decimal[2]; grupos[cc.Tasa] = g; }
                 g[0] += cc.Base;
@@ -170,14 +173,14 @@ namespace ZenviRel.Cfdi
             decimal total = subTotal - descTotal + totalImpuestos;
 
             // ---- 2. Cadena original y Sello
-            string cadena = ConstruirCadena(c, calc, grupos, noCertificado,
+            string cadena = ConstruirCadena(c, calc, grupos, baseExenta, noCertificado,
                 subTotal, descTotal, totalImpuestos, total);
             // With no sellador the Sello attribute is written empty. The XML is still produced and
             // the cadena is still returned.
             string sello = sellador != null ? sellador(cadena) : "";
 
             // ---- 3. XML final
-            string xml = ConstruirXml(c, calc, grupos, noCertificado, certificadoBase64, sello,
+            string xml = ConstruirXml(c, calc, grupos, baseExenta, noCertificado, certificadoBase64, sello,
                 subTotal, descTotal, totalImpuestos, total);
 
             return new CfdiResultado
@@ -192,7 +195,7 @@ namespace ZenviRel.Cfdi
         // XML
         // --------------------------------------------------------------------
         private static string ConstruirXml(CfdiComprobante c, List<ConceptoCalc> calc,
-            SortedDictionary<decimal, decimal[]> grupos, string noCertificado,
+            SortedDictionary<decimal, decimal[]> grupos, decimal? baseExenta, string noCertificado,
             string certificadoBase64, string sello,
             decimal subTotal, decimal descTotal, decimal trasTotal, decimal total)
         {
@@ -299,11 +302,11 @@ namespace ZenviRel.Cfdi
                 }
                 w.WriteEndElement(); // Conceptos
 
-                // ---- Impuestos globales (solo si hay traslados)
-                if (grupos.Count > 0)
+                // ---- Impuestos globales (solo si hay traslados); sin tasas, solo exentos, no hay total
+                if (grupos.Count > 0 || baseExenta.HasValue)
                 {
                     w.WriteStartElement("cfdi", "Impuestos", NsCfdi);
-                    w.WriteAttributeString("TotalImpuestosTrasladados", M(trasTotal));
+                    if (grupos.Count > 0) w.WriteAttributeString("TotalImpuestosTrasladados", M(trasTotal));
                     w.WriteStartElement("cfdi", "Traslados", NsCfdi);
                     foreach (KeyValuePair<decimal, decimal[]> g in grupos)
                     {
@@ -315,6 +318,14 @@ namespace ZenviRel.Cfdi
                         w.WriteAttributeString("TipoFactor", "Tasa");
                         w.WriteAttributeString("TasaOCuota", Tasa(g.Key));
                         w.WriteAttributeString("Importe", M(g.Value[1]));
+                        w.WriteEndElement();
+                    }
+                    if (baseExenta.HasValue)
+                    {
+                        w.WriteStartElement("cfdi", "Traslado", NsCfdi);
+                        w.WriteAttributeString("Base", MConcepto(baseExenta.Value));
+                        w.WriteAttributeString("Impuesto", ImpuestoIva);
+                        w.WriteAttributeString("TipoFactor", "Exento");
                         w.WriteEndElement();
                     }
                     w.WriteEndElement(); // Traslados
@@ -331,7 +342,7 @@ namespace ZenviRel.Cfdi
         // Cadena original (Anexo 20): delimitada por "||", campos separados "|"
         // --------------------------------------------------------------------
         private static string ConstruirCadena(CfdiComprobante c, List<ConceptoCalc> calc,
-            SortedDictionary<decimal, decimal[]> grupos, string noCertificado,
+            SortedDictionary<decimal, decimal[]> grupos, decimal? baseExenta, string noCertificado,
             decimal subTotal, decimal descTotal, decimal trasTotal, decimal total)
         {
             // Fields go in the same order as the XML attributes, without Sello and Certificado.
@@ -413,9 +424,15 @@ namespace ZenviRel.Cfdi
                     items.Add(Tasa(g.Key));
                     items.Add(M(g.Value[1]));
                 }
-                // The SAT's cadena original puts TotalImpuestosTrasladados after the Traslados.
-                items.Add(M(trasTotal));
             }
+            if (baseExenta.HasValue)
+            {
+                items.Add(MConcepto(baseExenta.Value));
+                items.Add(ImpuestoIva);
+                items.Add("Exento");
+            }
+            // The SAT's cadena original puts TotalImpuestosTrasladados after the Traslados.
+            if (grupos.Count > 0) items.Add(M(trasTotal));
             // Example: items "4.0", "A" give "||4.0|A||".
             return "||" + string.Join("|", items) + "||";
         }

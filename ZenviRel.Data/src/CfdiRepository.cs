@@ -33,5 +33,6 @@ namespace ZenviRel.Data.Repositories
         /// midnight leaves out the rest of that day, and rows with a null fecha never match.
         /// </summary>
         public List<CfdiDocumento> Listar(System.DateTime desde, System.DateTime hasta) { using (var c = Open()) return c.Query<CfdiDocumento>($"SELECT {Cols} FROM cfdi_documentos WHERE fecha BETWEEN @desde AND @hasta ORDER BY id DESC", new { desde = desde.ToString("yyyy-MM-dd HH:mm:ss"), hasta = hasta.ToString("yyyy-MM-dd HH:mm:ss") }).AsList(); }
+        public void EliminarMarcadoresGlobal(string uuid) { using (var c = Open()) c.Execute("DELETE FROM cfdi_documentos WHERE uuid = @uuid AND estado = 'global'", new { uuid }); }
     }
 }

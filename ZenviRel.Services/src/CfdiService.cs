@@ -63,6 +63,7 @@ namespace ZenviRel.Services
         public void Actualizar(CfdiDocumento d) => _repo.Actualizar(d);
         public CfdiDocumento ObtenerPorVenta(int ventaId) => _repo.ObtenerPorVenta(ventaId);
         public CfdiDocumento ObtenerPorId(int id) => _repo.ObtenerPorId(id);
+        public void EliminarMarcadoresGlobal(string uuid) => _repo.EliminarMarcadoresGlobal(uuid);
         public List<CfdiDocumento> Listar(DateTime desde, DateTime hasta) => _repo.Listar(desde.Date, hasta.Date.AddDays(1).AddSeconds(-1));
     }
 }

@@ -178,6 +178,8 @@ namespace ZenviRel.Services
             // The acknowledgement date is appended only when the PAC returns one.
             doc.Mensaje = "Cancelado " + DateTime.Now.ToString("dd/MM/yyyy HH:mm") + (string.IsNullOrEmpty(res.Fecha) ? "" : " (acuse " + res.Fecha + ")");
             _cfdi.Actualizar(doc);
+            // Sin sus marcadores, las ventas de una global cancelada pueden facturarse de nuevo.
+            if (doc.Tipo == "G" && doc.VentaId == null) _cfdi.EliminarMarcadoresGlobal(doc.Uuid);
 
             return new TimbradoResultado { Ok = true, Uuid = doc.Uuid, Documento = doc,
                                            FoliosRestantes = _cfdi.FoliosSaldo, Mensaje = "Comprobante cancelado." };

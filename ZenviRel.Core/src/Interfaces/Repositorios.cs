@@ -171,6 +171,7 @@ namespace ZenviRel.Core.Interfaces
         CfdiDocumento ObtenerPorVenta(int ventaId);
         CfdiDocumento ObtenerPorId(int id);
         List<CfdiDocumento> Listar(DateTime desde, DateTime hasta);
+        void EliminarMarcadoresGlobal(string uuid);
     }
 
     // ===== Mantenimiento =====

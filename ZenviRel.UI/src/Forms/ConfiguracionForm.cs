@@ -807,13 +807,13 @@ namespace ZenviRel.UI.Forms
 $ErrorActionPreference='Stop'
 try {
   New-Item -ItemType Directory -Force -Path $folder | Out-Null
-  $todos = (New-Object System.Security.Principal.SecurityIdentifier('S-1-1-0')).Translate([System.Security.Principal.NTAccount]).Value
+  $autenticados = (New-Object System.Security.Principal.SecurityIdentifier('S-1-5-11')).Translate([System.Security.Principal.NTAccount]).Value
   if (-not (Get-SmbShare -Name 'ZenviRel' -ErrorAction SilentlyContinue)) {
-    New-SmbShare -Name 'ZenviRel' -Path $folder -ChangeAccess $todos | Out-Null
+    New-SmbShare -Name 'ZenviRel' -Path $folder -ChangeAccess $autenticados | Out-Null
   } else {
-    Grant-SmbShareAccess -Name 'ZenviRel' -AccountName $todos -AccessRight Change -Force | Out-Null
+    Grant-SmbShareAccess -Name 'ZenviRel' -AccountName $autenticados -AccessRight Change -Force | Out-Null
   }
-  & icacls $folder /grant '*S-1-1-0:(OI)(CI)M' | Out-Null
+  & icacls $folder /grant '*S-1-5-11:(OI)(CI)M' | Out-Null
   Get-NetFirewallRule -Group '@FirewallAPI.dll,-28502' -ErrorAction SilentlyContinue | Enable-NetFirewallRule -ErrorAction SilentlyContinue
   exit 0
 } catch { exit 1 }

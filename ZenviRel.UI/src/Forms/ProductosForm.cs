@@ -93,7 +93,6 @@ namespace ZenviRel.UI.Forms
                 }
                 using (var cloud = new AccountCloudForm(_s, null, "informes")) cloud.ShowDialog(this);
             };
-            Controls.Add(cloudStrip);
 
             _grid = new DataGridView { Dock = DockStyle.Fill };
             UiTheme.EstiloGrid(_grid);
@@ -137,6 +136,7 @@ namespace ZenviRel.UI.Forms
             // Added before the bars so they dock first and the Fill grid takes the remaining
             // space.
             Controls.Add(_grid);
+            Controls.Add(cloudStrip);
             Controls.Add(barra);
             Controls.Add(panelBuscar);
 

@@ -1357,6 +1357,9 @@ namespace ZenviRel.UI.Forms
                     clienteId: clienteElegido > 0 ? clienteElegido : (int?)null,
                     puntosACanjear: puntosAplicados,
                     receta: receta);
+                // Limpia el ticket que acaba de cobrarse; los demás tickets
+                // quedan intactos.
+                CerrarTicketSilencioso(_activo);
 
                 _s.Auditoria.Registrar(_s.Session.UsuarioActual.Id, "venta", "ventas", venta.Id.ToString(),
                     $"Folio {venta.Folio} total {UiTheme.Money(venta.Total)}");
@@ -1367,10 +1370,6 @@ namespace ZenviRel.UI.Forms
 
                 var ticket = _s.Ventas.ConstruirTicket(venta, _s.Session.UsuarioActual.Nombre, efectivoRecibidoFinal, cambio);
                 ImprimirOPrevia(ticket, cambio);
-
-                // Limpia el ticket que acaba de cobrarse; los demás tickets
-                // quedan intactos.
-                CerrarTicketSilencioso(_activo);
                 _txtBusqueda.Focus();
                 }
             catch (Exception ex)

@@ -46,12 +46,27 @@ namespace ZenviRel.Tests.Cfdi
             conceptos.MoveNext();
             Assert.Equal("Exento", (string)conceptos.Current.Descendants(cfdi + "Traslado").Single().Attribute("TipoFactor"));
             Assert.Null(conceptos.Current.Descendants(cfdi + "Traslado").Single().Attribute("Importe"));
-            // The exempt concept stays out of the header's Traslados.
-            Assert.Equal("30.000371", (string)comp.Element(cfdi + "Impuestos").Element(cfdi + "Traslados").Element(cfdi + "Traslado").Attribute("Base"));
+            // The exempt concept's base goes to its own Exento Traslado in the header.
+            Assert.Equal(new[] { "30.000371", "35.50" }, comp.Element(cfdi + "Impuestos").Element(cfdi + "Traslados").Elements(cfdi + "Traslado").Select(t => (string)t.Attribute("Base")));
 
             Assert.StartsWith("<?xml version=\"1.0\" encoding=\"utf-8\"?>", r.Xml);
             Assert.Equal(Pac.CadenaOriginal(comp), r.CadenaOriginal);
-            Assert.EndsWith("|30.000371|002|Tasa|0.160000|4.80|4.80||", r.CadenaOriginal);
+            Assert.EndsWith("|30.000371|002|Tasa|0.160000|4.80|35.50|002|Exento|4.80||", r.CadenaOriginal);
+        }
+
+        [Fact]
+        public void Construir_SoloExentosYNoObjetoDeImpuesto_SinTrasladosConTasaNiTotal()
+        {
+            var r = CfdiBuilder.Construir(Comprobante(
+                new CfdiConcepto { ClaveProdServ = "51142100", Cantidad = 1, Descripcion = "Paracetamol", ValorUnitario = 35.5m, Exento = true },
+                new CfdiConcepto { ClaveProdServ = "53131600", Cantidad = 1, Descripcion = "Crema", ValorUnitario = 10m, IvaTasa = 0.16m, ObjetoImp = "01" }),
+                "30001000000500003416", "", null);
+
+            Assert.Equal(45.50m, r.Total);
+            var impuestos = XDocument.Parse(r.Xml).Root.Element(XName.Get("Impuestos", "http://www.sat.gob.mx/cfd/4"));
+            Assert.Null(impuestos.Attribute("TotalImpuestosTrasladados"));
+            Assert.Equal(Pac.CadenaOriginal(XDocument.Parse(r.Xml).Root), r.CadenaOriginal);
+            Assert.EndsWith("|01|35.50|002|Exento||", r.CadenaOriginal);
         }
 
         [Fact]

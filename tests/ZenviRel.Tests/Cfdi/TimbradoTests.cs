@@ -145,6 +145,10 @@ namespace ZenviRel.Tests.Cfdi
 
                 // The list of the day (picked as a date) holds the cancelled invoice, the global and its two sale markers.
                 Assert.Equal(4, f.Cfdi.Listar(DateTime.Today, DateTime.Today).Count);
+
+                // Cancelling the global gives its sales back to the unbilled ones.
+                Assert.True(f.Timbrado.CancelarCfdi(f.Cfdi.Listar(DateTime.Today, DateTime.Today).Single(d => d.VentaId == null && d.Uuid == global.Uuid).Id, "02").Ok);
+                Assert.Equal(2, f.Timbrado.VentasParaGlobal(DateTime.Today, DateTime.Today).Count);
             }
         }
 
