@@ -414,16 +414,13 @@ namespace ZenviRel.Cfdi
                 }
             }
 
-            if (grupos.Count > 0)
+            foreach (KeyValuePair<decimal, decimal[]> g in grupos)
             {
-                foreach (KeyValuePair<decimal, decimal[]> g in grupos)
-                {
-                    items.Add(MConcepto(g.Value[0]));
-                    items.Add(ImpuestoIva);
-                    items.Add("Tasa");
-                    items.Add(Tasa(g.Key));
-                    items.Add(M(g.Value[1]));
-                }
+                items.Add(MConcepto(g.Value[0]));
+                items.Add(ImpuestoIva);
+                items.Add("Tasa");
+                items.Add(Tasa(g.Key));
+                items.Add(M(g.Value[1]));
             }
             if (baseExenta.HasValue)
             {
